@@ -700,7 +700,7 @@ public class FutureOrders : CosmicMainLayoutPageComponentBase, IDisposable
 
     /// <summary>Released on a background thread — marshal onto the render thread before anything
     /// touches component state.</summary>
-    private void OnReleased(FutureOrderReleaser.Notice _)
+    private void OnReleased(FutureOrderReleaser.Notice notice)
     {
         _ = InvokeAsync(() =>
         {

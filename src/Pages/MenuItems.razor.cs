@@ -701,7 +701,7 @@ namespace GarmeTo.POS.Pages {
 
                 // An accepted push drops any older outbox entry for the item, so an earlier
                 // waiting or refused change cannot override this one later.
-                if (result == BackofficeSyncService.BarcodePush.Accepted) {
+                if (result == BackofficeSyncService.BarcodePush.Stored) {
                     Engine.ClearBarcodeOutbox(item.ItemNo);
                     Say(done, "alert-success");
                 } else if (Engine.QueueItemBarcode(item.ItemNo, barcode)) {

@@ -133,7 +133,7 @@ public partial class PosMenu : CosmicMainLayoutPageComponentBase, IAsyncDisposab
     /// Each entry keeps what is needed to restore a previous menu level when going back: its
     /// number, title, category, flags, type and side text.
     /// </summary>
-    private Stack<(int menuno, string title, int poscat, int canshow, int allow, string type, string sideText)> _menuStack = new();
+    private Stack<(int MenuNo, string Captions, int SizeNo, int BaseNo, int ClassNo, string SizeCaption, string BaseCaption)> _menuStack = new();
     private bool _orderEntryMode = true;
     private string _currentTitleValue = "POS Menu";
     private string _statusClass = "alert-info";
@@ -215,6 +215,7 @@ public partial class PosMenu : CosmicMainLayoutPageComponentBase, IAsyncDisposab
     private bool _printReceiptOnEndTable = true;
 
     /// <summary>Whether a pay type is a debit tender, by its description or key.</summary>
+    private static bool IsCashless(InteropPayTypeInfo p) => (p.Description ?? "").Contains("cashless", StringComparison.OrdinalIgnoreCase) || (p.PayKey ?? "").Contains("cashless", StringComparison.OrdinalIgnoreCase);
     internal static bool IsDebitPayType(InteropPayTypeInfo p) => (p.Description ?? "").Contains("debit", StringComparison.OrdinalIgnoreCase) || (p.PayKey ?? "").Contains("debit", StringComparison.OrdinalIgnoreCase);
     private string _quoteEntry = "";
     private DateTime _futureDate = DateTime.Today.AddDays(1);
@@ -229,7 +230,7 @@ public partial class PosMenu : CosmicMainLayoutPageComponentBase, IAsyncDisposab
     private string _tabMessageClass = "alert-info";
 
     /// <summary>Menu-building groups by code: title, optional hint and display order.</summary>
-    private static readonly Dictionary<string, (string Title, string? Hint, int Order)> SectionOf = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, (string Title, string? Hint, int Rank)> SectionOf = new(StringComparer.OrdinalIgnoreCase)
     {
         ["Z"] = ("Size", "pick one", 10),
         ["B"] = ("Crust", "pick one", 20),

@@ -17,6 +17,7 @@ public class Settings : CosmicMainLayoutPageComponentBase
 {
     [Inject] private PosSessionService Session { get; set; } = null!;
     [Inject] private GarmeTo.POS.Services.Interop.PosEngine Engine { get; set; } = null!;
+    [Inject] private NavigationManager Nav { get; set; } = null!;
 
     private string _currentPin = "", _newPin = "", _confirmPin = "";
     private string _pinMessage = "";

@@ -847,7 +847,7 @@ public class PosEngine
         return rc == PosInteropNative.RcOk ? f : 0;
     }
 
-    public InteropDrawerExpected? GetDrawerExpected(int date, int registerId)
+    public InteropDrawerExpected? GetDrawerExpected(int date, int registerId = 0)
     {
         if (!_nativeAvailable) return null;
         var rc = PosInteropNative.pos_get_drawer_expected(date, registerId, out var d);

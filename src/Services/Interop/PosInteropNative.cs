@@ -18,6 +18,9 @@ internal static class PosInteropNative
     /// </summary>
     internal const string DllName = "PosInterop";
 
+    /// <summary>POS_OK: the call succeeded.</summary>
+    internal const int RcOk = 0;
+
     /// <summary>pos_initialize result: another register holds SQLite's write lock — back off.</summary>
     public const int POS_INIT_DB_LOCKED = -3;
 

@@ -46,8 +46,8 @@ public class MenuProvider : IMenuProvider
         // what the function menu reaches.
         HashSet<string> inFunctions = hasMenu
             ? LegacyFunctions.ReachablePages(_engine, functionsMenu,
-                featureFutureOrders: IsFeatureEnabled("feature_future_orders"),
-                featureReports: IsFeatureEnabled("feature_reports"))
+                futureOrders: IsFeatureEnabled("feature_future_orders"),
+                menuItems: IsFeatureEnabled("feature_reports"))
             : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // True when the route is not already offered by the function menu; an empty set keeps
         // every entry.

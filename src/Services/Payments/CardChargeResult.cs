@@ -9,7 +9,7 @@ namespace GarmeTo.POS.Services.Payments
         string LastFour,
         string AuthCode,
         string Message,
-        int? CardPaymentId)
+        int? CardPaymentId = null)
     {
         /// <summary>
         /// Only an object initializer sets this; the positional constructor alone leaves it false

@@ -145,5 +145,5 @@ public interface ICardTerminal
     /// HTTP 200 alone is not enough: a 200 may carry an "error connecting to host" body when
     /// the terminal simply didn't answer. Blocking.</para>
     /// </summary>
-    Task<SettlementResult> SettleAsync(Action<string> onStatus, CancellationToken ct);
+    Task<SettlementResult> SettleAsync(Action<string> onStatus, CancellationToken ct = default);
 }
