@@ -1,3 +1,4 @@
+using System.Globalization;
 using GarmeTo.POS.Services;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.Extensions.FileProviders;
@@ -14,6 +15,9 @@ public static class PosWebHost
 {
     public static WebApplication Build(string[] args)
     {
+        // The till formats money in the PC's culture; a machine with none set gets the en-US one.
+        if (CultureInfo.CurrentCulture.Name.Length == 0)
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentCulture = new("en-US");
         DispatcherProvider.SetCurrent(new InlineDispatcherProvider());
         HeadlessEssentials.Install(PosHome.Directory);
 

@@ -395,3 +395,120 @@ API int pos_get_menu_buttons(int menuNo, InteropMenuInfo* out, int max, int* out
     if (outCount) *outCount = n;
     return 0;
 }
+
+static void fill_menu_item(const Stmt& s, InteropMenuItemInfo& m) {
+    std::memset(&m, 0, sizeof m);
+    m.ItemNo = s.i(0);
+    put(m.Description, s.s(1));
+    put(m.TicketDescription, s.s(2));
+    put(m.ReceiptDescription, s.s(3));
+    m.Price = s.d(4);
+    m.ClassNo = s.i(5);
+    m.SizeNo = s.i(6);
+    m.BaseNo = s.i(7);
+    m.ProductNo = s.i(8);
+    m.SortOrder = s.i(9);
+    m.Tax = s.i(10);
+}
+
+API int pos_get_menu_item(int itemNo, InteropMenuItemInfo* out) {
+    LOCK;
+    if (!need_db()) return -1;
+    Stmt s(g_db, "SELECT item_no, descr, tkt_descr, rec_descr, price, class_no, size_no, base_no, prod_no, sort_order, tax "
+                 "FROM menu_items WHERE item_no=?", {itemNo});
+    if (!s.row()) return s.ok ? fail(1, "Item #" + std::to_string(itemNo) + " is not on the menu.") : -1;
+    if (out) fill_menu_item(s, *out);
+    return 0;
+}
+
+// The menu item with this class (0 = any class), base, size and product; the first by
+// sort order when several match. POS_NOT_FOUND when none does.
+static int resolve(int classNo, int baseNo, int sizeNo, int prodNo, int* outItem, int* outCount) {
+    if (outItem) *outItem = 0;
+    if (outCount) *outCount = 0;
+    if (!need_db()) return -1;
+    Stmt s(g_db, "SELECT item_no, count(*) OVER () FROM menu_items WHERE (class_no=?1 OR ?1=0) AND base_no=?2 AND size_no=?3 "
+                 "AND prod_no=?4 ORDER BY sort_order, item_no LIMIT 1", {classNo, baseNo, sizeNo, prodNo});
+    if (!s.row())
+        return s.ok ? fail(1, "No menu item has size " + std::to_string(sizeNo) + ", base " + std::to_string(baseNo) +
+                                  (classNo ? ", class " + std::to_string(classNo) : std::string()) +
+                                  " and product " + std::to_string(prodNo) + ".")
+                    : -1;
+    if (outItem) *outItem = s.i(0);
+    if (outCount) *outCount = s.i(1);
+    return 0;
+}
+
+API int pos_resolve_item(int classNo, int baseNo, int sizeNo, int prodNo, int* outItemNumber, int* outMatchCount) {
+    LOCK;
+    return resolve(classNo, baseNo, sizeNo, prodNo, outItemNumber, outMatchCount);
+}
+
+// The crust: the item of that size and base with no product.
+API int pos_resolve_pizza_base(int classNo, int baseNo, int sizeNo, int* outItemNumber, int* outMatchCount) {
+    LOCK;
+    return resolve(classNo, baseNo, sizeNo, 0, outItemNumber, outMatchCount);
+}
+
+// Modifier 0 is none (factor 1); the others come from the modifiers table.
+API int pos_get_modifier(int modifier, double* outFactor, int* outSideCode, char* outShort, int shortSize) {
+    LOCK;
+    if (outFactor) *outFactor = 1;
+    if (outSideCode) *outSideCode = 0;
+    if (outShort && shortSize > 0) outShort[0] = 0;
+    if (!need_db()) return -1;
+    if (modifier == 0) return 0;
+    Stmt s(g_db, "SELECT factor, side_code, short FROM modifiers WHERE modifier=?", {modifier});
+    if (!s.row()) return s.ok ? fail(1, "Modifier " + std::to_string(modifier) + " is not known.") : -1;
+    if (outFactor) *outFactor = s.d(0);
+    if (outSideCode) *outSideCode = s.i(1);
+    if (outShort && shortSize > 0) put(outShort, (size_t)shortSize, s.s(2));
+    return 0;
+}
+
+// A topping: flagged as a topping price, numbered as a topping, or a product on a size and
+// base that has a crust of its own.
+API int pos_item_is_pizza_topping(int itemNo, int* outIsTopping) {
+    LOCK;
+    if (outIsTopping) *outIsTopping = 0;
+    if (!need_db()) return -1;
+    Stmt s(g_db, "SELECT COALESCE(i.is_topping_price,0)<>0 OR COALESCE(i.topp_no,0)>0 OR (i.prod_no>0 AND EXISTS("
+                 "SELECT 1 FROM menu_items c WHERE c.prod_no=0 AND c.size_no=i.size_no AND c.base_no=i.base_no AND "
+                 "c.class_no IS i.class_no AND i.size_no>0 AND i.base_no>0)) FROM menu_items i WHERE i.item_no=?", {itemNo});
+    if (!s.row()) return s.ok ? fail(1, "Item #" + std::to_string(itemNo) + " is not on the menu.") : -1;
+    if (outIsTopping) *outIsTopping = s.i(0);
+    return 0;
+}
+
+API int pos_find_item_by_barcode(const char* barcode, int* outItemNumber, int* outMatchCount) {
+    LOCK;
+    if (outItemNumber) *outItemNumber = 0;
+    if (outMatchCount) *outMatchCount = 0;
+    if (!need_db()) return -1;
+    std::string code = trim(str(barcode));
+    if (code.empty()) return fail(-1, "No barcode.");
+    Stmt s(g_db, "SELECT item_no, count(*) OVER () FROM menu_items WHERE trim(barcode)=? ORDER BY sort_order, item_no LIMIT 1",
+           {code});
+    if (!s.row()) return s.ok ? fail(1, "Barcode " + code + " is not on the menu.") : -1;
+    if (outItemNumber) *outItemNumber = s.i(0);
+    if (outMatchCount) *outMatchCount = s.i(1);
+    return 0;
+}
+
+API int pos_get_occasions(InteropOccasionInfo* out, int max, int* outCount) {
+    LOCK;
+    return read_list(out, max, outCount, "SELECT occasion, descr, show FROM occasions WHERE show<>0 ORDER BY occasion", {},
+                     [](const Stmt& s, InteropOccasionInfo& o) {
+                         o.OccasionId = s.i(0); put(o.Description, s.s(1)); o.Show = s.i(2);
+                     });
+}
+
+API int pos_get_rooms(InteropRoomInfo* out, int max, int* outCount) {
+    LOCK;
+    return read_list(out, max, outCount,
+                     "SELECT r.name, r.bcolor, r.fcolor, (SELECT count(*) FROM tables_ t WHERE t.room=r.name) FROM rooms r "
+                     "ORDER BY r.sort, r.name", {},
+                     [](const Stmt& s, InteropRoomInfo& r) {
+                         put(r.RoomName, s.s(0)); r.BackgroundColor = s.i(1); r.ForegroundColor = s.i(2); r.TableCount = s.i(3);
+                     });
+}

@@ -24,7 +24,7 @@ extern std::recursive_mutex g_mu;
 extern sqlite3* g_db;          // the open till database, or null
 extern std::string g_dbPath;
 
-constexpr int kSchemaVersion = 1;   // PRAGMA user_version this build creates and expects
+constexpr int kSchemaVersion = 2;   // PRAGMA user_version this build creates and expects
 
 // ---- last error ---------------------------------------------------------
 // Set on every failure, read by pos_get_last_error. Not cleared by other calls
@@ -113,6 +113,7 @@ bool employee_has(const InteropEmployeeInfo& e, const std::string& permission);
 // right, else the holder of a matching one-shot approval; 0 = nobody.
 int approver_for(const std::string& permission);
 void reset_session();                   // on (re)initialize
+int find_by_pin(int pin, int except = 0);  // active employee with that PIN, 0 if none
 void reset_catalog_batch();
 
 // ---- crypto (OpenSSL libcrypto) ----------------------------------------
@@ -126,5 +127,38 @@ bool apply_schema(sqlite3* db, std::string& err);   // creates/migrates to kSche
 
 // Zero a caller array before filling, so unused ByValTStr slots decode as "".
 template <class T> inline void zero(T* p, int n) { if (p && n > 0) std::memset(p, 0, sizeof(T) * (size_t)n); }
+
+// A list call: zero the caller's array, run sql, fill one element per row (at most max).
+template <class T, class F>
+int read_list(T* out, int max, int* outCount, const char* sql, const Vals& args, F fill) {
+    if (outCount) *outCount = 0;
+    zero(out, max);
+    if (!need_db()) return -1;
+    if (!out && max > 0) return fail(-1, "No output array.");
+    Stmt s(g_db, sql, args);
+    int n = 0;
+    while (n < max && s.row()) fill(s, out[n++]);
+    if (!s.ok) return -1;
+    if (outCount) *outCount = n;
+    return 0;
+}
+
+// A nestable transaction (SAVEPOINT); rolled back unless commit() is called.
+struct Tx {
+    bool open;
+    Tx() : open(exec("SAVEPOINT tx")) {}
+    ~Tx() { if (open) { sqlite3_exec(g_db, "ROLLBACK TO tx", nullptr, nullptr, nullptr); exec("RELEASE tx"); } }
+    bool commit() { bool ok = open && exec("RELEASE tx"); if (ok) open = false; return ok; }
+};
+
+// ---- tickets (tickets.cpp) --------------------------------------------------
+double r2(double v);                                  // to cents, half away from zero
+double percent_rate(double rate);                     // tax rate: > 1 means percent
+bool reprice(int ticketId);                           // items, totals, paid flag
+bool load_ticket(int ticketId, InteropTicketInfo& t); // false when there is no such ticket
+int open_ticket(int ticketId);                        // 0 when the ticket takes changes, else rc with error set
+int add_payment_row(int ticketId, int payType, double amount, double tips, double adjustment, const std::string& label,
+                    int payer, bool online, InteropPaymentInfo* out);   // 0 or rc with error set
+int hhmmss_minutes_diff(int from, int to);            // minutes between two HHmmss, across midnight
 
 }  // namespace pos

@@ -967,6 +967,83 @@ POS_EXPORT int pos_get_parent_menus(InteropMenuInfo* out, int max, int* outCount
 POS_EXPORT int pos_get_menu_header(int menuNo, InteropMenuHeader* out);
 POS_EXPORT int pos_get_menu_buttons(int menuNo, InteropMenuInfo* out, int max, int* outCount);
 
+/* tickets, lines, pricing, comments, courses, splits, park, future orders, voids (tickets.cpp) */
+POS_EXPORT int pos_create_ticket(int occasion, InteropTicketInfo* out);
+POS_EXPORT int pos_get_ticket(int ticketId, InteropTicketInfo* out);
+POS_EXPORT int pos_update_ticket(int ticketId, const InteropTicketInfo* in);
+POS_EXPORT int pos_save_ticket(int ticketId);
+POS_EXPORT int pos_get_open_tickets(InteropTicketInfo* out, int max, int* outCount);
+POS_EXPORT int pos_add_item_modified(int ticketId, int itemNo, double quantity, int modifier, int parentItemId, InteropItemInfo* out);
+POS_EXPORT int pos_get_ticket_items(int ticketId, InteropItemInfo* out, int max, int* outCount);
+POS_EXPORT int pos_remove_item(int ticketId, int itemSequence);
+POS_EXPORT int pos_update_item(int ticketId, int itemSequence, double quantity, int modifier, int seatNumber, int payer);
+POS_EXPORT int pos_add_comment(int ticketId, int itemId, const char* text);
+POS_EXPORT int pos_get_ticket_comments(int ticketId, InteropCommentInfo* out, int max, int* outCount);
+POS_EXPORT int pos_set_item_course(int itemId, int course);
+POS_EXPORT int pos_get_ticket_courses(int ticketId, InteropItemCourse* out, int max, int* outCount);
+POS_EXPORT int pos_get_course_summary(int ticketId, InteropCourseSummary* out, int max, int* outCount);
+POS_EXPORT int pos_split_item_to_payer(int ticketId, int itemSequence, int newPayer);
+POS_EXPORT int pos_split_by_seat(int ticketId);
+POS_EXPORT int pos_get_payer_total(int ticketId, int payer, double* outSubtotal, double* outTax, double* outTotal);
+POS_EXPORT int pos_combine_tickets(int sourceTicketId, int destTicketId);
+POS_EXPORT int pos_park_ticket(int ticketId, const char* label);
+POS_EXPORT int pos_retrieve_ticket(int ticketId);
+POS_EXPORT int pos_get_parked_tickets(InteropParkedTicketInfo* out, int max, int* outCount);
+POS_EXPORT int pos_is_future_order(int ticketId, int* outIsFuture);
+POS_EXPORT int pos_make_future_order(int ticketId, int futureDate, int futureTime, int extraTime);
+POS_EXPORT int pos_release_future_order(int ticketId, int* released);
+POS_EXPORT int pos_get_void_reasons(InteropVoidReasonInfo* out, int max, int* outCount);
+POS_EXPORT int pos_void_item_with_reason(int ticketId, int itemSequence, int reasonCode, int authorizingEmployee, const char* comment);
+POS_EXPORT int pos_void_ticket_with_reason(int ticketId, int reasonCode, int authorizingEmployee, const char* comment);
+
+/* pay types, payments, card records, discounts, tabs, drawer events (payments.cpp) */
+POS_EXPORT int pos_get_pay_types(InteropPayTypeInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_ticket_payments(int ticketId, InteropPaymentInfo* out, int max, int* outCount);
+POS_EXPORT int pos_add_payment(int ticketId, int payType, double amount, double tips, int payer, InteropPaymentInfo* out);
+POS_EXPORT int pos_add_terminal_payment(int ticketId, int payType, double amount, double tips, double adjustment, const char* label, InteropPaymentInfo* out);
+POS_EXPORT int pos_remove_payment(int paymentId);
+POS_EXPORT int pos_price_for_tender(int ticketId, int payType, InteropTenderPrice* out);
+POS_EXPORT int pos_record_card_details(int ticketId, int paymentId, double amount, const char* processor, const char* cardBrand, const char* cardType, const char* lastFour, const char* entryMode, const char* authCode, const char* reference, const char* emvAid, const char* emvTvr, const char* emvTsi, const char* terminalId, const char* batchNo, const char* transNo, const char* token);
+POS_EXPORT int pos_get_deductions(InteropDeductionInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_coupon_discounts(int couponCode, int* outIds, int max, int* outCount);
+POS_EXPORT int pos_get_applied_discounts(int ticketId, InteropAppliedDiscountInfo* out, int max, int* outCount);
+POS_EXPORT int pos_add_discount(int ticketId, int deductionId, double amount, int payer, InteropAppliedDiscountInfo* out);
+POS_EXPORT int pos_remove_discount(int ticketId, int sequence);
+POS_EXPORT int pos_open_tab(int ticketId, const char* tabName, int* tabId);
+POS_EXPORT int pos_tab_rename(int tabId, const char* tabName);
+POS_EXPORT int pos_tab_can_hold(int ticketId, int tabId);
+POS_EXPORT int pos_tab_set_hold(int tabId, double holdAmount, const char* processor, const char* cardBrand, const char* cardType, const char* lastFour, const char* entryMode, const char* authCode, const char* reference, const char* terminalId, const char* batchNo, const char* transNo, const char* token);
+POS_EXPORT int pos_get_ticket_tab(int ticketId, InteropTabInfo* out);
+POS_EXPORT int pos_tab_charge(int tabId, int payType, double amount, double tips, double adjustment, const char* label, const char* processor, const char* cardBrand, const char* cardType, const char* lastFour, const char* entryMode, const char* authCode, const char* reference, const char* terminalId, const char* batchNo, const char* transNo, const char* token, InteropPaymentInfo* out);
+POS_EXPORT int pos_tab_release(int tabId, int holdVoided, const char* note);
+POS_EXPORT int pos_add_register_drawer_event(int registerId, int action, double amount, int employeeId);
+
+/* menu item reads, pizza resolution, occasions, rooms (catalog.cpp) */
+POS_EXPORT int pos_get_menu_item(int itemNo, InteropMenuItemInfo* out);
+POS_EXPORT int pos_resolve_item(int classNo, int baseNo, int sizeNo, int prodNo, int* outItemNumber, int* outMatchCount);
+POS_EXPORT int pos_resolve_pizza_base(int classNo, int baseNo, int sizeNo, int* outItemNumber, int* outMatchCount);
+POS_EXPORT int pos_get_modifier(int modifier, double* outFactor, int* outSideCode, char* outShort, int shortSize);
+POS_EXPORT int pos_item_is_pizza_topping(int itemNo, int* outIsTopping);
+POS_EXPORT int pos_find_item_by_barcode(const char* barcode, int* outItemNumber, int* outMatchCount);
+POS_EXPORT int pos_get_occasions(InteropOccasionInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_rooms(InteropRoomInfo* out, int max, int* outCount);
+
+/* time clock, closed days (timeclock.cpp) */
+POS_EXPORT int pos_clock_in(int employeeId, int jobCode);
+POS_EXPORT int pos_clock_out_with_tips(int employeeId, double tips);
+POS_EXPORT int pos_is_clocked_in(int employeeId);
+POS_EXPORT int pos_get_open_punch(int employeeId, InteropTimePunchInfo* out);
+POS_EXPORT int pos_get_time_punches(int date, InteropTimePunchInfo* out, int max, int* outCount);
+POS_EXPORT int pos_eod_is_day_closed(int date);
+POS_EXPORT int pos_eod_unlock_day(int date, int managerPin);
+
+/* printer routing, printing, receipt, kitchen and tip-slip lines (print.cpp) */
+POS_EXPORT int pos_get_printer_for_purpose(int registerNumber, const char* purposeCode, InteropPrinterInfo* out);
+POS_EXPORT int pos_print_for_purpose(int registerNumber, const char* purposeCode, const unsigned char* data, int len);
+POS_EXPORT int pos_format_receipt(int ticketId, unsigned char* out, int maxLines, int* outCount);
+POS_EXPORT int pos_format_kitchen_ticket(int ticketId, int unsentOnly, unsigned char* out, int maxLines, int* outCount);
+POS_EXPORT int pos_format_tip_slip(int ticketId, int paymentId, unsigned char* out, int maxLines, int* outCount);
+
 #ifdef __cplusplus
 }
 #endif

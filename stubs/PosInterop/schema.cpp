@@ -78,8 +78,18 @@ CREATE TABLE IF NOT EXISTS printer_routes(register INT, purpose TEXT, printer IN
 CREATE TABLE IF NOT EXISTS barcode_outbox(item_no INT PRIMARY KEY, barcode TEXT, target TEXT, refused INT, attempts INT, last_error TEXT, queued_at INT);
 )SQL";
 
+// Version 2: when a ticket was parked, and the engine's own reference rows that no
+// catalog section feeds: pizza modifiers (factor on the menu price, side code) and one
+// open, user-selectable discount.
+static const char* kSchemaV2 = R"SQL(
+ALTER TABLE tickets ADD COLUMN parked_at INT;
+INSERT OR IGNORE INTO modifiers(modifier, factor, side_code, short) VALUES
+  (1, 0.5, 1, 'LEFT'), (2, 0.5, 2, 'RIGHT'), (3, 2, 0, 'EXTRA'), (4, 1, 0, 'LIGHT'), (5, 0, 0, 'NO');
+INSERT OR IGNORE INTO deductions(id, descr, user_selectable, coupon_code) VALUES (1, 'Discount', 1, 0);
+)SQL";
+
 // migrations[v-1] brings a file from version v-1 to v.
-static const char* kMigrations[] = { kSchemaV1 };
+static const char* kMigrations[] = { kSchemaV1, kSchemaV2 };
 static_assert(sizeof(kMigrations) / sizeof(kMigrations[0]) == kSchemaVersion, "one migration per schema version");
 
 bool apply_schema(sqlite3* db, std::string& err) {

@@ -84,7 +84,7 @@ static std::string pin_hash(int pin, const std::string& saltHex, int iterations)
 }
 
 // The active employee whose stored hash matches pin (other than `except`); 0 if none.
-static int find_by_pin(int pin, int except = 0) {
+int pos::find_by_pin(int pin, int except) {
     if (pin <= 0) return 0;
     Stmt s(g_db, "SELECT id, pin_hash, pin_salt, pin_iter FROM employees "
                  "WHERE active=1 AND COALESCE(pin_hash,'')<>'' AND id<>? ORDER BY id", {except});

@@ -1,0 +1,109 @@
+// timeclock.cpp — stand-in for the native PosInterop engine: clock in and out, open
+// punches and the day's punches; whether a business day is closed, and reopening it.
+//
+// A punch is dated with the business date; times are HHmmss (local), with the unix
+// stamps kept beside them. An open punch has time_out 0. Hours come from the stamps
+// when both are there, else from the HHmmss times (across midnight); an open punch
+// counts up to now.
+#include "engine.h"
+
+using namespace pos;
+
+static const char* kPunchSelect =
+    "SELECT p.id, p.employee, p.job, p.date, p.time_in, COALESCE(p.time_out,0), COALESCE(p.tips,0), "
+    "COALESCE(p.in_stamp,0), COALESCE(p.out_stamp,0), trim(COALESCE(e.first,'') || ' ' || COALESCE(e.last,'')) "
+    "FROM punches p LEFT JOIN employees e ON e.id=p.employee ";
+
+static void fill_punch(const Stmt& s, InteropTimePunchInfo& p) {
+    std::memset(&p, 0, sizeof p);
+    p.Id = s.i(0); p.EmployeeId = s.i(1); p.JobCode = s.i(2); p.DateWorked = s.i(3); p.TimeIn = s.i(4); p.TimeOut = s.i(5);
+    p.Tips = s.d(6);
+    long long in = s.i64(7), out = s.i64(8);
+    double hours;
+    if (p.TimeOut <= 0) hours = in > 0 ? (double)(now_unix() - in) / 3600.0 : hhmmss_minutes_diff(p.TimeIn, hhmmss_local(now_unix())) / 60.0;
+    else if (in > 0 && out > 0) hours = (double)(out - in) / 3600.0;
+    else hours = hhmmss_minutes_diff(p.TimeIn, p.TimeOut) / 60.0;
+    p.HoursWorked = r2(hours < 0 ? 0 : hours);
+    put(p.EmployeeName, s.s(9));
+}
+
+static int open_punch_id(int employeeId) {
+    return (int)scalar_int("SELECT id FROM punches WHERE employee=? AND COALESCE(time_out,0)<=0 ORDER BY id DESC LIMIT 1",
+                           {employeeId}, 0);
+}
+
+API int pos_clock_in(int employeeId, int jobCode) {
+    LOCK;
+    if (!need_db()) return -1;
+    InteropEmployeeInfo e;
+    if (!load_employee(employeeId, e) || !scalar_int("SELECT active FROM employees WHERE id=?", {employeeId}, 0))
+        return fail(1, "No such employee.");
+    if (!employee_has(e, "can_clock_in_out")) return fail(-1, std::string(e.FirstName) + " " + e.LastName + " does not use the time clock.");
+    if (open_punch_id(employeeId)) return fail(-1, std::string(e.FirstName) + " is already clocked in.");
+    int bd = business_date();
+    if (day_closed(bd)) return fail(-1, "The business day is closed.");
+    long long now = now_unix();
+    return exec("INSERT INTO punches(employee, job, date, time_in, time_out, tips, in_stamp, out_stamp) VALUES(?,?,?,?,0,0,?,0)",
+                {employeeId, jobCode < 0 ? 0 : jobCode, bd, hhmmss_local(now), now}) ? 0 : -1;
+}
+
+API int pos_clock_out_with_tips(int employeeId, double tips) {
+    LOCK;
+    if (!need_db()) return -1;
+    if (tips < 0) return fail(-1, "Tips cannot be negative.");
+    int id = open_punch_id(employeeId);
+    if (!id) return fail(1, "Not clocked in.");
+    long long now = now_unix();
+    return exec("UPDATE punches SET time_out=?, out_stamp=?, tips=? WHERE id=?", {hhmmss_local(now), now, r2(tips), id}) ? 0 : -1;
+}
+
+// 1 = clocked in, 0 = not.
+API int pos_is_clocked_in(int employeeId) {
+    LOCK;
+    if (!need_db()) return -1;
+    return open_punch_id(employeeId) ? 1 : 0;
+}
+
+// 1 = found (filled), 0 = no open punch.
+API int pos_get_open_punch(int employeeId, InteropTimePunchInfo* out) {
+    LOCK;
+    if (out) std::memset(out, 0, sizeof *out);
+    if (!need_db()) return -1;
+    Stmt s(g_db, (std::string(kPunchSelect) + "WHERE p.employee=? AND COALESCE(p.time_out,0)<=0 ORDER BY p.id DESC LIMIT 1").c_str(),
+           {employeeId});
+    if (!s.row()) return s.ok ? 0 : -1;
+    if (out) fill_punch(s, *out);
+    return 1;
+}
+
+// date 0 = the business date.
+API int pos_get_time_punches(int date, InteropTimePunchInfo* out, int max, int* outCount) {
+    LOCK;
+    if (date == 0 && g_db) date = business_date();
+    return read_list(out, max, outCount, (std::string(kPunchSelect) + "WHERE p.date=? ORDER BY p.time_in, p.id").c_str(), {date},
+                     fill_punch);
+}
+
+// =====================================================================================
+// Closed days
+// =====================================================================================
+
+// 1 = closed, 0 = open. date 0 = the business date.
+API int pos_eod_is_day_closed(int date) {
+    LOCK;
+    if (!need_db()) return -1;
+    return day_closed(date ? date : business_date()) ? 1 : 0;
+}
+
+// Reopens a closed day on the PIN of a manager (or security level 6 and up).
+API int pos_eod_unlock_day(int date, int managerPin) {
+    LOCK;
+    if (!need_db()) return -1;
+    if (!date) date = business_date();
+    if (!day_closed(date)) return fail(1, "That day is not closed.");
+    int id = find_by_pin(managerPin);
+    InteropEmployeeInfo e;
+    if (!id || !load_employee(id, e)) return fail(-1, "That PIN is not recognised.");
+    if (!e.IsManager && e.SecurityLevel < 6) return fail(-1, std::string(e.FirstName) + " " + e.LastName + " cannot reopen a day.");
+    return exec("UPDATE closed_days SET unlocked=1 WHERE date=?", {date}) ? 0 : -1;
+}
