@@ -10,19 +10,33 @@ namespace GarmeTo.POS.Tests;
 /// The till as the README starts it: the Host on 127.0.0.1 over a data folder of its own, and
 /// headless Chromium on it. One browser page at a time.
 /// </summary>
-public sealed class TillFixture : IAsyncLifetime
+public class TillFixture : IAsyncLifetime
 {
 	public static readonly string Root = FindRoot();
 	public string DataHome { get; } = Directory.CreateTempSubdirectory("garmeto-test-").FullName;
 	public string Url { get; private set; } = "";
+	/// <summary>PosHome.Directory for the Host: LocalApplicationData (XDG_DATA_HOME) / GarmeTo.POS.</summary>
+	public string DataFolder => Path.Combine(DataHome, ".local", "share", "GarmeTo.POS");
 	public StringWriterLog HostLog { get; } = new();
 
 	private Process? _host;
 	private IPlaywright? _playwright;
 	private IBrowser? _browser;
 
+	/// <summary>Runs before the Host starts: a subclass lays out the data folder here.</summary>
+	protected virtual void PrepareData() { }
+
+	/// <summary>True once the Host process has ended; waits up to <paramref name="timeout"/>.</summary>
+	public async Task<bool> HostExitsWithinAsync(TimeSpan timeout)
+	{
+		using var cts = new CancellationTokenSource(timeout);
+		try { await _host!.WaitForExitAsync(cts.Token); } catch (OperationCanceledException) { }
+		return _host!.HasExited;
+	}
+
 	public async Task InitializeAsync()
 	{
+		PrepareData();
 		var port = FreePort();
 		Url = $"http://127.0.0.1:{port}";
 		var hostDll = Path.Combine(Root, "stubs", "Host", "bin", BuildConfig, "net10.0", "GarmeTo.POS.Host.dll");
