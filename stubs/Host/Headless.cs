@@ -1,3 +1,4 @@
+// Part of the Host, the stand-in for the WinUI head and WebView2 that starts the till on this machine.
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
