@@ -47,6 +47,28 @@ sealed class HeadlessApplicationHandler(IMauiContext context, Action terminate) 
     public void DisconnectHandler() => VirtualView = null;
 }
 
+/// <summary>Ctrl+C and SIGTERM are this machine's close button: they ask the till window to close, and the
+/// host stops only when nothing cancels that (in till mode the app asks for a manager first).</summary>
+sealed class WindowCloseLifetime(Microsoft.UI.Windowing.AppWindow window, IHostApplicationLifetime lifetime) : IHostLifetime, IDisposable
+{
+    private readonly List<System.Runtime.InteropServices.PosixSignalRegistration> _signals = new();
+
+    public Task WaitForStartAsync(CancellationToken cancellationToken)
+    {
+        foreach (var signal in new[] { System.Runtime.InteropServices.PosixSignal.SIGINT, System.Runtime.InteropServices.PosixSignal.SIGTERM })
+            _signals.Add(System.Runtime.InteropServices.PosixSignalRegistration.Create(signal, context =>
+            {
+                context.Cancel = true;
+                if (window.RequestClose()) lifetime.StopApplication();
+            }));
+        return Task.CompletedTask;
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+    public void Dispose() => _signals.ForEach(s => s.Dispose());
+}
+
 static class HeadlessEssentials
 {
     public static string SharedFolder = "";

@@ -29,6 +29,9 @@ public static class PosWebHost
         var window = (Window)application.CreateWindow(new ActivationState(context));
         var webView = ((IVisualTreeElement)window.Page!).GetVisualTreeDescendants()
             .OfType<BlazorWebView>().Single();
+        // The WinUI head's window-created hook: the till window service takes the native window.
+        var nativeWindow = new Microsoft.UI.Xaml.Window();
+        mauiApp.Services.GetService<GarmeTo.POS.Services.UI.TillWindowService>()?.Attach(nativeWindow);
 
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
@@ -38,6 +41,8 @@ public static class PosWebHost
         });
         builder.WebHost.UseStaticWebAssets();
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
+        builder.Services.AddSingleton<IHostLifetime>(sp =>
+            new WindowCloseLifetime(nativeWindow.AppWindow, sp.GetRequiredService<IHostApplicationLifetime>()));
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.AddServicesOf(
             mauiApp.Services.GetRequiredService<BlazorWebViewServices>().Services, mauiApp.Services);

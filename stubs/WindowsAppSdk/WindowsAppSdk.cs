@@ -1,5 +1,6 @@
 // Stand-in for the Windows App SDK (Windows only): the types TillWindowService names, so that it
-// compiles unchanged. Off Windows there is no native window: GetFromWindowId finds no AppWindow.
+// compiles unchanged. The Host creates the one Window; its handle finds its AppWindow, whose close
+// request the Host raises (RequestClose) as the window's close button would.
 namespace Microsoft.UI
 {
     public struct WindowId { public ulong Value; }
@@ -12,7 +13,12 @@ namespace Microsoft.UI
 
 namespace Microsoft.UI.Xaml
 {
-    public class Window { }
+    public class Window
+    {
+        internal static readonly System.Collections.Generic.List<Window> Created = new();
+        public Window() { lock (Created) Created.Add(this); }
+        public Microsoft.UI.Windowing.AppWindow AppWindow { get; } = new();
+    }
 }
 
 namespace Microsoft.UI.Windowing
@@ -36,7 +42,19 @@ namespace Microsoft.UI.Windowing
         public AppWindowPresenter Presenter { get; private set; } = new OverlappedPresenter();
         public event System.Action<AppWindow, AppWindowClosingEventArgs>? Closing;
 
-        public static AppWindow GetFromWindowId(Microsoft.UI.WindowId id) => null!;
+        public static AppWindow GetFromWindowId(Microsoft.UI.WindowId id)
+        {
+            lock (Microsoft.UI.Xaml.Window.Created)
+                return id.Value == 0 ? null! : Microsoft.UI.Xaml.Window.Created[(int)id.Value - 1].AppWindow;
+        }
+
+        /// <summary>A close request: raises Closing; true when no handler cancelled it.</summary>
+        public bool RequestClose()
+        {
+            var args = new AppWindowClosingEventArgs();
+            Closing?.Invoke(this, args);
+            return !args.Cancel;
+        }
 
         public void SetPresenter(AppWindowPresenterKind kind) { }
     }
@@ -46,6 +64,10 @@ namespace WinRT.Interop
 {
     public static class WindowNative
     {
-        public static nint GetWindowHandle(object window) => 0;
+        public static nint GetWindowHandle(object window)
+        {
+            lock (Microsoft.UI.Xaml.Window.Created)
+                return window is Microsoft.UI.Xaml.Window w ? Microsoft.UI.Xaml.Window.Created.IndexOf(w) + 1 : 0;
+        }
     }
 }

@@ -34,6 +34,9 @@ public class TillFixture : IAsyncLifetime
 		return _host!.HasExited;
 	}
 
+	/// <summary>Sends SIGTERM to the Host, this machine's way of closing the till window.</summary>
+	public void CloseHostWindow() => Process.Start("kill", $"-TERM {_host!.Id}")!.WaitForExit();
+
 	public async Task InitializeAsync()
 	{
 		PrepareData();
