@@ -512,3 +512,67 @@ API int pos_get_rooms(InteropRoomInfo* out, int max, int* outCount) {
                          put(r.RoomName, s.s(0)); r.BackgroundColor = s.i(1); r.ForegroundColor = s.i(2); r.TableCount = s.i(3);
                      });
 }
+
+// =====================================================================================
+// Menu items list, item barcodes and the barcode outbox (changes made on this till,
+// waiting to go up to the back office; refused rows stay until dismissed)
+// =====================================================================================
+
+API int pos_get_all_menu_items(InteropMenuItemInfo* out, int max, int* outCount) {
+    LOCK;
+    return read_list(out, max, outCount,
+                     "SELECT item_no, descr, tkt_descr, rec_descr, price, class_no, size_no, base_no, prod_no, sort_order, tax "
+                     "FROM menu_items ORDER BY item_no", {}, fill_menu_item);
+}
+
+API int pos_get_item_barcodes(InteropItemBarcode* out, int max, int* outCount) {
+    LOCK;
+    return read_list(out, max, outCount,
+                     "SELECT item_no, trim(barcode) FROM menu_items WHERE trim(COALESCE(barcode,''))<>'' ORDER BY item_no", {},
+                     [](const Stmt& s, InteropItemBarcode& b) { b.ItemNo = s.i(0); put(b.Barcode, s.s(1)); });
+}
+
+// An empty barcode clears the item's.
+API int pos_set_item_barcode(int itemNo, const char* barcode) {
+    LOCK;
+    if (!need_db()) return -1;
+    if (!exec("UPDATE menu_items SET barcode=? WHERE item_no=?", {trim(str(barcode)), itemNo})) return -1;
+    return sqlite3_changes(g_db) ? 0 : fail(1, "Item #" + std::to_string(itemNo) + " is not on the menu.");
+}
+
+// One waiting change per item: a newer one replaces it.
+API int pos_queue_item_barcode(int itemNo, const char* barcode) {
+    LOCK;
+    if (!need_db()) return -1;
+    if (!scalar_int("SELECT count(*) FROM menu_items WHERE item_no=?", {itemNo}, 0))
+        return fail(1, "Item #" + std::to_string(itemNo) + " is not on the menu.");
+    return exec("INSERT OR REPLACE INTO barcode_outbox(item_no, barcode, target, refused, attempts, last_error, queued_at) "
+                "VALUES(?, ?, 'barcode_outbox', 0, 0, '', ?)", {itemNo, trim(str(barcode)), now_unix()}) ? 0 : -1;
+}
+
+API int pos_get_barcode_outbox(InteropBarcodeOutbox* out, int max, int* outCount) {
+    LOCK;
+    return read_list(out, max, outCount,
+                     "SELECT item_no, refused, attempts, queued_at, target, barcode, last_error FROM barcode_outbox "
+                     "ORDER BY queued_at, item_no", {},
+                     [](const Stmt& s, InteropBarcodeOutbox& b) {
+                         b.ItemNo = s.i(0); b.Refused = s.i(1); b.Attempts = s.i(2); b.QueuedAt = s.i(3);
+                         put(b.Target, s.s(4)); put(b.Barcode, s.s(5)); put(b.LastError, s.s(6));
+                     });
+}
+
+API int pos_clear_barcode_outbox(int itemNo) {
+    LOCK;
+    if (!need_db()) return -1;
+    return exec("DELETE FROM barcode_outbox WHERE item_no=?", {itemNo}) ? 0 : -1;
+}
+
+// terminal 1: the back office refused it, so it is not tried again; 0: tried again next time.
+API int pos_fail_barcode_outbox(int itemNo, const char* error, int terminal) {
+    LOCK;
+    if (!need_db()) return -1;
+    if (!exec("UPDATE barcode_outbox SET attempts=attempts+1, last_error=?, refused=max(refused, ?) WHERE item_no=?",
+              {trim(str(error)), terminal ? 1 : 0, itemNo}))
+        return -1;
+    return sqlite3_changes(g_db) ? 0 : fail(1, "Item #" + std::to_string(itemNo) + " has nothing waiting.");
+}

@@ -147,6 +147,129 @@ API int pos_record_card_details(int ticketId, int paymentId, double amount, cons
                ? 0 : -1;
 }
 
+// Paid elsewhere (an online storefront): never cash, so it gives no change.
+API int pos_add_online_payment(int ticketId, int payType, double amount, double tips, InteropPaymentInfo* out) {
+    LOCK;
+    if (!need_db()) return -1;
+    return add_payment_row(ticketId, payType, amount, tips, 0, "", 1, true, out);
+}
+
+// A refund is a payment row of its own with a negative amount, against the payment it returns;
+// at most what that payment kept (less its change) and is not yet refunded. The ticket stays sold.
+API int pos_refund_payment(int ticketId, int paymentId, double amount, const char* reason, int employeeId,
+                           InteropPaymentInfo* out) {
+    LOCK;
+    if (!need_db()) return -1;
+    amount = r2(amount);
+    if (amount <= 0) return fail(-1, "A refund must be above zero.");
+    Stmt s(g_db, "SELECT p.pay_type, p.payer, p.amount - p.change, p.is_refund, t.voided, "
+                 "(SELECT COALESCE(sum(-r.amount),0) FROM payments r WHERE r.refund_of=p.id AND r.is_refund=1) "
+                 "FROM payments p JOIN tickets t ON t.id=p.ticket WHERE p.id=? AND p.ticket=?", {paymentId, ticketId});
+    if (!s.row()) return s.ok ? fail(1, "That payment is not on this ticket.") : -1;
+    if (s.i(3)) return fail(-1, "A refund cannot be refunded.");
+    if (s.i(4)) return fail(-1, "The ticket is voided.");
+    double left = r2(s.d(2) - s.d(5));
+    if (amount > left + 0.005) {
+        char m[96];
+        std::snprintf(m, sizeof m, "That is more than is left to refund on this payment (%.2f).", left);
+        return fail(-1, m);
+    }
+    Tx tx;
+    if (!exec("INSERT INTO payments(ticket, pay_type, payer, employee, at, amount, tips, adjustment, change, label, online, "
+              "is_refund, refund_of, refund_reason, tip_entered) VALUES(?,?,?,?,?,?,0,0,0,'',0,1,?,?,0)",
+              {ticketId, s.i(0), s.i(1), employeeId, now_unix(), -amount, paymentId, trim(str(reason))}))
+        return -1;
+    long long id = sqlite3_last_insert_rowid(g_db);
+    if (!tx.commit()) return db_fail(-1, "Recording the refund failed");
+    if (out) {
+        Stmt r(g_db, (std::string(kPaymentSelect) + "WHERE id=?").c_str(), {id});
+        if (r.row()) fill_payment(r, *out);
+    }
+    return 0;
+}
+
+// Per ticket dated in the range with a refund: what its payments kept, and what went back.
+API int pos_get_ticket_refunds(int dateFrom, int dateTo, int* ticketIds, double* collected, double* refunded, int maxRows,
+                               int* count) {
+    LOCK;
+    if (count) *count = 0;
+    if (!need_db()) return -1;
+    if (!ticketIds || !collected || !refunded) return fail(-1, "No output arrays.");
+    Stmt s(g_db, "SELECT p.ticket, sum(CASE WHEN p.is_refund=0 THEN p.amount - p.change ELSE 0 END), "
+                 "sum(CASE WHEN p.is_refund<>0 THEN -p.amount ELSE 0 END) FROM payments p JOIN tickets t ON t.id=p.ticket "
+                 "WHERE t.date BETWEEN ? AND ? GROUP BY p.ticket HAVING sum(p.is_refund<>0) > 0 ORDER BY p.ticket",
+           {dateFrom, dateTo});
+    int n = 0;
+    while (n < maxRows && s.row()) {
+        ticketIds[n] = s.i(0); collected[n] = r2(s.d(1)); refunded[n] = r2(s.d(2));
+        n++;
+    }
+    if (!s.ok) return -1;
+    if (count) *count = n;
+    return 0;
+}
+
+API int pos_get_card_details(int paymentId, InteropCardDetails* out) {
+    LOCK;
+    if (out) std::memset(out, 0, sizeof *out);
+    if (!need_db()) return -1;
+    Stmt s(g_db, "SELECT payment, ticket, voided, amount, processor, brand, type, last4, entry, auth, ref, emv_aid, emv_tvr, "
+                 "emv_tsi, terminal, batch, trans, void_ref FROM card_records WHERE payment=?", {paymentId});
+    if (!s.row()) return s.ok ? fail(1, "No card record for payment " + std::to_string(paymentId) + ".") : -1;
+    if (!out) return 0;
+    InteropCardDetails& c = *out;
+    c.Found = 1; c.PaymentId = s.i(0); c.TicketId = s.i(1); c.Voided = s.i(2); c.Amount = s.d(3);
+    put(c.Processor, s.s(4)); put(c.CardBrand, s.s(5)); put(c.CardType, s.s(6)); put(c.LastFour, s.s(7));
+    put(c.EntryMode, s.s(8)); put(c.AuthCode, s.s(9)); put(c.Reference, s.s(10)); put(c.EmvAid, s.s(11));
+    put(c.EmvTvr, s.s(12)); put(c.EmvTsi, s.s(13)); put(c.TerminalId, s.s(14)); put(c.BatchNo, s.s(15));
+    put(c.TransNo, s.s(16)); put(c.VoidReference, s.s(17));
+    return 0;
+}
+
+API int pos_record_card_void(int paymentId, const char* reference) {
+    LOCK;
+    if (!need_db()) return -1;
+    if (!exec("UPDATE card_records SET voided=1, void_ref=? WHERE payment=?", {trim(str(reference)), paymentId})) return -1;
+    return sqlite3_changes(g_db) ? 0 : fail(1, "No card record for payment " + std::to_string(paymentId) + ".");
+}
+
+// The card record of a refund line (paymentId is the refund's own row).
+API int pos_record_card_refund(int ticketId, int paymentId, double amount, const char* processor, const char* cardBrand,
+                               const char* cardType, const char* lastFour, const char* entryMode, const char* authCode,
+                               const char* reference, const char* terminalId, const char* batchNo, const char* transNo) {
+    LOCK;
+    return pos_record_card_details(ticketId, paymentId, amount, processor, cardBrand, cardType, lastFour, entryMode, authCode,
+                                   reference, "", "", "", terminalId, batchNo, transNo, "");
+}
+
+// Batch and transaction numbers match as numbers when both sides are digits ("02784" = "2784").
+static bool same_number(const std::string& a, const std::string& b) {
+    auto digits = [](const std::string& v) { return !v.empty() && v.find_first_not_of("0123456789") == std::string::npos; };
+    if (!digits(a) || !digits(b)) return a == b;
+    size_t i = a.find_first_not_of('0'), j = b.find_first_not_of('0');
+    return a.substr(i == std::string::npos ? a.size() : i) == b.substr(j == std::string::npos ? b.size() : j);
+}
+
+// The sale (not a refund) taken on that terminal, batch and transaction: ticket id, then payment id.
+API int pos_find_card_payment(const char* terminalId, const char* batchNo, const char* transNo, int* outTicketId,
+                              int* outPaymentId) {
+    LOCK;
+    if (outTicketId) *outTicketId = 0;
+    if (outPaymentId) *outPaymentId = 0;
+    if (!need_db()) return -1;
+    std::string batch = trim(str(batchNo)), trans = trim(str(transNo));
+    Stmt s(g_db, "SELECT c.ticket, c.payment, trim(COALESCE(c.batch,'')), trim(COALESCE(c.trans,'')) FROM card_records c "
+                 "JOIN payments p ON p.id=c.payment WHERE p.is_refund=0 AND trim(COALESCE(c.terminal,''))=? ORDER BY c.payment DESC",
+           {trim(str(terminalId))});
+    while (s.row()) {
+        if (!same_number(s.s(2), batch) || !same_number(s.s(3), trans)) continue;
+        if (outTicketId) *outTicketId = s.i(0);
+        if (outPaymentId) *outPaymentId = s.i(1);
+        return 0;
+    }
+    return s.ok ? fail(1, "No card sale has terminal " + str(terminalId) + ", batch " + batch + ", transaction " + trans + ".") : -1;
+}
+
 // =====================================================================================
 // Discounts and coupons
 // =====================================================================================
@@ -286,29 +409,40 @@ API int pos_tab_set_hold(int tabId, double holdAmount, const char* processor, co
     return sqlite3_changes(g_db) ? 0 : fail(1, "No open tab " + std::to_string(tabId) + ".");
 }
 
-API int pos_get_ticket_tab(int ticketId, InteropTabInfo* out) {
-    LOCK;
-    if (!need_db()) return -1;
-    Stmt s(g_db, "SELECT b.id, b.ticket, t.number, b.status, b.has_hold, t.paid, t.voided, t.date, b.opened_at, b.opened_by, "
-                 "COALESCE(b.closed_at,0), COALESCE(b.closed_by,0), COALESCE(b.payment_id,0), b.hold_amount, t.total, "
-                 "b.name, t.table_no, trim(COALESCE(e.first,'') || ' ' || COALESCE(e.last,'')), b.processor, b.brand, b.type, "
-                 "b.last4, b.entry, b.auth, b.ref, b.terminal, b.batch, b.trans "
-                 "FROM tabs b JOIN tickets t ON t.id=b.ticket LEFT JOIN employees e ON e.id=b.opened_by WHERE b.ticket=?",
-           {ticketId});
-    if (!s.row()) return s.ok ? fail(1, "The ticket has no tab.") : -1;
-    if (!out) return 0;
-    InteropTabInfo& b = *out;
+static const char* kTabSelect =
+    "SELECT b.id, b.ticket, t.number, b.status, b.has_hold, t.paid, t.voided, t.date, b.opened_at, b.opened_by, "
+    "COALESCE(b.closed_at,0), COALESCE(b.closed_by,0), COALESCE(b.payment_id,0), b.hold_amount, t.total, "
+    "b.name, t.table_no, trim(COALESCE(e.first,'') || ' ' || COALESCE(e.last,'')), b.processor, b.brand, b.type, "
+    "b.last4, b.entry, b.auth, b.ref, b.terminal, b.batch, b.trans "
+    "FROM tabs b JOIN tickets t ON t.id=b.ticket LEFT JOIN employees e ON e.id=b.opened_by ";
+
+static void fill_tab(const Stmt& s, InteropTabInfo& b) {
     std::memset(&b, 0, sizeof b);
     b.TabId = s.i(0); b.TicketId = s.i(1); b.TicketNumber = s.i(2); b.Status = s.i(3); b.HasHoldFlag = s.i(4);
     b.TicketPaidFlag = s.i(5); b.TicketVoidedFlag = s.i(6); b.TicketDate = s.i(7); b.OpenedAt = s.i(8); b.OpenedBy = s.i(9);
     b.ClosedAt = s.i(10); b.ClosedBy = s.i(11); b.PaymentId = s.i(12); b.HoldAmount = s.d(13); b.TicketTotal = s.d(14);
     InteropTicketInfo t;
-    if (load_ticket(ticketId, t)) b.BalanceDue = t.BalanceDue;
+    if (load_ticket(b.TicketId, t)) b.BalanceDue = t.BalanceDue;
     put(b.TabName, s.s(15)); put(b.TableNumber, s.s(16)); put(b.OpenedByName, s.s(17)); put(b.Processor, s.s(18));
     put(b.CardBrand, s.s(19)); put(b.CardType, s.s(20)); put(b.LastFour, s.s(21)); put(b.EntryMode, s.s(22));
     put(b.AuthCode, s.s(23)); put(b.Reference, s.s(24)); put(b.TerminalId, s.s(25)); put(b.BatchNo, s.s(26));
     put(b.TransNo, s.s(27));
+}
+
+API int pos_get_ticket_tab(int ticketId, InteropTabInfo* out) {
+    LOCK;
+    if (!need_db()) return -1;
+    Stmt s(g_db, (std::string(kTabSelect) + "WHERE b.ticket=?").c_str(), {ticketId});
+    if (!s.row()) return s.ok ? fail(1, "The ticket has no tab.") : -1;
+    if (out) fill_tab(s, *out);
     return 0;
+}
+
+// The open tabs, oldest first (a settled ticket whose tab still holds a card is among them).
+API int pos_get_tabs(InteropTabInfo* out, int max, int* outCount) {
+    LOCK;
+    return read_list(out, max, outCount, (std::string(kTabSelect) + "WHERE b.status=0 ORDER BY b.opened_at, b.id").c_str(), {},
+                     fill_tab);
 }
 
 // A real payment on the tab's ticket, with the card's details against it.

@@ -1044,6 +1044,30 @@ POS_EXPORT int pos_format_receipt(int ticketId, unsigned char* out, int maxLines
 POS_EXPORT int pos_format_kitchen_ticket(int ticketId, int unsentOnly, unsigned char* out, int maxLines, int* outCount);
 POS_EXPORT int pos_format_tip_slip(int ticketId, int paymentId, unsigned char* out, int maxLines, int* outCount);
 
+/* Engine 2: menu items and barcodes, ticket lists and online stamps, refunds, card records, tabs (catalog.cpp, tickets.cpp, payments.cpp) */
+POS_EXPORT int pos_get_all_menu_items(InteropMenuItemInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_item_barcodes(InteropItemBarcode* out, int max, int* outCount);
+POS_EXPORT int pos_set_item_barcode(int itemNo, const char* barcode);
+POS_EXPORT int pos_queue_item_barcode(int itemNo, const char* barcode);
+POS_EXPORT int pos_get_barcode_outbox(InteropBarcodeOutbox* out, int max, int* outCount);
+POS_EXPORT int pos_clear_barcode_outbox(int itemNo);
+POS_EXPORT int pos_fail_barcode_outbox(int itemNo, const char* error, int terminal);
+POS_EXPORT int pos_can_void_ticket(int ticketId);
+POS_EXPORT int pos_void_ticket(int ticketId, int employeeId, const char* reason);
+POS_EXPORT int pos_price_ticket(int ticketId);
+POS_EXPORT int pos_get_recent_tickets(int limit, InteropTicketInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_tickets_by_date(int date, InteropTicketInfo* out, int max, int* outCount);
+POS_EXPORT int pos_set_ticket_online(int ticketId, const char* source, const char* reference, const char* orderId);
+POS_EXPORT int pos_find_ticket_by_online_order(const char* orderId, int* outTicketId);
+POS_EXPORT int pos_refund_payment(int ticketId, int paymentId, double amount, const char* reason, int employeeId, InteropPaymentInfo* out);
+POS_EXPORT int pos_get_ticket_refunds(int dateFrom, int dateTo, int* ticketIds, double* collected, double* refunded, int maxRows, int* count);
+POS_EXPORT int pos_add_online_payment(int ticketId, int payType, double amount, double tips, InteropPaymentInfo* out);
+POS_EXPORT int pos_get_card_details(int paymentId, InteropCardDetails* out);
+POS_EXPORT int pos_record_card_void(int paymentId, const char* reference);
+POS_EXPORT int pos_record_card_refund(int ticketId, int paymentId, double amount, const char* processor, const char* cardBrand, const char* cardType, const char* lastFour, const char* entryMode, const char* authCode, const char* reference, const char* terminalId, const char* batchNo, const char* transNo);
+POS_EXPORT int pos_find_card_payment(const char* terminalId, const char* batchNo, const char* transNo, int* outTicketId, int* outPaymentId);
+POS_EXPORT int pos_get_tabs(InteropTabInfo* out, int max, int* outCount);
+
 #ifdef __cplusplus
 }
 #endif

@@ -556,6 +556,12 @@ API int pos_get_void_reasons(InteropVoidReasonInfo* out, int max, int* outCount)
                      });
 }
 
+// Payments still standing: a card payment voided on its terminal no longer counts.
+static long long live_payments(int ticketId) {
+    return scalar_int("SELECT count(*) FROM payments p WHERE p.ticket=? AND p.is_refund=0 AND NOT EXISTS("
+                      "SELECT 1 FROM card_records c WHERE c.payment=p.id AND c.voided<>0)", {ticketId}, 0);
+}
+
 // The authorising employee must hold the void right.
 static int check_voider(int authorizingEmployee, int reasonCode, std::string& reasonText) {
     InteropEmployeeInfo e;
@@ -591,8 +597,7 @@ API int pos_void_ticket_with_reason(int ticketId, int reasonCode, int authorizin
     Stmt s(g_db, "SELECT voided FROM tickets WHERE id=?", {ticketId});
     if (!s.row()) return fail(1, "Ticket " + std::to_string(ticketId) + " was not found.");
     if (s.i(0)) return fail(-1, "The ticket is already voided.");
-    if (scalar_int("SELECT count(*) FROM payments WHERE ticket=?", {ticketId}, 0))
-        return fail(-1, "The ticket has payments: remove or refund them first.");
+    if (live_payments(ticketId)) return fail(-1, "The ticket has payments: remove or refund them first.");
     std::string reason;
     if (int rc = check_voider(authorizingEmployee, reasonCode, reason)) return rc;
     Tx tx;
@@ -602,4 +607,83 @@ API int pos_void_ticket_with_reason(int ticketId, int reasonCode, int authorizin
               {reasonCode, reason, authorizingEmployee, trim(str(comment)), now_unix(), ticketId}))
         return -1;
     return done_reprice(tx, ticketId);
+}
+
+// Whether the till lets the ticket be voided (or refunded): it exists, is not voided, and its
+// business day is still open. A card payment on it is voided on the terminal first, by the page.
+API int pos_can_void_ticket(int ticketId) {
+    LOCK;
+    if (!need_db()) return -1;
+    Stmt s(g_db, "SELECT voided, date FROM tickets WHERE id=?", {ticketId});
+    if (!s.row()) return s.ok ? fail(1, "Ticket " + std::to_string(ticketId) + " was not found.") : -1;
+    if (s.i(0)) return fail(-1, "the ticket is already voided.");
+    if (day_closed(s.i(1))) return fail(-1, "its business day is closed.");
+    return 0;
+}
+
+// The plain void (no reason code): used when no void reasons are set up and for an online
+// order that could not be built. Its payments stay on it, for the audit.
+API int pos_void_ticket(int ticketId, int employeeId, const char* reason) {
+    LOCK;
+    if (!need_db()) return -1;
+    Stmt s(g_db, "SELECT voided FROM tickets WHERE id=?", {ticketId});
+    if (!s.row()) return fail(1, "Ticket " + std::to_string(ticketId) + " was not found.");
+    if (s.i(0)) return fail(-1, "The ticket is already voided.");
+    Tx tx;
+    if (!exec("UPDATE tickets SET voided=1, parked=0 WHERE id=?", {ticketId}) ||
+        !exec("INSERT INTO void_details(ticket, item_seq, reason, reason_descr, open_emp, auth_emp, comment, at) "
+              "SELECT id, 0, 0, '', employee, ?, ?, ? FROM tickets WHERE id=?",
+              {employeeId, trim(str(reason)), now_unix(), ticketId}))
+        return -1;
+    return done_reprice(tx, ticketId);
+}
+
+API int pos_price_ticket(int ticketId) {
+    LOCK;
+    if (!need_db()) return -1;
+    if (!scalar_int("SELECT count(*) FROM tickets WHERE id=?", {ticketId}, 0))
+        return fail(1, "Ticket " + std::to_string(ticketId) + " was not found.");
+    Tx tx;
+    return done_reprice(tx, ticketId);
+}
+
+// Newest first, at most limit.
+API int pos_get_recent_tickets(int limit, InteropTicketInfo* out, int max, int* outCount) {
+    LOCK;
+    return read_list(out, max, outCount, (std::string(kTicketSelect) + "ORDER BY t.stamp DESC, t.id DESC LIMIT ?").c_str(),
+                     {limit < 0 ? 0 : limit}, fill_ticket);
+}
+
+// Every ticket of a business date, whatever its state.
+API int pos_get_tickets_by_date(int date, InteropTicketInfo* out, int max, int* outCount) {
+    LOCK;
+    return read_list(out, max, outCount, (std::string(kTicketSelect) + "WHERE t.date=? ORDER BY t.number, t.id").c_str(),
+                     {date}, fill_ticket);
+}
+
+// =====================================================================================
+// Online orders
+// =====================================================================================
+
+API int pos_set_ticket_online(int ticketId, const char* source, const char* reference, const char* orderId) {
+    LOCK;
+    if (!need_db()) return -1;
+    std::string order = trim(str(orderId));
+    if (!order.empty() && scalar_int("SELECT count(*) FROM tickets WHERE online_order=? AND id<>?", {order, ticketId}, 0))
+        return fail(-1, "Online order " + order + " is already on another ticket.");
+    if (!exec("UPDATE tickets SET online_source=?, online_ref=?, online_order=? WHERE id=?",
+              {trim(str(source)), trim(str(reference)), order.empty() ? Val() : Val(order), ticketId}))
+        return -1;
+    return sqlite3_changes(g_db) ? 0 : fail(1, "Ticket " + std::to_string(ticketId) + " was not found.");
+}
+
+API int pos_find_ticket_by_online_order(const char* orderId, int* outTicketId) {
+    LOCK;
+    if (outTicketId) *outTicketId = 0;
+    if (!need_db()) return -1;
+    std::string order = trim(str(orderId));
+    long long id = order.empty() ? 0 : scalar_int("SELECT id FROM tickets WHERE online_order=?", {order}, 0);
+    if (!id) return fail(1, "No ticket has online order " + order + ".");
+    if (outTicketId) *outTicketId = (int)id;
+    return 0;
 }
