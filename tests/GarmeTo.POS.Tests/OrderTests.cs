@@ -98,4 +98,122 @@ public sealed class OrderTests(TillFixture till) : IClassFixture<TillFixture>
 		await Expect(Ring.Lines(page)).ToHaveCountAsync(0);
 		Till.AssertNoErrors(till, errors);
 	}
+
+	[Fact]
+	public async Task VoidsATicketWithAReason()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await Ring.StartAsync(page);
+		await Ring.TapAsync(page, "Garlic Bread");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Void Ticket", Exact = true }).ClickAsync();
+		var modal = page.Locator(".modal-content");
+		await modal.GetByRole(AriaRole.Button, new() { Name = "Customer changed mind" }).ClickAsync();
+		await modal.GetByRole(AriaRole.Button, new() { Name = "Confirm Void" }).ClickAsync();
+		await Expect(Ring.Status(page)).ToContainTextAsync("Ticket voided.");
+		await Expect(page.GetByText("Select dining occasion")).ToBeVisibleAsync();
+		Till.AssertNoErrors(till, errors);
+	}
+
+	[Fact]
+	public async Task SplitsBySeatAndCombinesTwoTickets()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		var modal = page.Locator(".modal-content");
+		await Ring.StartAsync(page);
+		await Ring.TapAsync(page, "Chicken Wings");
+		await Ring.StartAsync(page);
+		await Ring.TapAsync(page, "Garlic Bread");
+		await page.GetByRole(AriaRole.Button, new() { Name = "End Seat", Exact = true }).ClickAsync();
+		await Ring.TapAsync(page, "Soup of the Day");
+
+		await Ring.Bar(page, "Split").ClickAsync();
+		await modal.GetByRole(AriaRole.Button, new() { Name = "Split by Seat" }).ClickAsync();
+		// Seat 1 pays as payer 2, seat 2 as payer 3, each with its own tax.
+		await Expect(modal).ToContainTextAsync(new System.Text.RegularExpressions.Regex(@"Payer 2\s*\$4\.86"));
+		await Expect(modal).ToContainTextAsync(new System.Text.RegularExpressions.Regex(@"Payer 3\s*\$5\.40"));
+		await modal.GetByRole(AriaRole.Button, new() { Name = "Close" }).ClickAsync();
+
+		// The wings ticket rung first is the newest open one before this.
+		await Ring.Bar(page, "Combine").ClickAsync();
+		var wings = modal.Locator(".border-bottom.d-flex").Filter(new() { HasText = "$9.18" }).Last;
+		await wings.GetByRole(AriaRole.Button, new() { Name = "Merge" }).ClickAsync();
+		await Expect(modal).ToContainTextAsync("merged.");
+		await modal.GetByRole(AriaRole.Button, new() { Name = "Close" }).Last.ClickAsync();
+		await Expect(Ring.Lines(page)).ToHaveCountAsync(3);
+		await Ring.ExpectTotalsAsync(page, "$18.00", "$1.44", "$19.44");
+		Till.AssertNoErrors(till, errors);
+	}
+
+	[Fact]
+	public async Task ParksAndRetrievesATicket()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await Ring.StartAsync(page);
+		await Ring.TapAsync(page, "Mains", "Pasta");
+		await Ring.Bar(page, "Park").ClickAsync();
+		await Expect(Ring.Status(page)).ToContainTextAsync("Ticket parked.");
+		await Expect(Ring.Lines(page)).ToHaveCountAsync(0);
+		await page.GetByRole(AriaRole.Button, new() { Name = "View", Exact = true }).ClickAsync();
+		var modal = page.Locator(".modal-content");
+		await Expect(modal).ToContainTextAsync("$12.96");
+		await modal.GetByRole(AriaRole.Button, new() { Name = "Retrieve" }).Last.ClickAsync();
+		await Expect(Ring.Status(page)).ToContainTextAsync("retrieved.");
+		await Expect(Ring.Lines(page)).ToContainTextAsync(["Pasta"]);
+		Till.AssertNoErrors(till, errors);
+	}
+
+	[Fact]
+	public async Task DiscountsTheTicketAndRefusesNoAmountAndAnUnknownCoupon()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await Ring.StartAsync(page);
+		await Ring.TapAsync(page, "Mains", "Pasta");
+		await Ring.Bar(page, "Disc").ClickAsync();
+		var modal = page.Locator(".modal-content");
+		var amount = modal.GetByPlaceholder("Discount amount");
+		var add = modal.Locator("button:has(.fa-plus)");
+
+		await amount.FillAsync("0");
+		await add.ClickAsync();
+		await Expect(modal).ToContainTextAsync("Enter a discount amount first.");
+		await modal.GetByPlaceholder("Coupon code").FillAsync("55");
+		await modal.GetByRole(AriaRole.Button, new() { Name = "Apply Coupon" }).ClickAsync();
+		await Expect(modal).ToContainTextAsync("Coupon 55 not found.");
+
+		await amount.FillAsync("2");
+		await add.ClickAsync();
+		await Expect(modal).ToContainTextAsync(new System.Text.RegularExpressions.Regex(@"Discount\s*-\$2\.00"));
+		await modal.GetByRole(AriaRole.Button, new() { Name = "Close" }).ClickAsync();
+		// Tax on what is left after the discount: 8% of 10.00.
+		await Ring.ExpectTotalsAsync(page, "$12.00", "$0.80", "$10.80");
+		Till.AssertNoErrors(till, errors);
+	}
+
+	[Fact]
+	public async Task QuotesACookTimeAndRefusesNoneAndTooHigh()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await page.GetByRole(AriaRole.Button, new() { Name = "Cook Time" }).ClickAsync();
+		var modal = page.Locator(".modal-content");
+		async Task Keys(string keys) { foreach (var k in keys) await modal.Locator(".pos-key").GetByText(k.ToString(), new() { Exact = true }).ClickAsync(); }
+		var set = modal.GetByRole(AriaRole.Button, new() { Name = "Set" });
+
+		await set.ClickAsync();
+		await Expect(modal).ToContainTextAsync("You must enter a quote time.");
+		await Keys("160");
+		await set.ClickAsync();
+		await Expect(modal).ToContainTextAsync("A Cook Time of 160 is too high. Please re-enter.");
+		await modal.GetByRole(AriaRole.Button, new() { Name = "Clear" }).ClickAsync();
+		await Keys("25");
+		await set.ClickAsync();
+		await modal.GetByRole(AriaRole.Button, new() { Name = "Yes" }).ClickAsync();
+		await Expect(Ring.Status(page)).ToContainTextAsync("Cook Time set to 25 minutes.");
+		await Expect(page.GetByRole(AriaRole.Button, new() { Name = "Cook Time" })).ToContainTextAsync("25");
+		Till.AssertNoErrors(till, errors);
+	}
 }
