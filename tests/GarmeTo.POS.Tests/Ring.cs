@@ -42,6 +42,13 @@ public static class Ring
 	/// <summary>The order screen's status line.</summary>
 	public static ILocator Status(IPage page) => page.Locator(".alert:has(.fa-circle-info)");
 
+	/// <summary>The number of the ticket on the order screen ("Ticket #N" in its header).</summary>
+	public static async Task<string> TicketNumberAsync(IPage page)
+	{
+		var header = page.Locator(".card-header").Filter(new() { HasTextRegex = new Regex("Ticket #\\d+") }).First;
+		return Regex.Match(await header.InnerTextAsync(), "Ticket #(\\d+)").Groups[1].Value;
+	}
+
 	/// <summary>Scans <paramref name="code"/> until <paramref name="shows"/> appears: the page starts listening
 	/// for the scanner only after its first render.</summary>
 	public static async Task ScanUntilAsync(IPage page, string code, ILocator shows)
