@@ -166,7 +166,7 @@ public sealed class OrderTests(TillFixture till) : IClassFixture<TillFixture>
 	}
 
 	[Fact]
-	public async Task DiscountsTheTicketAndRefusesNoAmountAndAnUnknownCoupon()
+	public async Task DiscountsTheTicketAndRefusesNoAmountTooMuchAndAnUnknownCoupon()
 	{
 		var errors = new List<string>();
 		var page = await till.OpenSignedInAsync(errors);
@@ -183,6 +183,10 @@ public sealed class OrderTests(TillFixture till) : IClassFixture<TillFixture>
 		await modal.GetByPlaceholder("Coupon code").FillAsync("55");
 		await modal.GetByRole(AriaRole.Button, new() { Name = "Apply Coupon" }).ClickAsync();
 		await Expect(modal).ToContainTextAsync("Coupon 55 not found.");
+
+		await amount.FillAsync("50");
+		await add.ClickAsync();
+		await Expect(modal).ToContainTextAsync("The discount is more than what is left of the subtotal.");
 
 		await amount.FillAsync("2");
 		await add.ClickAsync();
