@@ -22,7 +22,7 @@ public sealed class OrderTests(TillFixture till) : IClassFixture<TillFixture>
 	}
 
 	[Fact]
-	public async Task BuildsAPizzaAndRebuildsItOnASizeChange()
+	public async Task BuildsAPizzaRebuildsItOnASizeChangeAndRefusesAToppingWithoutOne()
 	{
 		var errors = new List<string>();
 		var page = await till.OpenSignedInAsync(errors);
@@ -36,6 +36,9 @@ public sealed class OrderTests(TillFixture till) : IClassFixture<TillFixture>
 		// 14.00 crust + 1.50 a topping, 8% tax.
 		await Ring.ExpectTotalsAsync(page, "$17.00", "$1.36", "$18.36");
 		await Ring.TapAsync(page, "Done");
+		// Done finishes the pizza: a topping now has no size and crust to go on.
+		await Ring.TapAsync(page, "Pepperoni");
+		await Expect(Ring.Status(page)).ToContainTextAsync("Choose a size and a crust before adding toppings.");
 		await Expect(Ring.Lines(page)).ToHaveCountAsync(3);
 		Till.AssertNoErrors(till, errors);
 	}
