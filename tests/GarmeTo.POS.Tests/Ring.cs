@@ -61,10 +61,8 @@ public static class Ring
 		await Expect(shows).ToBeVisibleAsync();
 	}
 
-	/// <summary>A scanner: the code's keys fast, then Enter.</summary>
-	public static async Task ScanAsync(IPage page, string code)
-	{
-		await page.Keyboard.TypeAsync(code);
-		await page.Keyboard.PressAsync("Enter");
-	}
+	/// <summary>A scanner: the code's keys and Enter in one burst (a busy machine could space typed keys
+	/// further apart than the page's scanner gap).</summary>
+	public static Task ScanAsync(IPage page, string code) =>
+		page.EvaluateAsync("code => { for (const key of [...code, 'Enter']) document.dispatchEvent(new KeyboardEvent('keydown', { key, bubbles: true })); }", code);
 }
