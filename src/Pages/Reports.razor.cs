@@ -34,7 +34,7 @@ public partial class Reports : ComponentBase
     private void LoadData()
     {
         summary = Engine.EodGetDailySummary(reportDate);
-        payments = Engine.GetPaymentBreakdown(0);
+        payments = Engine.GetPaymentBreakdown(reportDate);
         salesByGroup = Engine.GetSalesByGroup(reportDate);
         salesByHour = Engine.GetSalesByHour(reportDate);
         totalPayments = payments.Sum(p => p.Total);

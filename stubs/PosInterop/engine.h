@@ -161,4 +161,16 @@ int add_payment_row(int ticketId, int payType, double amount, double tips, doubl
                     int payer, bool online, InteropPaymentInfo* out);   // 0 or rc with error set
 int hhmmss_minutes_diff(int from, int to);            // minutes between two HHmmss, across midnight
 
+// ---- cash, end of day, reports, deposit sheet (drawer.cpp, eod.cpp, garmeto.cpp) ----
+// A day's figures from its tickets (by ticket date; voided tickets left out, a ticket
+// counts once it holds an item). Payments are what they paid of the tickets (tips,
+// adjustments and change aside), less refunds.
+struct DayFigures {
+    int tickets = 0, paid = 0, voided = 0, open = 0, paymentCount = 0;
+    double gross = 0, tax = 0, discounts = 0, deductions = 0, adjustments = 0, net = 0, payments = 0, tips = 0, change = 0;
+};
+DayFigures day_figures(int date);                                        // eod.cpp
+bool drawer_expected(int date, int registerId, InteropDrawerExpected& e); // drawer.cpp; register 0 = the store
+int refresh_cash_sheet(int date);                                        // garmeto.cpp; 0 or rc with error set
+
 }  // namespace pos

@@ -1044,6 +1044,31 @@ POS_EXPORT int pos_format_receipt(int ticketId, unsigned char* out, int maxLines
 POS_EXPORT int pos_format_kitchen_ticket(int ticketId, int unsentOnly, unsigned char* out, int maxLines, int* outCount);
 POS_EXPORT int pos_format_tip_slip(int ticketId, int paymentId, unsigned char* out, int maxLines, int* outCount);
 
+/* cash drawer, end of day, reports, GarmeTo sheet (drawer.cpp, eod.cpp, reports.cpp, garmeto.cpp) */
+POS_EXPORT int pos_get_register_drawer(int registerId, int date, InteropDrawerEventInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_drawer_expected(int date, int registerId, InteropDrawerExpected* out);
+POS_EXPORT int pos_save_drawer_count(int date, double counted, double changeFund, int employeeId);
+POS_EXPORT int pos_add_cash_deposit(double amount, const char* reference, int employeeId, InteropCashDepositInfo* out);
+POS_EXPORT int pos_get_cash_deposits(int date, InteropCashDepositInfo* out, int max, int* outCount);
+POS_EXPORT int pos_void_cash_deposit(int date, int detailNo, int employeeId);
+POS_EXPORT int pos_add_paid_in_out(int cashLine, double amount, const char* note, int employeeId);
+POS_EXPORT int pos_get_cash_log(int date, InteropCashLogEntry* out, int max, int* outCount);
+POS_EXPORT int pos_eod_validate(int date, InteropEodValidation* out);
+POS_EXPORT int pos_eod_close_day(int date, int employeeId);
+POS_EXPORT int pos_eod_get_daily_summary(int date, InteropDailySummary* out);
+POS_EXPORT int pos_eod_get_closed_days(InteropClosedDayInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_clocked_in_count(void);
+POS_EXPORT int pos_clock_out_all(void);
+POS_EXPORT int pos_get_payment_breakdown(int date, InteropPaymentBreakdownInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_sales_by_group(int date, InteropSalesByGroupInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_sales_by_hour(int date, InteropSalesByHourInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_dashboard_summary(int date, InteropDashboardSummary* out);
+POS_EXPORT int pos_get_recent_payments(InteropPaymentInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_garmeto_entries(double cashDate, InteropGarmeToEntryInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_garmeto_computed(double cashDate, InteropGarmeToComputedInfo* out, int max, int* outCount);
+POS_EXPORT int pos_refresh_garmeto_from_sales(double cashDate);
+POS_EXPORT int pos_save_garmeto_entry(double cashDate, double cashLine, const char* cashCode, double amount, double parent, double sequence);
+
 #ifdef __cplusplus
 }
 #endif
