@@ -1044,6 +1044,29 @@ POS_EXPORT int pos_format_receipt(int ticketId, unsigned char* out, int maxLines
 POS_EXPORT int pos_format_kitchen_ticket(int ticketId, int unsentOnly, unsigned char* out, int maxLines, int* outCount);
 POS_EXPORT int pos_format_tip_slip(int ticketId, int paymentId, unsigned char* out, int maxLines, int* outCount);
 
+/* time punch edits and their trail (timeclock.cpp) */
+POS_EXPORT int pos_edit_time_punch(int punchId, int timeIn, int timeOut, double tips);
+POS_EXPORT int pos_add_time_punch(int employeeId, int date, int timeIn, int timeOut, double tips);
+POS_EXPORT int pos_delete_time_punch(int punchId);
+POS_EXPORT int pos_get_time_punch_changes(int fromDate, int toDate, InteropTimePunchChange* out, int max, int* outCount);
+
+/* tip slips and tip totals (tips.cpp) */
+POS_EXPORT int pos_get_tip_slips(int date, int employeeId, int pendingOnly, InteropTipSlip* out, int max, int* outCount);
+POS_EXPORT int pos_count_pending_tip_slips(int date, int* outCount);
+POS_EXPORT int pos_confirm_tip(int paymentId);
+POS_EXPORT int pos_adjust_tip(int paymentId, double tipAmount);
+POS_EXPORT int pos_get_tips_by_employee(int date, InteropTipsByEmployee* out, int max, int* outCount);
+POS_EXPORT int pos_get_tips_by_tender(int date, InteropTipsByTender* out, int max, int* outCount);
+
+/* customers (customers.cpp) */
+POS_EXPORT int pos_get_customer(int customerId, InteropCustomerInfo* out);
+POS_EXPORT int pos_get_customer_by_phone(const char* phone, InteropCustomerInfo* out);
+POS_EXPORT int pos_search_customers(const char* query, InteropCustomerInfo* out, int max, int* outCount);
+POS_EXPORT int pos_add_customer(const InteropCustomerInfo* info, int* outCustomerId);
+POS_EXPORT int pos_update_customer(int customerId, const InteropCustomerInfo* info);
+POS_EXPORT int pos_get_customer_orders(int customerId, InteropCustomerOrderInfo* out, int max, int* outCount);
+POS_EXPORT int pos_assign_customer_to_ticket(int ticketId, int customerId);
+
 #ifdef __cplusplus
 }
 #endif
