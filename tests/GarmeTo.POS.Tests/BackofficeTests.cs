@@ -1,0 +1,173 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using Microsoft.Playwright;
+using Xunit;
+using static Microsoft.Playwright.Assertions;
+
+namespace GarmeTo.POS.Tests;
+
+/// <summary>The till over its own data, and the back-office stand-in from its build output on a free port beside it.</summary>
+public sealed class BackofficeFixture : TillFixture, IAsyncLifetime
+{
+	public const string LicenceError = "This back office issues no licences.";
+	public string BackofficeUrl { get; private set; } = "";
+	public HttpClient Http { get; } = new();
+	private Process? _backoffice;
+
+	async Task IAsyncLifetime.InitializeAsync()
+	{
+		var l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		BackofficeUrl = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
+		l.Stop();
+		var dll = Path.Combine(Path.GetDirectoryName(typeof(TillFixture).Assembly.Location)!.Replace(
+			Path.Combine("tests", "GarmeTo.POS.Tests"), Path.Combine("stubs", "Backoffice")), "GarmeTo.POS.Backoffice.dll");
+		_backoffice = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {BackofficeUrl}") { RedirectStandardOutput = true })!;
+		for (var i = 0; ; i++)
+		{
+			try { await Http.GetAsync(BackofficeUrl + "/backoffice/state"); break; }
+			catch (HttpRequestException) when (i < 60 && !_backoffice.HasExited) { await Task.Delay(500); }
+		}
+		await InitializeAsync();
+	}
+
+	async Task IAsyncLifetime.DisposeAsync()
+	{
+		await DisposeAsync();
+		if (_backoffice is { HasExited: false }) { _backoffice.Kill(true); await _backoffice.WaitForExitAsync(); }
+	}
+
+	public async Task<JsonObject> PostAsync(string path, object body, HttpStatusCode expect = HttpStatusCode.Created)
+	{
+		var res = await Http.PostAsJsonAsync(BackofficeUrl + path, body);
+		Assert.Equal(expect, res.StatusCode);
+		return (JsonObject)JsonNode.Parse(await res.Content.ReadAsStringAsync())!;
+	}
+
+	public async Task<JsonObject> StateAsync() =>
+		(JsonObject)JsonNode.Parse(await Http.GetStringAsync(BackofficeUrl + "/backoffice/state"))!;
+
+	/// <summary>Publishes the sample catalog on the stand-in, <paramref name="edit"/> applied first.</summary>
+	public async Task PublishCatalogAsync(Action<JsonObject> edit)
+	{
+		var catalog = (JsonObject)JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "src", "Resources", "Raw", "sample-catalog.json")))!;
+		edit(catalog);
+		(await Http.PutAsJsonAsync(BackofficeUrl + "/backoffice/catalog", catalog)).EnsureSuccessStatusCode();
+	}
+
+	/// <summary>Enrols the till from Register Setup with a fresh code; ends on Register Setup, enrolled and unlicensed.</summary>
+	public async Task EnrolAsync(IPage page)
+	{
+		var code = (await PostAsync("/backoffice/enrol-codes", new { tenant_name = "Test Restaurant" }))["code"]!.GetValue<string>();
+		await Till.GoViaMenuAsync(page, "Register Setup");
+		var card = Till.Card(page, "GarmeTo enrolment");
+		await Till.FillByLabelAsync(card, "Server", BackofficeUrl);
+		await Till.FillByLabelAsync(card, "Enrolment code", code);
+		await card.GetByRole(AriaRole.Button, new() { Name = "Enrol", Exact = true }).ClickAsync();
+		await Expect(card.Locator(".alert-danger")).ToHaveTextAsync("Enrolled, but no licence was issued: " + LicenceError);
+	}
+}
+
+/// <summary>Job 39: enrol from Register Setup (a blank code does nothing); the till stays unlicensed and says so.</summary>
+public sealed class EnrolTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+{
+	[Fact]
+	public async Task EnrolWithLicenceRefusedLeavesTheTillUnlicensed()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await Till.GoViaMenuAsync(page, "Register Setup");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Enrol", Exact = true }).ClickAsync(); // a blank code does nothing
+		await Expect(page.GetByText("Enrol this till first.")).ToBeVisibleAsync();
+		Assert.Empty((await till.StateAsync())["tenants"]!.AsArray());
+
+		await till.EnrolAsync(page);
+		await Expect(page.GetByText("Unlicensed", new() { Exact = true })).ToBeVisibleAsync();
+		await Expect(page.Locator(".alert-danger:has(.fa-id-badge)")).ToContainTextAsync("No licence yet.");
+		await Expect(page.GetByRole(AriaRole.Button, new() { Name = "Sync now" })).ToBeEnabledAsync();
+		var register = (await till.StateAsync())["tenants"]![0]!["registers"]![0]!;
+		Assert.True(register["enrolled"]!.GetValue<bool>());
+		Till.AssertNoErrors(till, errors);
+	}
+}
+
+/// <summary>Job 2: Welcome's sign-up on a new till, refused fields first.</summary>
+public sealed class WelcomeSignUpTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+{
+	[Fact]
+	public async Task SignUpConnectsTheTillWithoutLicence()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenAsync("/", errors);
+		await page.WaitForURLAsync("**/Welcome");
+		await page.GetByPlaceholder("Back Office address").FillAsync(till.BackofficeUrl);
+		await page.GetByRole(AriaRole.Button, new() { Name = "New account" }).ClickAsync();
+		await page.GetByPlaceholder("Business name").FillAsync("Luigi's");
+		await page.GetByPlaceholder("First name").FillAsync("Luigi");
+		await page.GetByPlaceholder("Last name").FillAsync("Rossi");
+		await page.GetByPlaceholder("Email").FillAsync("luigi@example.com");
+		await page.GetByPlaceholder("Password").FillAsync("short");
+		var connect = page.GetByRole(AriaRole.Button, new() { Name = "Connect" });
+		await connect.ClickAsync();
+		await Expect(page.Locator(".card .alert-danger")).ToHaveTextAsync("Password: The password needs at least 8 characters.");
+
+		await page.GetByPlaceholder("Password").FillAsync("long enough");
+		await connect.ClickAsync();
+		await Expect(page.Locator(".card .alert-danger")).ToHaveTextAsync("Account created. Connected, but no licence was issued: " + BackofficeFixture.LicenceError);
+		var tenant = (await till.StateAsync())["tenants"]![0]!;
+		Assert.Equal("Luigi's", (string?)tenant["name"]);
+		Assert.True(tenant["registers"]![0]!["enrolled"]!.GetValue<bool>());
+
+		await page.GetByText("Load the sample menu").ClickAsync();
+		await page.WaitForURLAsync("**/Login");
+		await Till.SignInAsync(page, Till.ManagerPin);
+		await Expect(page.Locator("#kt_app_header")).ToContainTextAsync("Luigi's");
+		Till.AssertNoErrors(till, errors);
+	}
+}
+
+/// <summary>Job 2: Welcome's sign-in to an account with several registers, and job 5's banner showing the refusal.</summary>
+public sealed class WelcomeSignInTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+{
+	[Fact]
+	public async Task SignInPicksARegisterAndTheBannerShowsTheRefusal()
+	{
+		// The account was made elsewhere (its first register is in use there), and a second register added.
+		await till.PostAsync("/api/v1/pos/account/signup/", new
+		{
+			business_name = "Two Tills", first_name = "Ann", last_name = "Lee", email = "ann@example.com", password = "password1",
+		});
+		await till.PostAsync("/backoffice/enrol-codes", new { tenant_name = "Two Tills", register_number = 2 });
+
+		var errors = new List<string>();
+		var page = await till.OpenAsync("/", errors);
+		await page.WaitForURLAsync("**/Welcome");
+		await page.GetByPlaceholder("Back Office address").FillAsync(till.BackofficeUrl);
+		await page.GetByPlaceholder("Email").FillAsync("ann@example.com");
+		await page.GetByPlaceholder("Password").FillAsync("wrong-one");
+		var connect = page.GetByRole(AriaRole.Button, new() { Name = "Connect" });
+		await connect.ClickAsync();
+		await Expect(page.Locator(".card .alert-danger")).ToHaveTextAsync("The email or password is not right.");
+
+		await page.GetByPlaceholder("Password").FillAsync("password1");
+		await connect.ClickAsync();
+		await Expect(page.Locator(".card .alert-danger")).ToHaveTextAsync("This account has several registers: choose the one this till is.");
+		await Expect(page.GetByRole(AriaRole.Button, new() { Name = "Register 1 (1) — in use" })).ToBeDisabledAsync();
+		await page.GetByRole(AriaRole.Button, new() { Name = "Register 2 (2)" }).ClickAsync();
+		await Expect(page.Locator(".card .alert-danger")).ToHaveTextAsync("Connected, but no licence was issued: " + BackofficeFixture.LicenceError);
+
+		await page.GetByText("Load the sample menu").ClickAsync();
+		await page.WaitForURLAsync("**/Login");
+		await Till.SignInAsync(page, Till.ManagerPin);
+		var banner = page.Locator(".alert-danger:has(.fa-id-badge)");
+		await Expect(banner).ToContainTextAsync(BackofficeFixture.LicenceError, new() { Timeout = 30_000 }); // the first background sync's renewal
+		await banner.GetByText("Register Setup").ClickAsync();
+		await page.WaitForURLAsync("**/RegisterSetup");
+		await Expect(page.GetByText("Unlicensed", new() { Exact = true })).ToBeVisibleAsync();
+		await Expect(Till.Card(page, "This Register").Locator(".display-4")).ToHaveTextAsync("2");
+		Till.AssertNoErrors(till, errors);
+	}
+}
