@@ -171,3 +171,31 @@ public sealed class WelcomeSignInTests(BackofficeFixture till) : IClassFixture<B
 		Till.AssertNoErrors(till, errors);
 	}
 }
+
+/// <summary>Job 15: a card payment on the order screen through the back office's reader, a declined one first.</summary>
+public sealed class StripeCardTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+{
+	[Fact]
+	public async Task CardChargeDeclinedThenApproved()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await till.EnrolAsync(page);
+		await Till.GoViaMenuAsync(page, "POS Menu");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Mains" }).ClickAsync();
+		await page.GetByRole(AriaRole.Button, new() { Name = "Burger" }).ClickAsync();
+		await page.GetByRole(AriaRole.Button, new() { Name = "Pay" }).ClickAsync();
+		await page.GetByRole(AriaRole.Button, new() { Name = "Credit Card" }).ClickAsync();
+		await page.Locator("input[type=number][step='0.01']").FillAsync("1.01");
+		var charge = page.GetByRole(AriaRole.Button, new() { Name = "Charge card" });
+		await charge.ClickAsync();
+		await Expect(page.GetByText("Card not approved: Card declined by the issuer.")).ToBeVisibleAsync(new() { Timeout = 15_000 });
+
+		await page.GetByRole(AriaRole.Button, new() { Name = "Exact" }).ClickAsync();
+		await charge.ClickAsync();
+		await Expect(page.GetByText("Paid. Ready for the next order.")).ToBeVisibleAsync(new() { Timeout = 15_000 });
+		var runs = (await till.StateAsync())["card_runs"]!.AsArray();
+		Assert.Equal(["failed", "succeeded"], runs.Select(r => (string?)r!["status"]));
+		Till.AssertNoErrors(till, errors);
+	}
+}
