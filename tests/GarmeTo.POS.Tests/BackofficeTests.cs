@@ -199,3 +199,43 @@ public sealed class StripeCardTests(BackofficeFixture till) : IClassFixture<Back
 		Till.AssertNoErrors(till, errors);
 	}
 }
+
+/// <summary>Job 29: item barcodes pushed to the back office: the queued one flushed, one taken live, one refused.</summary>
+public sealed class BarcodePushTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+{
+	[Fact]
+	public async Task BarcodesAreTakenOrRefusedByTheBackOffice()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await Till.GoViaMenuAsync(page, "Menu Items");
+		await AssignAsync(page, "Coffee", "4006381333931");
+		await Expect(page.GetByText("1 barcode waiting for Back Office")).ToBeVisibleAsync(); // not enrolled yet
+
+		await till.EnrolAsync(page);
+		await till.PublishCatalogAsync(c => c["menu_items"]!.AsArray().First(i => (int?)i!["item_number"] == 301)!["barcode"] = "5000112637922");
+		await Till.GoViaMenuAsync(page, "Menu Items");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Try now" }).ClickAsync();
+		await Expect(page.GetByText("Back Office took 1 barcode.")).ToBeVisibleAsync();
+
+		await AssignAsync(page, "Beer", "9780201379624");
+		await Expect(page.GetByText("9780201379624 is now 303 — Beer.")).ToBeVisibleAsync();
+		await AssignAsync(page, "Coffee", "5000112637922");
+		await Expect(page.GetByText("Barcode 5000112637922 is already on item 301.")).ToBeVisibleAsync();
+		await Expect(page.Locator("tbody tr").Filter(new() { HasText = "Coffee" })).Not.ToContainTextAsync("5000112637922");
+		var barcodes = (await till.StateAsync())["barcodes"]!;
+		Assert.Equal("4006381333931", (string?)barcodes["302"]);
+		Assert.Equal("9780201379624", (string?)barcodes["303"]);
+		Till.AssertNoErrors(till, errors);
+	}
+
+	private static async Task AssignAsync(IPage page, string item, string barcode)
+	{
+		var search = page.GetByPlaceholder("Search items");
+		await search.FillAsync(item[..^1]);
+		await search.PressAsync(item[^1..]);
+		await page.GetByPlaceholder("Barcode to assign").FillAsync(barcode);
+		await page.GetByRole(AriaRole.Button, new() { Name = "Use" }).ClickAsync();
+		await page.Locator("tbody tr").Filter(new() { HasText = item }).GetByRole(AriaRole.Button, new() { Name = "Assign" }).ClickAsync();
+	}
+}
