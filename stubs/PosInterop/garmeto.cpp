@@ -133,8 +133,10 @@ int refresh_cash_sheet(int date) {
 
 }  // namespace pos
 
+// The GarmeTo page reads the last error after this and the sheet, so an older one is cleared.
 API int pos_refresh_garmeto_from_sales(double cashDate) {
     LOCK;
+    clear_err();
     if (!need_db()) return -1;
     return refresh_cash_sheet((int)cashDate);
 }
