@@ -1044,6 +1044,29 @@ POS_EXPORT int pos_format_receipt(int ticketId, unsigned char* out, int maxLines
 POS_EXPORT int pos_format_kitchen_ticket(int ticketId, int unsentOnly, unsigned char* out, int maxLines, int* outCount);
 POS_EXPORT int pos_format_tip_slip(int ticketId, int paymentId, unsigned char* out, int maxLines, int* outCount);
 
+/* time punch edits and their trail (timeclock.cpp) */
+POS_EXPORT int pos_edit_time_punch(int punchId, int timeIn, int timeOut, double tips);
+POS_EXPORT int pos_add_time_punch(int employeeId, int date, int timeIn, int timeOut, double tips);
+POS_EXPORT int pos_delete_time_punch(int punchId);
+POS_EXPORT int pos_get_time_punch_changes(int fromDate, int toDate, InteropTimePunchChange* out, int max, int* outCount);
+
+/* tip slips and tip totals (tips.cpp) */
+POS_EXPORT int pos_get_tip_slips(int date, int employeeId, int pendingOnly, InteropTipSlip* out, int max, int* outCount);
+POS_EXPORT int pos_count_pending_tip_slips(int date, int* outCount);
+POS_EXPORT int pos_confirm_tip(int paymentId);
+POS_EXPORT int pos_adjust_tip(int paymentId, double tipAmount);
+POS_EXPORT int pos_get_tips_by_employee(int date, InteropTipsByEmployee* out, int max, int* outCount);
+POS_EXPORT int pos_get_tips_by_tender(int date, InteropTipsByTender* out, int max, int* outCount);
+
+/* customers (customers.cpp) */
+POS_EXPORT int pos_get_customer(int customerId, InteropCustomerInfo* out);
+POS_EXPORT int pos_get_customer_by_phone(const char* phone, InteropCustomerInfo* out);
+POS_EXPORT int pos_search_customers(const char* query, InteropCustomerInfo* out, int max, int* outCount);
+POS_EXPORT int pos_add_customer(const InteropCustomerInfo* info, int* outCustomerId);
+POS_EXPORT int pos_update_customer(int customerId, const InteropCustomerInfo* info);
+POS_EXPORT int pos_get_customer_orders(int customerId, InteropCustomerOrderInfo* out, int max, int* outCount);
+POS_EXPORT int pos_assign_customer_to_ticket(int ticketId, int customerId);
+
 /* Engine 2: menu items and barcodes, ticket lists and online stamps, refunds, card records, tabs (catalog.cpp, tickets.cpp, payments.cpp) */
 POS_EXPORT int pos_get_all_menu_items(InteropMenuItemInfo* out, int max, int* outCount);
 POS_EXPORT int pos_get_item_barcodes(InteropItemBarcode* out, int max, int* outCount);
@@ -1067,6 +1090,31 @@ POS_EXPORT int pos_record_card_void(int paymentId, const char* reference);
 POS_EXPORT int pos_record_card_refund(int ticketId, int paymentId, double amount, const char* processor, const char* cardBrand, const char* cardType, const char* lastFour, const char* entryMode, const char* authCode, const char* reference, const char* terminalId, const char* batchNo, const char* transNo);
 POS_EXPORT int pos_find_card_payment(const char* terminalId, const char* batchNo, const char* transNo, int* outTicketId, int* outPaymentId);
 POS_EXPORT int pos_get_tabs(InteropTabInfo* out, int max, int* outCount);
+
+/* cash drawer, end of day, reports, GarmeTo sheet (drawer.cpp, eod.cpp, reports.cpp, garmeto.cpp) */
+POS_EXPORT int pos_get_register_drawer(int registerId, int date, InteropDrawerEventInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_drawer_expected(int date, int registerId, InteropDrawerExpected* out);
+POS_EXPORT int pos_save_drawer_count(int date, double counted, double changeFund, int employeeId);
+POS_EXPORT int pos_add_cash_deposit(double amount, const char* reference, int employeeId, InteropCashDepositInfo* out);
+POS_EXPORT int pos_get_cash_deposits(int date, InteropCashDepositInfo* out, int max, int* outCount);
+POS_EXPORT int pos_void_cash_deposit(int date, int detailNo, int employeeId);
+POS_EXPORT int pos_add_paid_in_out(int cashLine, double amount, const char* note, int employeeId);
+POS_EXPORT int pos_get_cash_log(int date, InteropCashLogEntry* out, int max, int* outCount);
+POS_EXPORT int pos_eod_validate(int date, InteropEodValidation* out);
+POS_EXPORT int pos_eod_close_day(int date, int employeeId);
+POS_EXPORT int pos_eod_get_daily_summary(int date, InteropDailySummary* out);
+POS_EXPORT int pos_eod_get_closed_days(InteropClosedDayInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_clocked_in_count(void);
+POS_EXPORT int pos_clock_out_all(void);
+POS_EXPORT int pos_get_payment_breakdown(int date, InteropPaymentBreakdownInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_sales_by_group(int date, InteropSalesByGroupInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_sales_by_hour(int date, InteropSalesByHourInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_dashboard_summary(int date, InteropDashboardSummary* out);
+POS_EXPORT int pos_get_recent_payments(InteropPaymentInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_garmeto_entries(double cashDate, InteropGarmeToEntryInfo* out, int max, int* outCount);
+POS_EXPORT int pos_get_garmeto_computed(double cashDate, InteropGarmeToComputedInfo* out, int max, int* outCount);
+POS_EXPORT int pos_refresh_garmeto_from_sales(double cashDate);
+POS_EXPORT int pos_save_garmeto_entry(double cashDate, double cashLine, const char* cashCode, double amount, double parent, double sequence);
 
 #ifdef __cplusplus
 }
