@@ -53,6 +53,7 @@ public sealed class ValorTests(ValorFixture till) : IClassFixture<ValorFixture>
 	{
 		await Till.GoViaMenuAsync(page, "Register Setup");
 		var card = Till.Card(page, "Card terminal (Valor)");
+		await Expect(card.GetByRole(AriaRole.Button, new() { Name = "Test connection" })).ToBeVisibleAsync();
 		var local = card.GetByRole(AriaRole.Button, new() { Name = "Use local settings (testing)" });
 		if (await local.IsVisibleAsync()) await local.ClickAsync();
 		await Till.FillByLabelAsync(card, "Terminal EPI", epi);
@@ -83,6 +84,76 @@ public sealed class ValorTests(ValorFixture till) : IClassFixture<ValorFixture>
 
 		await card.GetByRole(AriaRole.Button, new() { Name = "Use Back Office settings" }).ClickAsync();
 		await Expect(card.GetByText("Managed by Back Office")).ToBeVisibleAsync();
+		Till.AssertNoErrors(till, errors);
+	}
+
+	/// <summary>From anywhere: a new ticket on the order screen with <paramref name="item"/> rung up under Starters.</summary>
+	private static async Task RingAsync(IPage page, string item)
+	{
+		await Till.GoViaMenuAsync(page, "POS Menu");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Starters" }).ClickAsync();
+		await page.GetByRole(AriaRole.Button, new() { Name = item }).ClickAsync();
+	}
+
+	[Fact]
+	public async Task CardPaymentOnTheOrderScreenIsChargedOnTheTerminal()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await SetUpValorAsync(page);
+		await RingAsync(page, "Garlic Bread");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Pay $" }).ClickAsync();
+		var tender = page.Locator(".modal-content").Filter(new() { HasText = "Tender Ticket" });
+		await tender.GetByRole(AriaRole.Button, new() { Name = "Credit Card" }).ClickAsync();
+		await till.PresentAsync("4242", tip: 1);
+		await tender.GetByRole(AriaRole.Button, new() { Name = "Charge card" }).ClickAsync();
+		await Expect(page.GetByText("Paid. Ready for the next order.")).ToBeVisibleAsync();
+		var sale = (await till.TerminalAsync()).GetProperty("txns").EnumerateArray().Last();
+		Assert.Equal((4.86, 1.0), (sale.GetProperty("amount").GetDouble(), sale.GetProperty("tip").GetDouble()));
+		Till.AssertNoErrors(till, errors);
+	}
+
+	[Fact]
+	public async Task TabHoldIsChargedAndAnotherIsReleased()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await SetUpValorAsync(page);
+		await RingAsync(page, "Chicken Wings");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Tab", Exact = true }).ClickAsync();
+		await till.PresentAsync("5454");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Hold a card" }).ClickAsync();
+		await Expect(page.Locator(".modal .alert-success")).ToHaveTextAsync("Card on hold: VISA ••••5454, $50.00.");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Close the tab: charge $9.18" }).ClickAsync();
+		await Expect(page.GetByText("Paid. Ready for the next order.")).ToBeVisibleAsync();
+
+		await RingAsync(page, "Garlic Bread");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Tab", Exact = true }).ClickAsync();
+		await page.GetByRole(AriaRole.Button, new() { Name = "Hold a card" }).ClickAsync();
+		await page.GetByRole(AriaRole.Button, new() { Name = "The guest pays another way: release the hold" }).ClickAsync();
+		await page.GetByRole(AriaRole.Button, new() { Name = "Yes, release it" }).ClickAsync();
+		await Expect(page.Locator(".modal .alert-success")).ToHaveTextAsync("The $50.00 hold on VISA ••••1111 was voided. The tab is closed.");
+
+		var txns = (await till.TerminalAsync()).GetProperty("txns").EnumerateArray().TakeLast(3)
+			.Select(t => $"{t.GetProperty("type")} {t.GetProperty("amount")} {t.GetProperty("voided")}").ToArray();
+		Assert.Equal(["COMPLETION 9.18 False", "AUTH 50 True"], txns[1..]);
+		Till.AssertNoErrors(till, errors);
+	}
+
+	[Fact]
+	public async Task DeclinedCardLeavesTheTicketUnpaid()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await SetUpValorAsync(page);
+		await RingAsync(page, "Soup of the Day");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Pay $" }).ClickAsync();
+		var tender = page.Locator(".modal-content").Filter(new() { HasText = "Tender Ticket" });
+		await tender.GetByRole(AriaRole.Button, new() { Name = "Credit Card" }).ClickAsync();
+		await till.PresentAsync("0002", decline: true);
+		await tender.GetByRole(AriaRole.Button, new() { Name = "Charge card" }).ClickAsync();
+		await Expect(tender.Locator(".alert-danger")).ToHaveTextAsync("Card not approved: DECLINED");
+		await Expect(tender.GetByRole(AriaRole.Button, new() { Name = "Charge card" })).ToBeEnabledAsync();
 		Till.AssertNoErrors(till, errors);
 	}
 }
