@@ -658,6 +658,7 @@ public sealed class BackofficeSyncService : IDisposable
 
     public async Task<string> PullTerminalNowAsync()
     {
+        if (_config is null && TryLoadConfig()) SetPoll(_config.IntervalSeconds);
         LastTerminal = await PullTerminalAsync();
         return LastTerminal;
     }
