@@ -459,7 +459,9 @@ API int pos_tab_charge(int tabId, int payType, double amount, double tips, doubl
     if (int rc = add_payment_row((int)ticketId, payType, amount, tips, adjustment, trim(str(label)), 1, false, &p)) return rc;
     if (pos_record_card_details((int)ticketId, p.PaymentId, amount, processor, cardBrand, cardType, lastFour, entryMode, authCode,
                                 reference, "", "", "", terminalId, batchNo, transNo, token) != 0 ||
-        !exec("UPDATE tabs SET payment_id=? WHERE id=?", {p.PaymentId, tabId}) || !tx.commit())
+        // Charging captures the hold and closes the tab ("Close the tab: charge").
+        !exec("UPDATE tabs SET payment_id=?, status=1, closed_at=?, closed_by=?, has_hold=0 WHERE id=?",
+              {p.PaymentId, now_unix(), g_currentEmployee, tabId}) || !tx.commit())
         return -1;
     if (out) *out = p;
     return 0;

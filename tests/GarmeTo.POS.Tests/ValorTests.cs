@@ -95,7 +95,7 @@ public sealed class ValorFixture : TillFixture, IAsyncLifetime
 	/// <summary>The last transaction on the stand-in terminal.</summary>
 	public async Task<JsonElement> LastTxnAsync() => (await TerminalAsync()).GetProperty("txns").EnumerateArray().Last();
 
-	/// <summary>Opens ticket <paramref name="number"/> on the Tickets page and starts its card line's <paramref name="action"/>.</summary>
+	/// <summary>Opens ticket <paramref name="number"/> on the Tickets page and presses its card line's <paramref name="action"/>.</summary>
 	public static async Task<ILocator> CardActionAsync(IPage page, string number, string action)
 	{
 		await Till.GoViaMenuAsync(page, "Tickets");
@@ -175,7 +175,7 @@ public sealed class ValorTests(ValorFixture till) : IClassFixture<ValorFixture>
 	}
 
 	[Fact]
-	public async Task TabHoldIsChargedAndAnotherIsReleased()
+	public async Task TabHoldIsChargedAndAStrandedOneIsReleasedOnTheTabsPage()
 	{
 		var errors = new List<string>();
 		var page = await till.OpenSignedInAsync(errors);
@@ -188,16 +188,23 @@ public sealed class ValorTests(ValorFixture till) : IClassFixture<ValorFixture>
 		await page.GetByRole(AriaRole.Button, new() { Name = "Close the tab: charge $9.18" }).ClickAsync();
 		await Expect(page.GetByText("Paid. Ready for the next order.")).ToBeVisibleAsync();
 
+		// Paid another way, the second ticket leaves its hold stranded for the Tabs page to release.
 		await ValorFixture.RingAsync(page, "Garlic Bread");
 		await page.GetByRole(AriaRole.Button, new() { Name = "Tab", Exact = true }).ClickAsync();
 		await page.GetByRole(AriaRole.Button, new() { Name = "Hold a card" }).ClickAsync();
-		await page.GetByRole(AriaRole.Button, new() { Name = "The guest pays another way: release the hold" }).ClickAsync();
-		await page.GetByRole(AriaRole.Button, new() { Name = "Yes, release it" }).ClickAsync();
-		await Expect(page.Locator(".modal .alert-success")).ToHaveTextAsync("The $50.00 hold on VISA ••••1111 was voided. The tab is closed.");
+		await Expect(page.Locator(".modal .alert-success")).ToHaveTextAsync("Card on hold: VISA ••••1111, $50.00.");
+		await page.Locator(".modal").GetByRole(AriaRole.Button, new() { Name = "Close", Exact = true }).ClickAsync();
+		await till.PayByCardAsync(page, "1111");
+		await Till.GoViaMenuAsync(page, "Tabs");
+		var stranded = Till.Card(page, "Card holds to release").Locator("tbody tr");
+		await Expect(stranded).ToHaveCountAsync(1);
+		await stranded.GetByRole(AriaRole.Button, new() { Name = "Release the hold" }).ClickAsync();
+		await Expect(page.GetByText("The $50.00 hold on VISA ••••1111 was voided. The tab is closed.")).ToBeVisibleAsync();
+		await Expect(stranded).ToHaveCountAsync(0);
 
-		var txns = (await till.TerminalAsync()).GetProperty("txns").EnumerateArray().TakeLast(3)
+		var txns = (await till.TerminalAsync()).GetProperty("txns").EnumerateArray().TakeLast(4)
 			.Select(t => $"{t.GetProperty("type")} {t.GetProperty("amount")} {t.GetProperty("voided")}").ToArray();
-		Assert.Equal(["COMPLETION 9.18 False", "AUTH 50 True"], txns[1..]);
+		Assert.Equal(["COMPLETION 9.18 False", "AUTH 50 True", "SALE 4.86 False"], txns[1..]);
 		Till.AssertNoErrors(till, errors);
 	}
 
@@ -253,6 +260,26 @@ public sealed class ValorTests(ValorFixture till) : IClassFixture<ValorFixture>
 		await card.GetByRole(AriaRole.Button, new() { Name = "Settle card batch now" }).ClickAsync();
 		await Expect(ValorFixture.Message(card)).ToContainTextAsync($"Batch {batch} settled:");
 		Assert.Equal(batch + 1, (await till.TerminalAsync()).GetProperty("open_batch").GetInt32());
+		Till.AssertNoErrors(till, errors);
+	}
+
+	[Fact]
+	public async Task TipKeyedOnACardSlipIsAdjustedOnTheTerminal()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await till.SetUpValorAsync(page);
+		await ValorFixture.RingAsync(page, "Garlic Bread");
+		var number = await till.PayByCardAsync(page, "7777");
+		await ValorFixture.CardActionAsync(page, number, "Tip");
+		await page.WaitForURLAsync("**/Tips?ticketId=*");
+		var slip = page.Locator("tbody tr:has(input)");
+		await Expect(slip).ToContainTextAsync("$4.86");
+		await slip.Locator("input").PressSequentiallyAsync("3");
+		await slip.GetByRole(AriaRole.Button, new() { Name = "Save" }).ClickAsync();
+		await Expect(page.GetByText("Saved: tip $3.00")).ToBeVisibleAsync();
+		var sale = (await till.TerminalAsync()).GetProperty("txns").EnumerateArray().Single(t => t.GetProperty("last_four").GetString() == "7777");
+		Assert.Equal((4.86, 3.0), (sale.GetProperty("amount").GetDouble(), sale.GetProperty("tip").GetDouble()));
 		Till.AssertNoErrors(till, errors);
 	}
 }
