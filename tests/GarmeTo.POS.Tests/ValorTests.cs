@@ -124,6 +124,12 @@ public sealed class ValorTests(ValorFixture till) : IClassFixture<ValorFixture>
 		var card = await till.SetUpValorAsync(page, "1123456789");
 		await Expect(ValorFixture.Message(card)).ToHaveTextAsync("The EPI is the 10-digit terminal number starting with 2 (on the terminal's info screen).");
 
+		await Till.FillByLabelAsync(card, "Terminal EPI", ValorFixture.Epi);
+		await Till.FillByLabelAsync(card, "Wait for customer (seconds)", "9");
+		await card.GetByRole(AriaRole.Button, new() { Name = "Save" }).ClickAsync();
+		await Expect(ValorFixture.Message(card)).ToHaveTextAsync("Wait for customer is a number of seconds from 10 to 300, or blank for the terminal's own limit.");
+
+		await Till.FillByLabelAsync(card, "Wait for customer (seconds)", "");
 		card = await till.SetUpValorAsync(page);
 		await Expect(ValorFixture.Message(card)).ToHaveTextAsync("Saved.");
 		await Expect(card.GetByText($"Card payments go to Valor terminal {ValorFixture.Epi} (production).")).ToBeVisibleAsync();
