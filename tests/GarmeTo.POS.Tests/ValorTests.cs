@@ -117,7 +117,7 @@ public sealed class ValorFixture : TillFixture, IAsyncLifetime
 public sealed class ValorTests(ValorFixture till) : IClassFixture<ValorFixture>
 {
 	[Fact]
-	public async Task RegisterSetupSavesTestsAndSettlesTheTerminal()
+	public async Task RegisterSetupRefusesBadSettingsThenSavesAndTests()
 	{
 		var errors = new List<string>();
 		var page = await till.OpenSignedInAsync(errors);
