@@ -288,6 +288,31 @@ public sealed class ValorTests(ValorFixture till) : IClassFixture<ValorFixture>
 		Assert.Equal((4.86, 3.0), (sale.GetProperty("amount").GetDouble(), sale.GetProperty("tip").GetDouble()));
 		Till.AssertNoErrors(till, errors);
 	}
+
+	[Fact]
+	public async Task SaleVoidedOnTheTerminalItselfIsNoTransactionAndTheTicketVoidNeedsAManager()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await till.SetUpValorAsync(page);
+		await ValorFixture.RingAsync(page, "Soup of the Day");
+		var number = await till.PayByCardAsync(page, "2222");
+		// Someone voids it on the terminal's own keypad; the till is not told.
+		var sale = await till.LastTxnAsync();
+		(await till.Http.PostAsJsonAsync(till.ValorUrl, new { request = "VOID", epi = ValorFixture.Epi, appid = ValorFixture.Key,
+			appkey = ValorFixture.Key, channel_id = ValorFixture.Key, tran_no = sale.GetProperty("tran_no").GetInt32().ToString() })).EnsureSuccessStatusCode();
+
+		var dialog = await ValorFixture.CardActionAsync(page, number, "Void");
+		await dialog.GetByRole(AriaRole.Button, new() { Name = "Void on terminal" }).ClickAsync();
+		await Expect(dialog.Locator(".alert-warning")).ToContainTextAsync("The terminal has no such sale in its open batch.");
+		await Expect(dialog.GetByRole(AriaRole.Button, new() { Name = "Refund instead" })).ToBeVisibleAsync();
+		await dialog.GetByRole(AriaRole.Button, new() { Name = "Already voided on the terminal: void the ticket only" }).ClickAsync();
+		var approval = page.Locator(".modal-content").Filter(new() { HasText = "Approval needed" });
+		await Till.KeyPinAsync(page, Till.ManagerPin, approval);
+		await approval.GetByRole(AriaRole.Button, new() { Name = "OK", Exact = true }).ClickAsync();
+		await Expect(dialog.Locator(".alert-success")).ToHaveTextAsync($"Ticket #{number} is void, matching the terminal.");
+		Till.AssertNoErrors(till, errors);
+	}
 }
 
 /// <summary>Job 25: closing the live day settles the card batch first; a sale of the settled batch can then only be refunded.</summary>
