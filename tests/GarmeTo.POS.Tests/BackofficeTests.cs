@@ -239,3 +239,31 @@ public sealed class BarcodePushTests(BackofficeFixture till) : IClassFixture<Bac
 		await page.Locator("tbody tr").Filter(new() { HasText = item }).GetByRole(AriaRole.Button, new() { Name = "Assign" }).ClickAsync();
 	}
 }
+
+/// <summary>Job 19: an open ticket found on Tickets and paid by card through the back office's reader.</summary>
+public sealed class TicketCardTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+{
+	[Fact]
+	public async Task OpenTicketPaidByCardOnTickets()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await till.EnrolAsync(page);
+		await Till.GoViaMenuAsync(page, "POS Menu");
+		await Ring.StartAsync(page);
+		await Ring.TapAsync(page, "Garlic Bread");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Save", Exact = true }).ClickAsync();
+		await Expect(Ring.Status(page)).ToContainTextAsync("Ticket saved.");
+
+		await Till.GoViaMenuAsync(page, "Tickets");
+		await page.Locator("tbody tr").Filter(new() { HasText = "Open" }).Locator("button:has(.fa-eye)").ClickAsync();
+		await page.Locator(".modal-footer").GetByRole(AriaRole.Button, new() { Name = "Pay" }).ClickAsync();
+		var tender = page.Locator(".modal-content").Filter(new() { HasText = "Tender Ticket #" });
+		await tender.GetByRole(AriaRole.Button, new() { Name = "Credit Card" }).ClickAsync();
+		await tender.GetByRole(AriaRole.Button, new() { Name = "Charge card" }).ClickAsync();
+		await Expect(tender.GetByText("Ticket PAID", new() { Exact = true })).ToBeVisibleAsync(new() { Timeout = 15_000 });
+		var run = (await till.StateAsync())["card_runs"]![0]!;
+		Assert.Equal("succeeded", (string?)run["status"]);
+		Till.AssertNoErrors(till, errors);
+	}
+}
