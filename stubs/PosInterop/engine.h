@@ -24,7 +24,7 @@ extern std::recursive_mutex g_mu;
 extern sqlite3* g_db;          // the open till database, or null
 extern std::string g_dbPath;
 
-constexpr int kSchemaVersion = 2;   // PRAGMA user_version this build creates and expects
+constexpr int kSchemaVersion = 3;   // PRAGMA user_version this build creates and expects
 
 // ---- last error ---------------------------------------------------------
 // Set on every failure, read by pos_get_last_error. Not cleared by other calls
@@ -160,5 +160,12 @@ int open_ticket(int ticketId);                        // 0 when the ticket takes
 int add_payment_row(int ticketId, int payType, double amount, double tips, double adjustment, const std::string& label,
                     int payer, bool online, InteropPaymentInfo* out);   // 0 or rc with error set
 int hhmmss_minutes_diff(int from, int to);            // minutes between two HHmmss, across midnight
+
+// ---- kitchen (kitchen.cpp) -------------------------------------------------------
+// The condition on items (alias i) that a send of `course` takes: unsent live lines of
+// every course (-1), those not held (-2), or of one course (N). Its values go onto args.
+std::string kitchen_pick(int course, Vals& args);
+// Marks what a send of `course` takes as sent and queues the ticket for the kitchen screen.
+int kitchen_send(int ticketId, int course, int* fired);
 
 }  // namespace pos

@@ -1044,6 +1044,49 @@ POS_EXPORT int pos_format_receipt(int ticketId, unsigned char* out, int maxLines
 POS_EXPORT int pos_format_kitchen_ticket(int ticketId, int unsentOnly, unsigned char* out, int maxLines, int* outCount);
 POS_EXPORT int pos_format_tip_slip(int ticketId, int paymentId, unsigned char* out, int maxLines, int* outCount);
 
+/* tables, servers (tables.cpp) */
+POS_EXPORT int pos_get_room_tables(const char* roomName, int date, InteropTableInfo* out, int max, int* outCount);
+POS_EXPORT int pos_assign_table(int ticketId, const char* tableName);
+POS_EXPORT int pos_move_ticket_to_table(int ticketId, const char* tableName, int* occupantTicketId);
+POS_EXPORT int pos_set_ticket_server(int ticketId, int employeeId);
+POS_EXPORT int pos_get_table_servers(InteropTableServer* out, int max, int* outCount);
+POS_EXPORT int pos_assign_table_server(const char* tableName, int employeeId);
+POS_EXPORT int pos_clear_table_servers(void);
+
+/* kitchen: sending, courses, the KMS queue and stations (kitchen.cpp) */
+POS_EXPORT int pos_send_to_kitchen(int ticketId);
+POS_EXPORT int pos_fire_course(int ticketId, int course, int* fired);
+POS_EXPORT int pos_bump_kitchen_item(int ticketId, int itemSequence);
+POS_EXPORT int pos_bump_kitchen_order(int ticketId);
+POS_EXPORT int pos_recall_kitchen_order(int ticketId);
+POS_EXPORT int pos_kms_list_stations(InteropKmsStation* out, int max, int* outCount);
+POS_EXPORT int pos_kms_add_station(const char* name, int* outStationId);
+POS_EXPORT int pos_kms_set_station_active(int stationId, int active);
+POS_EXPORT int pos_kms_list_menu_classes(InteropKmsClass* out, int max, int* outCount);
+POS_EXPORT int pos_kms_get_station_classes(int stationId, int* outClasses, int max, int* outCount);
+POS_EXPORT int pos_kms_assign_class(int stationId, int classNo, int on);
+POS_EXPORT int pos_kms_get_orders(int stationId, InteropKitchenOrderInfo* out, int max, int* outCount);
+POS_EXPORT int pos_kms_get_items(int stationId, int ticketId, InteropKitchenItemInfo* out, int max, int* outCount);
+
+/* printer registry, purposes, routing, test print, kitchen lines by course (print.cpp) */
+POS_EXPORT int pos_list_printers(InteropPrinterInfo* out, int max, int* outCount);
+POS_EXPORT int pos_add_printer(const char* name, const char* transport, const char* connection, int ownerRegister, int* outPrinterId);
+POS_EXPORT int pos_update_printer(int printerId, const char* name, const char* transport, const char* connection, int ownerRegister);
+POS_EXPORT int pos_delete_printer(int printerId);
+POS_EXPORT int pos_set_printer_active(int printerId, int active);
+POS_EXPORT int pos_list_printer_purposes(InteropPrinterPurpose* out, int max, int* outCount);
+POS_EXPORT int pos_assign_printer(int registerNumber, const char* purposeCode, int printerId);
+POS_EXPORT int pos_override_printer(int registerNumber, const char* purposeCode, int printerId);
+POS_EXPORT int pos_get_printer_assignment(int registerNumber, const char* purposeCode, int* outPrinterId, int* outOverrideId);
+POS_EXPORT int pos_test_printer(int printerId);
+POS_EXPORT int pos_format_kitchen_ticket_course(int ticketId, int course, unsigned char* out, int maxLines, int* outCount);
+
+/* future orders (future.cpp) */
+POS_EXPORT int pos_create_future_order(int occasion, int futureDate, int futureTime, int extraTime, InteropTicketInfo* out);
+POS_EXPORT int pos_get_future_orders(InteropFutureOrderInfo* out, int max, int* outCount);
+POS_EXPORT int pos_reschedule_future_order(int ticketId, int futureDate, int futureTime, int extraTime, const char* note);
+POS_EXPORT int pos_cancel_future_order(int ticketId);
+
 #ifdef __cplusplus
 }
 #endif

@@ -1,7 +1,9 @@
 // print.cpp — stand-in for the native PosInterop engine: which printer serves a
 // purpose, sending ready bytes to it, and the receipt, kitchen ticket and tip slip as lines.
 //
-// Routing (printer_routes): this register's override, then this register's
+// Printers are registered with a transport and a connection; purposes are a fixed list.
+// Routing (printer_routes, one row a register and purpose: printer = its assignment,
+// override = this station's override): this register's override, then this register's
 // assignment, then the store default (register 0); inactive printers are skipped.
 // Transports: none (accepted, discarded), network / tcp_raw ("host[:port]", port 9100
 // by default), serial / text (the connection is a device or file path, appended to).
@@ -18,11 +20,7 @@
 
 using namespace pos;
 
-static int find_printer(int registerNumber, const std::string& purpose, InteropPrinterInfo& p) {
-    Stmt s(g_db, "SELECT p.id, p.name, p.transport, p.connection, p.owner_register, p.active FROM printer_routes r "
-                 "JOIN printers p ON p.id=r.printer WHERE r.purpose=? AND r.register IN (?, 0) AND p.active<>0 "
-                 "ORDER BY r.register=0, r.override DESC LIMIT 1", {purpose, registerNumber});
-    if (!s.row()) return s.ok ? fail(1, "No printer is set up for " + purpose + ".") : -1;
+static void fill_printer(const Stmt& s, InteropPrinterInfo& p) {
     std::memset(&p, 0, sizeof p);
     p.PrinterId = s.i(0);
     put(p.Name, s.s(1));
@@ -30,6 +28,16 @@ static int find_printer(int registerNumber, const std::string& purpose, InteropP
     put(p.Connection, s.s(3));
     p.OwnerRegister = s.i(4);
     p.Active = s.i(5);
+}
+
+static int find_printer(int registerNumber, const std::string& purpose, InteropPrinterInfo& p) {
+    Stmt s(g_db, "SELECT p.id, p.name, p.transport, p.connection, p.owner_register, p.active FROM ("
+                 "SELECT override AS pid, 0 AS rank FROM printer_routes WHERE register=?1 AND purpose=?2 UNION ALL "
+                 "SELECT printer, 1 FROM printer_routes WHERE register=?1 AND purpose=?2 UNION ALL "
+                 "SELECT printer, 2 FROM printer_routes WHERE register=0 AND purpose=?2) c "
+                 "JOIN printers p ON p.id=c.pid WHERE p.active<>0 ORDER BY c.rank LIMIT 1", {registerNumber, purpose});
+    if (!s.row()) return s.ok ? fail(1, "No printer is set up for " + purpose + ".") : -1;
+    fill_printer(s, p);
     return 0;
 }
 
@@ -74,12 +82,8 @@ static bool send_tcp(const std::string& conn, const unsigned char* data, int len
     return ok;
 }
 
-API int pos_print_for_purpose(int registerNumber, const char* purposeCode, const unsigned char* data, int len) {
-    LOCK;
-    if (!need_db()) return -1;
-    if (!data || len <= 0) return fail(-1, "Nothing to print.");
-    InteropPrinterInfo p;
-    if (int rc = find_printer(registerNumber, trim(str(purposeCode)), p)) return rc;
+// Sends ready bytes over the printer's transport.
+static int send_to(const InteropPrinterInfo& p, const unsigned char* data, int len) {
     std::string transport = lower(trim(p.Transport)), conn = trim(p.Connection), err;
     if (transport == "none") return 0;
     if (transport == "network" || transport == "tcp_raw") {
@@ -94,6 +98,141 @@ API int pos_print_for_purpose(int registerNumber, const char* purposeCode, const
         return ok ? 0 : fail(-1, std::string(p.Name) + " (" + conn + "): " + err);
     }
     return fail(-1, std::string(p.Name) + ": the \"" + transport + "\" transport is not available on this system.");
+}
+
+API int pos_print_for_purpose(int registerNumber, const char* purposeCode, const unsigned char* data, int len) {
+    LOCK;
+    if (!need_db()) return -1;
+    if (!data || len <= 0) return fail(-1, "Nothing to print.");
+    InteropPrinterInfo p;
+    if (int rc = find_printer(registerNumber, trim(str(purposeCode)), p)) return rc;
+    return send_to(p, data, len);
+}
+
+// =====================================================================================
+// The printer registry and routing
+// =====================================================================================
+
+static const char* kPrinterSelect = "SELECT id, name, transport, connection, owner_register, active FROM printers ";
+
+API int pos_list_printers(InteropPrinterInfo* out, int max, int* outCount) {
+    LOCK;
+    return read_list(out, max, outCount, (std::string(kPrinterSelect) + "ORDER BY name, id").c_str(), {}, fill_printer);
+}
+
+static int check_printer(const std::string& name, const std::string& transport, const std::string& connection, int ownerRegister) {
+    if (name.empty()) return fail(-1, "A printer needs a name.");
+    if (transport.empty()) return fail(-1, "A printer needs a transport.");
+    if (transport != "none" && connection.empty()) return fail(-1, "A printer needs a connection.");
+    if (ownerRegister < 0 || ownerRegister > 120) return fail(-1, "The owner register is 0 to 120.");
+    return 0;
+}
+
+API int pos_add_printer(const char* name, const char* transport, const char* connection, int ownerRegister, int* outPrinterId) {
+    LOCK;
+    if (outPrinterId) *outPrinterId = 0;
+    if (!need_db()) return -1;
+    std::string n = trim(str(name)), t = lower(trim(str(transport))), c = trim(str(connection));
+    if (int rc = check_printer(n, t, c, ownerRegister)) return rc;
+    if (!exec("INSERT INTO printers(name, transport, connection, owner_register, active) VALUES(?,?,?,?,1)", {n, t, c, ownerRegister}))
+        return -1;
+    if (outPrinterId) *outPrinterId = (int)sqlite3_last_insert_rowid(g_db);
+    return 0;
+}
+
+API int pos_update_printer(int printerId, const char* name, const char* transport, const char* connection, int ownerRegister) {
+    LOCK;
+    if (!need_db()) return -1;
+    std::string n = trim(str(name)), t = lower(trim(str(transport))), c = trim(str(connection));
+    if (int rc = check_printer(n, t, c, ownerRegister)) return rc;
+    if (!exec("UPDATE printers SET name=?, transport=?, connection=?, owner_register=? WHERE id=?", {n, t, c, ownerRegister, printerId}))
+        return -1;
+    return sqlite3_changes(g_db) ? 0 : fail(1, "Printer " + std::to_string(printerId) + " was not found.");
+}
+
+// Refused while an assignment or override still names it.
+API int pos_delete_printer(int printerId) {
+    LOCK;
+    if (!need_db()) return -1;
+    std::string uses = scalar_text("SELECT group_concat(d, ', ') FROM (SELECT DISTINCT COALESCE(pp.descr, r.purpose) AS d FROM "
+                                   "printer_routes r LEFT JOIN printer_purposes pp ON pp.code=r.purpose WHERE r.printer=?1 OR r.override=?1)",
+                                   {printerId}, "");
+    if (!uses.empty()) return fail(-1, "Still in use for " + uses);
+    if (!exec("DELETE FROM printers WHERE id=?", {printerId})) return -1;
+    return sqlite3_changes(g_db) ? 0 : fail(1, "Printer " + std::to_string(printerId) + " was not found.");
+}
+
+API int pos_set_printer_active(int printerId, int active) {
+    LOCK;
+    if (!need_db()) return -1;
+    if (!exec("UPDATE printers SET active=? WHERE id=?", {active ? 1 : 0, printerId})) return -1;
+    return sqlite3_changes(g_db) ? 0 : fail(1, "Printer " + std::to_string(printerId) + " was not found.");
+}
+
+API int pos_list_printer_purposes(InteropPrinterPurpose* out, int max, int* outCount) {
+    LOCK;
+    return read_list(out, max, outCount, "SELECT id, code, descr FROM printer_purposes ORDER BY id", {},
+                     [](const Stmt& s, InteropPrinterPurpose& p) { p.PurposeId = s.i(0); put(p.Code, s.s(1)); put(p.Description, s.s(2)); });
+}
+
+// One column of a route: printer 0 clears it; a row with neither is dropped.
+static int set_route(int registerNumber, const char* purposeCode, int printerId, const char* column) {
+    if (!need_db()) return -1;
+    std::string code = trim(str(purposeCode));
+    if (registerNumber < 0) return fail(-1, "A register number is 0 or more.");
+    if (!scalar_int("SELECT count(*) FROM printer_purposes WHERE code=?", {code}, 0))
+        return fail(1, "\"" + code + "\" is not a print purpose.");
+    if (printerId > 0 && !scalar_int("SELECT count(*) FROM printers WHERE id=?", {printerId}, 0))
+        return fail(1, "Printer " + std::to_string(printerId) + " was not found.");
+    std::string col = column;
+    Tx tx;
+    if (!exec("INSERT OR IGNORE INTO printer_routes(register, purpose, printer, override) VALUES(?, ?, 0, 0)", {registerNumber, code}) ||
+        !exec(("UPDATE printer_routes SET " + col + "=? WHERE register=? AND purpose=?").c_str(),
+              {printerId > 0 ? printerId : 0, registerNumber, code}) ||
+        !exec("DELETE FROM printer_routes WHERE printer=0 AND override=0") || !tx.commit())
+        return -1;
+    return 0;
+}
+
+// register 0 = the store default.
+API int pos_assign_printer(int registerNumber, const char* purposeCode, int printerId) {
+    LOCK;
+    return set_route(registerNumber, purposeCode, printerId, "printer");
+}
+
+API int pos_override_printer(int registerNumber, const char* purposeCode, int printerId) {
+    LOCK;
+    return set_route(registerNumber, purposeCode, printerId, "override");
+}
+
+API int pos_get_printer_assignment(int registerNumber, const char* purposeCode, int* outPrinterId, int* outOverrideId) {
+    LOCK;
+    if (outPrinterId) *outPrinterId = 0;
+    if (outOverrideId) *outOverrideId = 0;
+    if (!need_db()) return -1;
+    Stmt s(g_db, "SELECT printer, override FROM printer_routes WHERE register=? AND purpose=?", {registerNumber, trim(str(purposeCode))});
+    if (s.row()) {
+        if (outPrinterId) *outPrinterId = s.i(0);
+        if (outOverrideId) *outOverrideId = s.i(1);
+    }
+    return s.ok ? 0 : -1;
+}
+
+// A short self-test page (ESC/POS: initialise, text, feed, cut), on or off.
+API int pos_test_printer(int printerId) {
+    LOCK;
+    if (!need_db()) return -1;
+    Stmt s(g_db, (std::string(kPrinterSelect) + "WHERE id=?").c_str(), {printerId});
+    if (!s.row()) return s.ok ? fail(1, "Printer " + std::to_string(printerId) + " was not found.") : -1;
+    InteropPrinterInfo p;
+    fill_printer(s, p);
+    long long now = now_unix();
+    char when[32];
+    std::snprintf(when, sizeof when, "%08d %06d", today_local(now), hhmmss_local(now));
+    static const char head[] = "\x1b@\x1b" "a\x01\x1b!\x30TEST PRINT\x1b!\x00\n";   // initialise, centre, big; normal
+    std::string page = std::string(head, sizeof head - 1) + p.Name + "\n" + p.Transport + " " + p.Connection + "\n" + when +
+                       "\n\n\n\n\x1dV\x01";
+    return send_to(p, reinterpret_cast<const unsigned char*>(page.data()), (int)page.size());
 }
 
 // =====================================================================================
@@ -196,27 +335,29 @@ API int pos_format_receipt(int ticketId, unsigned char* out, int maxLines, int* 
     return 0;
 }
 
-// The kitchen's copy: live lines (only those not yet sent when unsentOnly), add-ons indented, with their notes.
-API int pos_format_kitchen_ticket(int ticketId, int unsentOnly, unsigned char* out, int maxLines, int* outCount) {
-    LOCK;
+// The kitchen's copy: the live lines `pick` takes (values in args after the ticket), add-ons
+// indented, with their notes; a course's copy says which course it is.
+static int kitchen_lines(int ticketId, const std::string& pick, Vals args, int course, unsigned char* out, int maxLines,
+                         int* outCount) {
     InteropTicketInfo t;
     if (int rc = start(ticketId, out, maxLines, outCount, t)) return rc;
     Lines L{out, maxLines};
     std::string occ = scalar_text("SELECT descr FROM occasions WHERE occasion=?", {t.Occasion}, "");
     L.add("\x03#" + std::to_string(t.TicketNumber) + " " + occ);
+    if (course > 0) L.add("\x02COURSE " + std::to_string(course));
     if (t.TableNumber[0]) L.add("Table " + std::string(t.TableNumber));
     L.add(fmt_date(t.DateCreated) + " " + fmt_time(hhmmss_local(now_unix())));
     L.add(std::string(32, '-'));
     int lines = 0;
     {
-        Stmt s(g_db, "SELECT i.id, i.qty, i.descr, i.parent, i.seat, i.course FROM items i WHERE i.ticket=? AND i.voided=0 "
-                     "AND (?=0 OR i.sent=0) ORDER BY COALESCE(NULLIF(i.parent,0), i.id), i.parent<>0, i.seq",
-               {ticketId, unsentOnly ? 1 : 0});
+        args.insert(args.begin(), ticketId);
+        Stmt s(g_db, ("SELECT i.id, i.qty, i.descr, i.parent, i.seat, i.course FROM items i WHERE i.ticket=? AND i.voided=0 "
+                      "AND " + pick + " ORDER BY COALESCE(NULLIF(i.parent,0), i.id), i.parent<>0, i.seq").c_str(), args);
         while (s.row()) {
             lines++;
             std::string d = (s.i(3) > 0 ? "   " : "") + qty_text(s.d(1)) + " " + s.s(2);
             if (s.i(3) == 0 && s.i(4) > 1) d += " [seat " + std::to_string(s.i(4)) + "]";
-            if (s.i(3) == 0 && s.i(5) > 0) d += " [course " + std::to_string(s.i(5)) + "]";
+            if (s.i(3) == 0 && s.i(5) > 0 && course <= 0) d += " [course " + std::to_string(s.i(5)) + "]";
             L.add(d);
             Stmt c(g_db, "SELECT text FROM comments WHERE item=? ORDER BY seq", {s.i(0)});
             while (c.row()) L.add("     * " + c.s(0));
@@ -229,6 +370,20 @@ API int pos_format_kitchen_ticket(int ticketId, int unsentOnly, unsigned char* o
     if (lines == 0) return fail(1, "Nothing to send to the kitchen.");
     if (outCount) *outCount = L.n;
     return 0;
+}
+
+// unsentOnly: only the lines not yet sent.
+API int pos_format_kitchen_ticket(int ticketId, int unsentOnly, unsigned char* out, int maxLines, int* outCount) {
+    LOCK;
+    return kitchen_lines(ticketId, unsentOnly ? "i.sent=0" : "1", {}, 0, out, maxLines, outCount);
+}
+
+// What a send of `course` takes (kitchen_pick: -1 all unsent, -2 those due, N that course).
+API int pos_format_kitchen_ticket_course(int ticketId, int course, unsigned char* out, int maxLines, int* outCount) {
+    LOCK;
+    Vals args;
+    std::string pick = "i.sent=0 AND " + kitchen_pick(course, args);
+    return kitchen_lines(ticketId, pick, args, course, out, maxLines, outCount);
 }
 
 // The slip a card guest writes the tip on: paymentId 0 = the ticket's latest card payment.

@@ -88,8 +88,14 @@ INSERT OR IGNORE INTO modifiers(modifier, factor, side_code, short) VALUES
 INSERT OR IGNORE INTO deductions(id, descr, user_selectable, coupon_code) VALUES (1, 'Discount', 1, 0);
 )SQL";
 
+// Version 3: the print purposes the app routes (not fed by the catalog).
+static const char* kSchemaV3 = R"SQL(
+INSERT OR IGNORE INTO printer_purposes(id, code, descr) VALUES
+  (1, 'receipt', 'Receipts'), (2, 'kitchen', 'Kitchen tickets'), (3, 'merchant_copy', 'Merchant copy (tip slips)');
+)SQL";
+
 // migrations[v-1] brings a file from version v-1 to v.
-static const char* kMigrations[] = { kSchemaV1, kSchemaV2 };
+static const char* kMigrations[] = { kSchemaV1, kSchemaV2, kSchemaV3 };
 static_assert(sizeof(kMigrations) / sizeof(kMigrations[0]) == kSchemaVersion, "one migration per schema version");
 
 bool apply_schema(sqlite3* db, std::string& err) {

@@ -540,8 +540,9 @@ API int pos_release_future_order(int ticketId, int* released) {
     if (now_unix() < (long long)std::mktime(&tm) - (long long)lead * 60) return 0;
     if (!exec("UPDATE tickets SET future_processed=1 WHERE id=? AND future=1 AND COALESCE(future_processed,0)=0", {ticketId}))
         return -1;
-    if (released) *released = sqlite3_changes(g_db) > 0 ? 1 : 0;
-    return 0;
+    bool took = sqlite3_changes(g_db) > 0;
+    if (released) *released = took ? 1 : 0;
+    return took ? kitchen_send(ticketId, -1, nullptr) : 0;   // released = its lines go to the kitchen
 }
 
 // =====================================================================================
