@@ -50,6 +50,17 @@ public sealed class BackofficeFixture : TillFixture, IAsyncLifetime
 	public async Task<JsonObject> StateAsync() =>
 		(JsonObject)JsonNode.Parse(await Http.GetStringAsync(BackofficeUrl + "/backoffice/state"))!;
 
+	/// <summary>The stand-in's state once <paramref name="done"/> holds for it (the background sync runs every 15 s until set up).</summary>
+	public async Task<JsonObject> StateWhenAsync(Func<JsonObject, bool> done)
+	{
+		for (var i = 0; ; i++)
+		{
+			var state = await StateAsync();
+			if (done(state) || i == 60) return state;
+			await Task.Delay(1000);
+		}
+	}
+
 	/// <summary>Publishes the sample catalog on the stand-in, <paramref name="edit"/> applied first.</summary>
 	public async Task PublishCatalogAsync(Action<JsonObject> edit)
 	{
@@ -229,7 +240,7 @@ public sealed class BarcodePushTests(BackofficeFixture till) : IClassFixture<Bac
 		Till.AssertNoErrors(till, errors);
 	}
 
-	private static async Task AssignAsync(IPage page, string item, string barcode)
+	internal static async Task AssignAsync(IPage page, string item, string barcode)
 	{
 		var search = page.GetByPlaceholder("Search items");
 		await search.FillAsync(item[..^1]);
@@ -264,6 +275,41 @@ public sealed class TicketCardTests(BackofficeFixture till) : IClassFixture<Back
 		await Expect(tender.GetByText("Ticket PAID", new() { Exact = true })).ToBeVisibleAsync(new() { Timeout = 15_000 });
 		var run = (await till.StateAsync())["card_runs"]![0]!;
 		Assert.Equal("succeeded", (string?)run["status"]);
+		Till.AssertNoErrors(till, errors);
+	}
+}
+
+/// <summary>Job 45: the background sync pushes, flushes the barcode outbox and turns an inbound online order into a ticket.</summary>
+public sealed class BackgroundSyncTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+{
+	[Fact]
+	public async Task BackgroundSyncFlushesBarcodesAndBuildsOnlineOrders()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await Till.GoViaMenuAsync(page, "Menu Items");
+		await BarcodePushTests.AssignAsync(page, "Coffee", "4006381333931");
+		await Expect(page.GetByText("1 barcode waiting for Back Office")).ToBeVisibleAsync();
+		await till.PostAsync("/backoffice/orders", new
+		{
+			order_id = "dd-7f3a", channel = "doordash", channel_display_id = "A1B2", occasion = 20,
+			customer = new { name = "Pat Doe", phone = "5550101" },
+			lines = new[] { new { plu = "mi:302", quantity = 2 } },
+			totals = new { merchant_payout_estimate = 5.40, tip = 0 }, tender_prepaid = true, pay_type_number = 2,
+		});
+		await till.EnrolAsync(page);
+
+		var state = await till.StateWhenAsync(s => (string?)s["orders"]![0]!["status"] == "injected" && s["barcodes"]!.AsObject().Count > 0);
+		Assert.Equal("injected", (string?)state["orders"]![0]!["status"]);
+		Assert.Equal("4006381333931", (string?)state["barcodes"]!["302"]);
+		Assert.NotEmpty(state["tenants"]![0]!["registers"]![0]!["held"]!["configEntries"]!.AsObject());
+
+		await Till.GoViaMenuAsync(page, "Tickets");
+		await page.Locator("tbody tr").Filter(new() { HasText = "Paid" }).Locator("button:has(.fa-eye)").ClickAsync();
+		var modal = page.Locator(".modal-content");
+		await Expect(modal).ToContainTextAsync("Coffee");
+		await Expect(modal).ToContainTextAsync("Occasion: Take Out");
+		await Expect(modal).ToContainTextAsync("Credit Card$5.40");
 		Till.AssertNoErrors(till, errors);
 	}
 }
