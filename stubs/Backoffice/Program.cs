@@ -103,7 +103,9 @@ app.MapPost("/api/v1/pos/sync/desktop/", async (HttpRequest req) =>
 {
 	var body = await BackOffice.BodyAsync(req);
 	lock (bo)
-		return bo.Caller(req, body) is { } register ? Results.Json(bo.Push(register, body!)) : BackOffice.Unauthorized();
+		return bo.Caller(req, body) is not { } register ? BackOffice.Unauthorized()
+			: body is JsonObject push ? Results.Json(bo.Push(register, push))
+			: BackOffice.Refuse(400, new JsonObject { ["detail"] = "A push is a JSON object." });
 });
 
 app.MapGet("/api/v1/pos/sync/catalog/", (HttpRequest req) =>
@@ -393,7 +395,7 @@ sealed class BackOffice
 	}
 
 	/// <summary>Keeps each pushed row, counted against what was already held; takes order outcomes; hands out queued orders.</summary>
-	public JsonObject Push(Register register, JsonNode body)
+	public JsonObject Push(Register register, JsonObject body)
 	{
 		int created = 0, updated = 0, unchanged = 0, failed = 0;
 		foreach (var (kind, key) in Kinds)

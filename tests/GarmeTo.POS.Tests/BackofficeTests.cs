@@ -83,7 +83,7 @@ public sealed class BackofficeFixture : TillFixture, IAsyncLifetime
 }
 
 /// <summary>Job 39: enrol from Register Setup (a blank code does nothing); the till stays unlicensed and says so.</summary>
-public sealed class EnrolTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+public sealed class BackofficeEnrolTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
 {
 	[Fact]
 	public async Task EnrolWithLicenceRefusedLeavesTheTillUnlicensed()
@@ -105,8 +105,31 @@ public sealed class EnrolTests(BackofficeFixture till) : IClassFixture<Backoffic
 	}
 }
 
+/// <summary>Job 39: Sync now pushes to the back office and pulls its catalog.</summary>
+public sealed class BackofficeSyncNowTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+{
+	[Fact]
+	public async Task SyncNowPushesAndPullsTheCatalog()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await till.EnrolAsync(page);
+		await till.PublishCatalogAsync(c => c["menus"]!.AsArray().First(b => (string?)b!["CAPTION"] == "Soda")!["CAPTION"] = "Lemonade");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Sync now" }).ClickAsync();
+		await Expect(page.Locator(".alert-info")).ToContainTextAsync("Push: synced: ");
+		await Expect(page.Locator("dt:text-is('Catalog on this till') + dd")).ToHaveTextAsync("bo-1");
+		var register = (await till.StateAsync())["tenants"]![0]!["registers"]![0]!;
+		Assert.NotEmpty(register["held"]!["configEntries"]!.AsObject());
+
+		await Till.GoViaMenuAsync(page, "POS Menu");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Drinks" }).ClickAsync();
+		await Expect(page.GetByRole(AriaRole.Button, new() { Name = "Lemonade" })).ToBeVisibleAsync();
+		Till.AssertNoErrors(till, errors);
+	}
+}
+
 /// <summary>Job 2: Welcome's sign-up on a new till, refused fields first.</summary>
-public sealed class WelcomeSignUpTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+public sealed class BackofficeWelcomeSignUpTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
 {
 	[Fact]
 	public async Task SignUpConnectsTheTillWithoutLicence()
@@ -141,7 +164,7 @@ public sealed class WelcomeSignUpTests(BackofficeFixture till) : IClassFixture<B
 }
 
 /// <summary>Job 2: Welcome's sign-in to an account with several registers, and job 5's banner showing the refusal.</summary>
-public sealed class WelcomeSignInTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+public sealed class BackofficeWelcomeSignInTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
 {
 	[Fact]
 	public async Task SignInPicksARegisterAndTheBannerShowsTheRefusal()
@@ -184,7 +207,7 @@ public sealed class WelcomeSignInTests(BackofficeFixture till) : IClassFixture<B
 }
 
 /// <summary>Job 15: a card payment on the order screen through the back office's reader, a declined one first.</summary>
-public sealed class StripeCardTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+public sealed class BackofficeCardTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
 {
 	[Fact]
 	public async Task CardChargeDeclinedThenApproved()
@@ -197,8 +220,9 @@ public sealed class StripeCardTests(BackofficeFixture till) : IClassFixture<Back
 		await page.GetByRole(AriaRole.Button, new() { Name = "Burger" }).ClickAsync();
 		await page.GetByRole(AriaRole.Button, new() { Name = "Pay" }).ClickAsync();
 		await page.GetByRole(AriaRole.Button, new() { Name = "Credit Card" }).ClickAsync();
-		await page.Locator("input[type=number][step='0.01']").FillAsync("1.01");
 		var charge = page.GetByRole(AriaRole.Button, new() { Name = "Charge card" });
+		await Expect(charge).ToBeVisibleAsync(); // the card pay type is in: its amount no longer follows the bill
+		await page.Locator("input[type=number][step='0.01']").FillAsync("1.01");
 		await charge.ClickAsync();
 		await Expect(page.GetByText("Card not approved: Card declined by the issuer.")).ToBeVisibleAsync(new() { Timeout = 15_000 });
 
@@ -212,7 +236,7 @@ public sealed class StripeCardTests(BackofficeFixture till) : IClassFixture<Back
 }
 
 /// <summary>Job 29: item barcodes pushed to the back office: the queued one flushed, one taken live, one refused.</summary>
-public sealed class BarcodePushTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+public sealed class BackofficeBarcodeTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
 {
 	[Fact]
 	public async Task BarcodesAreTakenOrRefusedByTheBackOffice()
@@ -252,7 +276,7 @@ public sealed class BarcodePushTests(BackofficeFixture till) : IClassFixture<Bac
 }
 
 /// <summary>Job 19: an open ticket found on Tickets and paid by card through the back office's reader.</summary>
-public sealed class TicketCardTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+public sealed class BackofficeTicketCardTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
 {
 	[Fact]
 	public async Task OpenTicketPaidByCardOnTickets()
@@ -280,7 +304,7 @@ public sealed class TicketCardTests(BackofficeFixture till) : IClassFixture<Back
 }
 
 /// <summary>Job 45: the background sync pushes, flushes the barcode outbox and turns an inbound online order into a ticket.</summary>
-public sealed class BackgroundSyncTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+public sealed class BackofficeBackgroundSyncTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
 {
 	[Fact]
 	public async Task BackgroundSyncFlushesBarcodesAndBuildsOnlineOrders()
@@ -288,7 +312,7 @@ public sealed class BackgroundSyncTests(BackofficeFixture till) : IClassFixture<
 		var errors = new List<string>();
 		var page = await till.OpenSignedInAsync(errors);
 		await Till.GoViaMenuAsync(page, "Menu Items");
-		await BarcodePushTests.AssignAsync(page, "Coffee", "4006381333931");
+		await BackofficeBarcodeTests.AssignAsync(page, "Coffee", "4006381333931");
 		await Expect(page.GetByText("1 barcode waiting for Back Office")).ToBeVisibleAsync();
 		await till.PostAsync("/backoffice/orders", new
 		{
