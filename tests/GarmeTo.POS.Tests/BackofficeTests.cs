@@ -206,11 +206,11 @@ public sealed class BackofficeWelcomeSignInTests(BackofficeFixture till) : IClas
 	}
 }
 
-/// <summary>Job 15: a card payment on the order screen through the back office's reader, a declined one first.</summary>
+/// <summary>Job 15: a card payment on the order screen through the back office's reader, a cancelled and a declined one first.</summary>
 public sealed class BackofficeCardTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
 {
 	[Fact]
-	public async Task CardChargeDeclinedThenApproved()
+	public async Task CardChargeCancelledDeclinedThenApproved()
 	{
 		var errors = new List<string>();
 		var page = await till.OpenSignedInAsync(errors);
@@ -221,7 +221,9 @@ public sealed class BackofficeCardTests(BackofficeFixture till) : IClassFixture<
 		await page.GetByRole(AriaRole.Button, new() { Name = "Pay" }).ClickAsync();
 		await page.GetByRole(AriaRole.Button, new() { Name = "Credit Card" }).ClickAsync();
 		var charge = page.GetByRole(AriaRole.Button, new() { Name = "Charge card" });
-		await Expect(charge).ToBeVisibleAsync(); // the card pay type is in: its amount no longer follows the bill
+		await charge.ClickAsync();
+		await page.GetByRole(AriaRole.Button, new() { Name = "Cancel card" }).ClickAsync();
+		await Expect(page.GetByText("Card not approved: Card payment canceled.")).ToBeVisibleAsync();
 		await page.Locator("input[type=number][step='0.01']").FillAsync("1.01");
 		await charge.ClickAsync();
 		await Expect(page.GetByText("Card not approved: Card declined by the issuer.")).ToBeVisibleAsync(new() { Timeout = 15_000 });
@@ -230,7 +232,7 @@ public sealed class BackofficeCardTests(BackofficeFixture till) : IClassFixture<
 		await charge.ClickAsync();
 		await Expect(page.GetByText("Paid. Ready for the next order.")).ToBeVisibleAsync(new() { Timeout = 15_000 });
 		var runs = (await till.StateAsync())["card_runs"]!.AsArray();
-		Assert.Equal(["failed", "succeeded"], runs.Select(r => (string?)r!["status"]));
+		Assert.Equal(["canceled", "failed", "succeeded"], runs.Select(r => (string?)r!["status"]));
 		Till.AssertNoErrors(till, errors);
 	}
 }
