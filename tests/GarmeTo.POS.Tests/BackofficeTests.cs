@@ -50,6 +50,17 @@ public sealed class BackofficeFixture : TillFixture, IAsyncLifetime
 	public async Task<JsonObject> StateAsync() =>
 		(JsonObject)JsonNode.Parse(await Http.GetStringAsync(BackofficeUrl + "/backoffice/state"))!;
 
+	/// <summary>The stand-in's state once <paramref name="done"/> holds for it (the background sync runs every 15 s until set up).</summary>
+	public async Task<JsonObject> StateWhenAsync(Func<JsonObject, bool> done)
+	{
+		for (var i = 0; ; i++)
+		{
+			var state = await StateAsync();
+			if (done(state) || i == 60) return state;
+			await Task.Delay(1000);
+		}
+	}
+
 	/// <summary>Publishes the sample catalog on the stand-in, <paramref name="edit"/> applied first.</summary>
 	public async Task PublishCatalogAsync(Action<JsonObject> edit)
 	{
@@ -72,7 +83,7 @@ public sealed class BackofficeFixture : TillFixture, IAsyncLifetime
 }
 
 /// <summary>Job 39: enrol from Register Setup (a blank code does nothing); the till stays unlicensed and says so.</summary>
-public sealed class EnrolTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+public sealed class BackofficeEnrolTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
 {
 	[Fact]
 	public async Task EnrolWithLicenceRefusedLeavesTheTillUnlicensed()
@@ -94,8 +105,31 @@ public sealed class EnrolTests(BackofficeFixture till) : IClassFixture<Backoffic
 	}
 }
 
+/// <summary>Job 39: Sync now pushes to the back office and pulls its catalog.</summary>
+public sealed class BackofficeSyncNowTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+{
+	[Fact]
+	public async Task SyncNowPushesAndPullsTheCatalog()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await till.EnrolAsync(page);
+		await till.PublishCatalogAsync(c => c["menus"]!.AsArray().First(b => (string?)b!["CAPTION"] == "Soda")!["CAPTION"] = "Lemonade");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Sync now" }).ClickAsync();
+		await Expect(page.Locator(".alert-info")).ToContainTextAsync("Push: synced: ");
+		await Expect(page.Locator("dt:text-is('Catalog on this till') + dd")).ToHaveTextAsync("bo-1");
+		var register = (await till.StateAsync())["tenants"]![0]!["registers"]![0]!;
+		Assert.NotEmpty(register["held"]!["configEntries"]!.AsObject());
+
+		await Till.GoViaMenuAsync(page, "POS Menu");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Drinks" }).ClickAsync();
+		await Expect(page.GetByRole(AriaRole.Button, new() { Name = "Lemonade" })).ToBeVisibleAsync();
+		Till.AssertNoErrors(till, errors);
+	}
+}
+
 /// <summary>Job 2: Welcome's sign-up on a new till, refused fields first.</summary>
-public sealed class WelcomeSignUpTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+public sealed class BackofficeWelcomeSignUpTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
 {
 	[Fact]
 	public async Task SignUpConnectsTheTillWithoutLicence()
@@ -130,7 +164,7 @@ public sealed class WelcomeSignUpTests(BackofficeFixture till) : IClassFixture<B
 }
 
 /// <summary>Job 2: Welcome's sign-in to an account with several registers, and job 5's banner showing the refusal.</summary>
-public sealed class WelcomeSignInTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+public sealed class BackofficeWelcomeSignInTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
 {
 	[Fact]
 	public async Task SignInPicksARegisterAndTheBannerShowsTheRefusal()
@@ -172,11 +206,11 @@ public sealed class WelcomeSignInTests(BackofficeFixture till) : IClassFixture<B
 	}
 }
 
-/// <summary>Job 15: a card payment on the order screen through the back office's reader, a declined one first.</summary>
-public sealed class StripeCardTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+/// <summary>Job 15: a card payment on the order screen through the back office's reader, a cancelled and a declined one first.</summary>
+public sealed class BackofficeCardTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
 {
 	[Fact]
-	public async Task CardChargeDeclinedThenApproved()
+	public async Task CardChargeCancelledDeclinedThenApproved()
 	{
 		var errors = new List<string>();
 		var page = await till.OpenSignedInAsync(errors);
@@ -186,8 +220,11 @@ public sealed class StripeCardTests(BackofficeFixture till) : IClassFixture<Back
 		await page.GetByRole(AriaRole.Button, new() { Name = "Burger" }).ClickAsync();
 		await page.GetByRole(AriaRole.Button, new() { Name = "Pay" }).ClickAsync();
 		await page.GetByRole(AriaRole.Button, new() { Name = "Credit Card" }).ClickAsync();
-		await page.Locator("input[type=number][step='0.01']").FillAsync("1.01");
 		var charge = page.GetByRole(AriaRole.Button, new() { Name = "Charge card" });
+		await charge.ClickAsync();
+		await page.GetByRole(AriaRole.Button, new() { Name = "Cancel card" }).ClickAsync();
+		await Expect(page.GetByText("Card not approved: Card payment canceled.")).ToBeVisibleAsync();
+		await page.Locator("input[type=number][step='0.01']").FillAsync("1.01");
 		await charge.ClickAsync();
 		await Expect(page.GetByText("Card not approved: Card declined by the issuer.")).ToBeVisibleAsync(new() { Timeout = 15_000 });
 
@@ -195,13 +232,13 @@ public sealed class StripeCardTests(BackofficeFixture till) : IClassFixture<Back
 		await charge.ClickAsync();
 		await Expect(page.GetByText("Paid. Ready for the next order.")).ToBeVisibleAsync(new() { Timeout = 15_000 });
 		var runs = (await till.StateAsync())["card_runs"]!.AsArray();
-		Assert.Equal(["failed", "succeeded"], runs.Select(r => (string?)r!["status"]));
+		Assert.Equal(["canceled", "failed", "succeeded"], runs.Select(r => (string?)r!["status"]));
 		Till.AssertNoErrors(till, errors);
 	}
 }
 
 /// <summary>Job 29: item barcodes pushed to the back office: the queued one flushed, one taken live, one refused.</summary>
-public sealed class BarcodePushTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+public sealed class BackofficeBarcodeTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
 {
 	[Fact]
 	public async Task BarcodesAreTakenOrRefusedByTheBackOffice()
@@ -229,7 +266,7 @@ public sealed class BarcodePushTests(BackofficeFixture till) : IClassFixture<Bac
 		Till.AssertNoErrors(till, errors);
 	}
 
-	private static async Task AssignAsync(IPage page, string item, string barcode)
+	internal static async Task AssignAsync(IPage page, string item, string barcode)
 	{
 		var search = page.GetByPlaceholder("Search items");
 		await search.FillAsync(item[..^1]);
@@ -237,5 +274,68 @@ public sealed class BarcodePushTests(BackofficeFixture till) : IClassFixture<Bac
 		await page.GetByPlaceholder("Barcode to assign").FillAsync(barcode);
 		await page.GetByRole(AriaRole.Button, new() { Name = "Use" }).ClickAsync();
 		await page.Locator("tbody tr").Filter(new() { HasText = item }).GetByRole(AriaRole.Button, new() { Name = "Assign" }).ClickAsync();
+	}
+}
+
+/// <summary>Job 19: an open ticket found on Tickets and paid by card through the back office's reader.</summary>
+public sealed class BackofficeTicketCardTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+{
+	[Fact]
+	public async Task OpenTicketPaidByCardOnTickets()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await till.EnrolAsync(page);
+		await Till.GoViaMenuAsync(page, "POS Menu");
+		await Ring.StartAsync(page);
+		await Ring.TapAsync(page, "Garlic Bread");
+		await page.GetByRole(AriaRole.Button, new() { Name = "Save", Exact = true }).ClickAsync();
+		await Expect(Ring.Status(page)).ToContainTextAsync("Ticket saved.");
+
+		await Till.GoViaMenuAsync(page, "Tickets");
+		await page.Locator("tbody tr").Filter(new() { HasText = "Open" }).Locator("button:has(.fa-eye)").ClickAsync();
+		await page.Locator(".modal-footer").GetByRole(AriaRole.Button, new() { Name = "Pay" }).ClickAsync();
+		var tender = page.Locator(".modal-content").Filter(new() { HasText = "Tender Ticket #" });
+		await tender.GetByRole(AriaRole.Button, new() { Name = "Credit Card" }).ClickAsync();
+		await tender.GetByRole(AriaRole.Button, new() { Name = "Charge card" }).ClickAsync();
+		await Expect(tender.GetByText("Ticket PAID", new() { Exact = true })).ToBeVisibleAsync(new() { Timeout = 15_000 });
+		var run = (await till.StateAsync())["card_runs"]![0]!;
+		Assert.Equal("succeeded", (string?)run["status"]);
+		Till.AssertNoErrors(till, errors);
+	}
+}
+
+/// <summary>Job 45: the background sync pushes, flushes the barcode outbox and turns an inbound online order into a ticket.</summary>
+public sealed class BackofficeBackgroundSyncTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+{
+	[Fact]
+	public async Task BackgroundSyncFlushesBarcodesAndBuildsOnlineOrders()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await Till.GoViaMenuAsync(page, "Menu Items");
+		await BackofficeBarcodeTests.AssignAsync(page, "Coffee", "4006381333931");
+		await Expect(page.GetByText("1 barcode waiting for Back Office")).ToBeVisibleAsync();
+		await till.PostAsync("/backoffice/orders", new
+		{
+			order_id = "dd-7f3a", channel = "doordash", channel_display_id = "A1B2", occasion = 20,
+			customer = new { name = "Pat Doe", phone = "5550101" },
+			lines = new[] { new { plu = "mi:302", quantity = 2 } },
+			totals = new { merchant_payout_estimate = 5.40, tip = 0 }, tender_prepaid = true, pay_type_number = 2,
+		});
+		await till.EnrolAsync(page);
+
+		var state = await till.StateWhenAsync(s => (string?)s["orders"]![0]!["status"] == "injected" && s["barcodes"]!.AsObject().Count > 0);
+		Assert.Equal("injected", (string?)state["orders"]![0]!["status"]);
+		Assert.Equal("4006381333931", (string?)state["barcodes"]!["302"]);
+		Assert.NotEmpty(state["tenants"]![0]!["registers"]![0]!["held"]!["configEntries"]!.AsObject());
+
+		await Till.GoViaMenuAsync(page, "Tickets");
+		await page.Locator("tbody tr").Filter(new() { HasText = "Paid" }).Locator("button:has(.fa-eye)").ClickAsync();
+		var modal = page.Locator(".modal-content");
+		await Expect(modal).ToContainTextAsync("Coffee");
+		await Expect(modal).ToContainTextAsync("Occasion: Take Out");
+		await Expect(modal).ToContainTextAsync("Credit Card$5.40");
+		Till.AssertNoErrors(till, errors);
 	}
 }
