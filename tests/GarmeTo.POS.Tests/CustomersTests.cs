@@ -55,3 +55,37 @@ public sealed class CustomersTests(TillFixture till) : IClassFixture<TillFixture
 		Till.AssertNoErrors(till, errors);
 	}
 }
+
+/// <summary>Job 30: a customer put on tickets by online orders, with the order history on the Customers page.</summary>
+public sealed class CustomerOrdersTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
+{
+	[Fact]
+	public async Task OnlineOrdersPutOneCustomerOnTheirTicketsWithHistory()
+	{
+		var errors = new List<string>();
+		var page = await till.OpenSignedInAsync(errors);
+		await till.EnrolAsync(page);
+		foreach (var (id, plu) in new[] { ("web-1", "mi:201"), ("web-2", "mi:301") })
+			await till.PostAsync("/backoffice/orders", new
+			{
+				order_id = id, channel = "web", occasion = 20,
+				customer = new { name = "Online Olive", phone = "555-0100" },
+				lines = new[] { new { plu, quantity = 1 } },
+			});
+		await page.GetByRole(AriaRole.Button, new() { Name = "Sync now" }).ClickAsync();
+		await Expect(page.GetByText("online orders: 2 built, 0 failed").First).ToBeVisibleAsync();
+
+		await Till.GoViaMenuAsync(page, "Customers");
+		var row = page.Locator("tbody tr");
+		await Expect(row).ToHaveCountAsync(1);
+		await Expect(row).ToContainTextAsync("Online Olive");
+		await row.ClickAsync();
+		var detail = Till.Card(page, "Customer Detail");
+		await Expect(detail).ToContainTextAsync("Recent Orders");
+		var orders = detail.Locator(".border-bottom");
+		await Expect(orders).ToHaveCountAsync(2);
+		await Expect(orders.Nth(0)).ToContainTextAsync("$2.16");   // Soda with 8% tax, the newer order first
+		await Expect(orders.Nth(1)).ToContainTextAsync("$11.88");  // Burger
+		Till.AssertNoErrors(till, errors);
+	}
+}
