@@ -100,7 +100,8 @@ API int pos_get_tips_by_employee(int date, InteropTipsByEmployee* out, int max, 
     return read_list(out, max, outCount,
         "WITH pay AS (SELECT t.employee emp, " IS_CARD " card, p.tips tips, p.amount - p.tips sale, " WAITING " waiting"
         TIP_FROM "WHERE t.date=? AND p.is_refund=0 AND " STANDS "), "
-        "declared AS (SELECT employee emp, sum(COALESCE(tips,0)) tips FROM punches WHERE date=? GROUP BY employee), "
+        "declared AS (SELECT employee emp, sum(COALESCE(tips,0)) tips FROM punches WHERE date=? GROUP BY employee "
+        "HAVING sum(COALESCE(tips,0))<>0), "
         "emps AS (SELECT emp FROM pay UNION SELECT emp FROM declared) "
         "SELECT x.emp, (SELECT COUNT(*) FROM pay WHERE emp=x.emp), "
         "(SELECT COUNT(*) FROM pay WHERE emp=x.emp AND card AND waiting), "
