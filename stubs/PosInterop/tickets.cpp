@@ -557,10 +557,12 @@ API int pos_get_void_reasons(InteropVoidReasonInfo* out, int max, int* outCount)
                      });
 }
 
-// Payments still standing: a card payment voided on its terminal no longer counts.
+// Payments still standing: a card payment voided on its terminal, or one refunded in full, no longer counts.
 static long long live_payments(int ticketId) {
     return scalar_int("SELECT count(*) FROM payments p WHERE p.ticket=? AND p.is_refund=0 AND NOT EXISTS("
-                      "SELECT 1 FROM card_records c WHERE c.payment=p.id AND c.voided<>0)", {ticketId}, 0);
+                      "SELECT 1 FROM card_records c WHERE c.payment=p.id AND c.voided<>0) AND p.amount - p.change + "
+                      "(SELECT COALESCE(sum(r.amount),0) FROM payments r WHERE r.refund_of=p.id AND r.is_refund=1) > 0.005",
+                      {ticketId}, 0);
 }
 
 // The authorising employee must hold the void right.

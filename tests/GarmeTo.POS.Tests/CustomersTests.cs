@@ -72,8 +72,9 @@ public sealed class CustomerOrdersTests(BackofficeFixture till) : IClassFixture<
 				customer = new { name = "Online Olive", phone = "555-0100" },
 				lines = new[] { new { plu, quantity = 1 } },
 			});
+		// The background sync after enrolment may take them before Sync now does.
 		await page.GetByRole(AriaRole.Button, new() { Name = "Sync now" }).ClickAsync();
-		await Expect(page.GetByText("online orders: 2 built, 0 failed").First).ToBeVisibleAsync();
+		await till.StateWhenAsync(s => s["orders"]!.AsArray().All(o => (string?)o!["status"] == "injected"));
 
 		await Till.GoViaMenuAsync(page, "Customers");
 		var row = page.Locator("tbody tr");

@@ -12,11 +12,7 @@ public sealed class ExitGuardTests(TillFixture till) : IClassFixture<TillFixture
 	{
 		var errors = new List<string>();
 		var page = await till.OpenSignedInAsync(errors);
-		await Till.GoViaMenuAsync(page, "Register Setup");
-		var tillMode = Till.Card(page, "Till mode");
-		await tillMode.GetByLabel("Till mode on this machine").CheckAsync();
-		await tillMode.GetByRole(AriaRole.Button, new() { Name = "Apply" }).ClickAsync();
-		await Expect(tillMode).ToContainTextAsync("Till mode on: full screen, guarded close.");
+		await Till.TurnOnTillModeAsync(page);
 
 		till.CloseHostWindow();
 		var modal = page.Locator(".modal-content").Filter(new() { HasText = "Approval needed" });

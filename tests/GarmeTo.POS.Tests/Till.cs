@@ -1,5 +1,6 @@
 using Microsoft.Playwright;
 using Xunit;
+using static Microsoft.Playwright.Assertions;
 
 namespace GarmeTo.POS.Tests;
 
@@ -83,6 +84,17 @@ public static class Till
 		var input = scope.Locator($"div:has(> label:text-is('{label}')) > input").First;
 		await input.FillAsync(value);
 		await input.DispatchEventAsync("change");
+	}
+
+	/// <summary>Turns till mode on in Register Setup; returns its card.</summary>
+	public static async Task<ILocator> TurnOnTillModeAsync(IPage page)
+	{
+		await GoViaMenuAsync(page, "Register Setup");
+		var tillMode = Card(page, "Till mode");
+		await tillMode.GetByLabel("Till mode on this machine").CheckAsync();
+		await tillMode.GetByRole(AriaRole.Button, new() { Name = "Apply" }).ClickAsync();
+		await Expect(tillMode).ToContainTextAsync("Till mode on: full screen, guarded close.");
+		return tillMode;
 	}
 
 	/// <summary>A card on the page by its title text.</summary>
