@@ -126,6 +126,7 @@ public sealed class OrderTests(TillFixture till) : IClassFixture<TillFixture>
 		var modal = page.Locator(".modal-content");
 		await Ring.StartAsync(page);
 		await Ring.TapAsync(page, "Chicken Wings");
+		await Expect(Ring.Lines(page)).ToHaveCountAsync(1);
 		await Ring.StartAsync(page);
 		await Ring.TapAsync(page, "Garlic Bread");
 		await page.GetByRole(AriaRole.Button, new() { Name = "End Seat", Exact = true }).ClickAsync();
