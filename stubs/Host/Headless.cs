@@ -1,5 +1,6 @@
 // Part of the Host, the stand-in for the WinUI head and WebView2 that starts the till on this machine.
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Dispatching;
@@ -51,12 +52,12 @@ sealed class HeadlessApplicationHandler(IMauiContext context, Action terminate) 
 /// host stops only when nothing cancels that (in till mode the app asks for a manager first).</summary>
 sealed class WindowCloseLifetime(Microsoft.UI.Windowing.AppWindow window, IHostApplicationLifetime lifetime) : IHostLifetime, IDisposable
 {
-    private readonly List<System.Runtime.InteropServices.PosixSignalRegistration> _signals = new();
+    private readonly List<PosixSignalRegistration> _signals = new();
 
     public Task WaitForStartAsync(CancellationToken cancellationToken)
     {
-        foreach (var signal in new[] { System.Runtime.InteropServices.PosixSignal.SIGINT, System.Runtime.InteropServices.PosixSignal.SIGTERM })
-            _signals.Add(System.Runtime.InteropServices.PosixSignalRegistration.Create(signal, context =>
+        foreach (var signal in new[] { PosixSignal.SIGINT, PosixSignal.SIGTERM })
+            _signals.Add(PosixSignalRegistration.Create(signal, context =>
             {
                 context.Cancel = true;
                 if (window.RequestClose()) lifetime.StopApplication();
