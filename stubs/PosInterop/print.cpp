@@ -344,7 +344,7 @@ static int kitchen_lines(int ticketId, const std::string& pick, Vals args, int c
     Lines L{out, maxLines};
     std::string occ = scalar_text("SELECT descr FROM occasions WHERE occasion=?", {t.Occasion}, "");
     L.add("\x03#" + std::to_string(t.TicketNumber) + " " + occ);
-    if (course > 0) L.add("\x02COURSE " + std::to_string(course));
+    if (course > 0) L.add("\x02" "COURSE " + std::to_string(course));
     if (t.TableNumber[0]) L.add("Table " + std::string(t.TableNumber));
     L.add(fmt_date(t.DateCreated) + " " + fmt_time(hhmmss_local(now_unix())));
     L.add(std::string(32, '-'));
