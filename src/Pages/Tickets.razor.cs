@@ -1092,7 +1092,7 @@ public class Tickets
     /// <summary>
     /// Rounded to cents so float sums like 19.999999 show and compare as 20.00.
     /// </summary>
-    private double RefundableLeft(InteropPaymentInfo p) => Math.Round(p.Amount - RefundedOf(p.PaymentId), 2);
+    private double RefundableLeft(InteropPaymentInfo p) => Math.Round(p.Amount - p.ChangeGiven - RefundedOf(p.PaymentId), 2);
 
     /// <summary>Total returned to customers across all the ticket's refund lines.</summary>
     private double RefundedTotal =>
@@ -1102,7 +1102,7 @@ public class Tickets
     /// What the drawer took in over the ticket's life: every payment line. Refund lines are
     /// negative, so this is money actually received, not merchandise value.
     /// </summary>
-    private double NetCollected => _selectedPayments.Sum(x => x.Amount);
+    private double NetCollected => _selectedPayments.Sum(x => x.Amount - x.ChangeGiven);
 
     private bool IsCashPayType(int payType) =>
         _payTypes.Any(p => p.PayType == payType

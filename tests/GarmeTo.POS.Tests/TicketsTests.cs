@@ -71,8 +71,9 @@ public sealed class TicketsTests(TillFixture till) : IClassFixture<TillFixture>
 		var number = await Ring.TicketNumberAsync(page);
 		await Ring.Bar(page, "Pay").ClickAsync();
 		var tender = page.Locator(".modal-content");
-		await tender.GetByRole(AriaRole.Button, new() { Name = "Exact $12.96" }).ClickAsync();
+		await tender.GetByRole(AriaRole.Button, new() { Name = "$20.00", Exact = true }).ClickAsync();
 		await tender.GetByRole(AriaRole.Button, new() { Name = "Apply" }).ClickAsync();
+		await tender.GetByRole(AriaRole.Button, new() { Name = "Done" }).ClickAsync();
 		await Expect(Ring.Status(page)).ToContainTextAsync("Ready for the next order.");
 		await Till.GoViaMenuAsync(page, "Tickets");
 		await page.WaitForURLAsync("**/Tickets");
