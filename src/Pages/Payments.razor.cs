@@ -25,6 +25,15 @@ public partial class Payments : ComponentBase
 
     private void LoadData() => payments = Engine.GetRecentPayments();
 
+    private readonly Dictionary<int, int> ticketNumbers = new();
+
+    private int TicketNumber(int ticketId)
+    {
+        if (!ticketNumbers.TryGetValue(ticketId, out var number))
+            ticketNumbers[ticketId] = number = Engine.GetTicket(ticketId)?.TicketNumber ?? ticketId;
+        return number;
+    }
+
     private string PayTypeName(int payType) =>
         payTypes.FirstOrDefault(t => t.PayType == payType).Description?.TrimEnd('\0') is { Length: > 0 } name ? name : $"Pay type {payType}";
 
