@@ -157,11 +157,12 @@ public partial class CashDrawer
 		}
 		_depositAmount = rest;
 		_depositRef = string.IsNullOrWhiteSpace(_depositRef) ? "Close" : _depositRef;
+		double keep = _keep;
 		AddDeposit();
 		// Runs after AddDeposit, so the deposit is recorded first and the counted figure then
 		// drops to the change fund. If AddDeposit fails, the count is still lowered, so saving
 		// afterwards stores the kept amount as counted.
-		_counted = _keep;
+		_counted = _keep = keep;
 	}
 
 	void SaveCount()

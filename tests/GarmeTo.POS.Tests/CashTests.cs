@@ -47,8 +47,16 @@ public sealed class CashTests(TillFixture till) : IClassFixture<TillFixture>
 		await Expect(CashTill.Figure(page, "Expected in drawer")).ToHaveTextAsync("$4.00");
 		await Expect(paid).ToContainTextAsync("Supplies: Napkins");
 
-		await CashTill.SaveCountAsync(page, "5", "2");
-		await Expect(CashTill.Figure(page, "Counted")).ToHaveTextAsync("$5.00");
+		// Before the day's first saved count: the rest above the change fund is deposited, the count drops to the fund.
+		var count = CashTill.Panel(page, "Count and close");
+		await count.Locator("input").Nth(0).FillAsync("5");
+		await count.Locator("input").Nth(1).FillAsync("2");
+		await count.GetByRole(AriaRole.Button, new() { Name = "Deposit the rest ($3.00)" }).ClickAsync();
+		await Expect(count.Locator("input").Nth(0)).ToHaveValueAsync("2");
+		await Expect(count.Locator("input").Nth(1)).ToHaveValueAsync("2");
+		await count.GetByRole(AriaRole.Button, new() { Name = "Save count" }).ClickAsync();
+		await Expect(page.Locator(".alert-success")).ToContainTextAsync("Count saved");
+		await Expect(CashTill.Figure(page, "Counted")).ToHaveTextAsync("$2.00");
 		await Expect(CashTill.Figure(page, "Over")).ToHaveTextAsync("$1.00");
 		await Expect(CashTill.Figure(page, "Change fund kept")).ToHaveTextAsync("$2.00");
 		Till.AssertNoErrors(till, errors);
