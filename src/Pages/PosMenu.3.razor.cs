@@ -316,6 +316,7 @@ public partial class PosMenu : CosmicMainLayoutPageComponentBase, IAsyncDisposab
         // untouched.
         if (target <= 0) return;
         _menuStack.Clear();        // a column change clears the in-menu trail
+        ClearPizza();
         ClearBuilderQuiet();       // a half-built mix-and-match ticket goes with the screen it was opened from
         _activeCategory = target;  // the button repaints `active` on its own re-render
         _currentTitle = cat.Caption ?? $"Menu {target}";

@@ -35,11 +35,14 @@ public sealed class OrderTests(TillFixture till) : IClassFixture<TillFixture>
 		await Expect(Ring.Lines(page).First).ToContainTextAsync("Large Thin Pizza");
 		// 14.00 crust + 1.50 a topping, 8% tax.
 		await Ring.ExpectTotalsAsync(page, "$17.00", "$1.36", "$18.36");
+		// Leaving the Pizza menu ends the pizza: back there, a topping starts a new one at the size and crust shown.
+		await Ring.TapAsync(page, "Starters", "Garlic Bread", "Pizza", "Olives");
+		await Expect(Ring.Lines(page).Nth(4)).ToContainTextAsync("Small Classic Pizza");
 		await Ring.TapAsync(page, "Done");
 		// Done finishes the pizza: a topping now has no size and crust to go on.
 		await Ring.TapAsync(page, "Pepperoni");
 		await Expect(Ring.Status(page)).ToContainTextAsync("Choose a size and a crust before adding toppings.");
-		await Expect(Ring.Lines(page)).ToHaveCountAsync(3);
+		await Expect(Ring.Lines(page)).ToHaveCountAsync(6);
 		Till.AssertNoErrors(till, errors);
 	}
 
