@@ -364,6 +364,7 @@ public partial class PosMenu
         // A paid or voided ticket cannot be tendered.
         if (_ticket is null || _ticket.Value.IsPaid || _ticket.Value.IsVoided) return;
         _payTypes = Engine.GetPayTypes();
+        if (Session.IsSelfCheckout && Engine.GetConfig("selfcheckout_allow_cash") != "1") _payTypes.RemoveAll(IsCash);
         // With no pay types this yields the default pay type value.
         _selectedPayType = _payTypes.FirstOrDefault().PayType;
         _tenderPayments = Engine.GetTicketPayments(_ticket.Value.TicketId);

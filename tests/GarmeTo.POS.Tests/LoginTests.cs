@@ -38,6 +38,14 @@ public sealed class LoginTests(TillFixture till) : IClassFixture<TillFixture>
 		// A customer gets neither the drawer nor the staff menu.
 		await Expect(page.GetByRole(AriaRole.Button, new() { Name = "No Sale" })).ToHaveCountAsync(0);
 		await Expect(page.GetByRole(AriaRole.Button, new() { Name = "Menu", Exact = true })).ToHaveCountAsync(0);
+		// Nor cash, unless Settings allows it.
+		await Ring.StartAsync(page, "Take Out");
+		await Ring.TapAsync(page, "Drinks", "Coffee");
+		await Ring.Bar(page, "Pay").ClickAsync();
+		var tender = page.Locator(".modal-content");
+		await Expect(tender.GetByRole(AriaRole.Button, new() { Name = "Credit Card" })).ToBeVisibleAsync();
+		await Expect(tender.GetByRole(AriaRole.Button, new() { Name = "Cash", Exact = true })).ToHaveCountAsync(0);
+		await tender.GetByRole(AriaRole.Button, new() { Name = "Cancel" }).ClickAsync();
 
 		await page.GetByRole(AriaRole.Button, new() { Name = "Employee Login" }).ClickAsync();
 		await page.WaitForURLAsync("**/Login");
