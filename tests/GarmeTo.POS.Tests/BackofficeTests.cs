@@ -237,7 +237,7 @@ public sealed class BackofficeCardTests(BackofficeFixture till) : IClassFixture<
 	}
 }
 
-/// <summary>Job 29: item barcodes pushed to the back office: the queued one flushed, one taken live, one refused.</summary>
+/// <summary>Job 29: item barcodes queued before enrolment go up with the background sync (one taken, one refused); one taken live.</summary>
 public sealed class BackofficeBarcodeTests(BackofficeFixture till) : IClassFixture<BackofficeFixture>
 {
 	[Fact]
@@ -245,24 +245,28 @@ public sealed class BackofficeBarcodeTests(BackofficeFixture till) : IClassFixtu
 	{
 		var errors = new List<string>();
 		var page = await till.OpenSignedInAsync(errors);
-		await Till.GoViaMenuAsync(page, "Menu Items");
-		await AssignAsync(page, "Coffee", "4006381333931");
-		await Expect(page.GetByText("1 barcode waiting for Back Office")).ToBeVisibleAsync(); // not enrolled yet
-
-		await till.EnrolAsync(page);
+		// The back office's menu has the code on Soda; the till learns it only from a catalog pull once enrolled,
+		// and that pull comes with the background sync at a time the test does not choose.
 		await till.PublishCatalogAsync(c => c["menu_items"]!.AsArray().First(i => (int?)i!["item_number"] == 301)!["barcode"] = "5000112637922");
 		await Till.GoViaMenuAsync(page, "Menu Items");
+		await AssignAsync(page, "Burger", "5000112637922");
+		await AssignAsync(page, "Coffee", "4006381333931");
+		await Expect(page.GetByText("2 barcodes waiting for Back Office")).ToBeVisibleAsync(); // not enrolled yet
 		await page.GetByRole(AriaRole.Button, new() { Name = "Try now" }).ClickAsync();
-		await Expect(page.GetByText("Back Office took 1 barcode.")).ToBeVisibleAsync();
+		await Expect(page.GetByText("Still cannot reach Back Office. They stay queued.")).ToBeVisibleAsync();
+
+		await till.EnrolAsync(page);
+		// The queue goes up in order, so Burger's refusal is on the till before the back office holds Coffee's.
+		await till.StateWhenAsync(s => s["barcodes"]!["302"] is not null);
+		await Till.GoViaMenuAsync(page, "Menu Items");
+		await Expect(page.Locator(".alert-warning").Filter(new() { HasText = "201 — Burger" })).ToContainTextAsync("Barcode 5000112637922 is already on item 301.");
 
 		await AssignAsync(page, "Beer", "9780201379624");
 		await Expect(page.GetByText("9780201379624 is now 303 — Beer.")).ToBeVisibleAsync();
-		await AssignAsync(page, "Coffee", "5000112637922");
-		await Expect(page.GetByText("Barcode 5000112637922 is already on item 301.")).ToBeVisibleAsync();
-		await Expect(page.Locator("tbody tr").Filter(new() { HasText = "Coffee" })).Not.ToContainTextAsync("5000112637922");
 		var barcodes = (await till.StateAsync())["barcodes"]!;
 		Assert.Equal("4006381333931", (string?)barcodes["302"]);
 		Assert.Equal("9780201379624", (string?)barcodes["303"]);
+		Assert.Null(barcodes["201"]);
 		Till.AssertNoErrors(till, errors);
 	}
 
