@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Microsoft.Playwright;
 using Xunit;
@@ -19,10 +18,7 @@ public sealed class BackofficeFixture : TillFixture, IAsyncLifetime
 
 	async Task IAsyncLifetime.InitializeAsync()
 	{
-		var l = new TcpListener(IPAddress.Loopback, 0);
-		l.Start();
-		BackofficeUrl = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
-		l.Stop();
+		BackofficeUrl = $"http://127.0.0.1:{FreePort()}";
 		var dll = Path.Combine(Path.GetDirectoryName(typeof(TillFixture).Assembly.Location)!.Replace(
 			Path.Combine("tests", "GarmeTo.POS.Tests"), Path.Combine("stubs", "Backoffice")), "GarmeTo.POS.Backoffice.dll");
 		_backoffice = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {BackofficeUrl}") { RedirectStandardOutput = true })!;

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.Playwright;
 using Xunit;
 using static Microsoft.Playwright.Assertions;
@@ -14,9 +12,9 @@ public sealed class PrinterTests(TillFixture till) : IClassFixture<TillFixture>
 	public async Task NetworkPrinterTestsPrintsTicketsTurnsOffAndIsDeleted()
 	{
 		var jobs = Directory.CreateTempSubdirectory("garmeto-printer-").FullName;
-		var port = FreePort();
+		var port = TillFixture.FreePort();
 		var dll = Path.Combine(TillFixture.Root, "stubs", "Printer", "bin",
-			AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug", "net10.0", "GarmeTo.POS.Printer.dll");
+			TillFixture.BuildConfig, "net10.0", "GarmeTo.POS.Printer.dll");
 		using var printer = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port} \"{jobs}\"") { RedirectStandardOutput = true })!;
 		try
 		{
@@ -89,14 +87,5 @@ public sealed class PrinterTests(TillFixture till) : IClassFixture<TillFixture>
 		var path = Path.Combine(folder, $"job-{n:D4}.txt");
 		for (var i = 0; i < 50 && !File.Exists(path); i++) await Task.Delay(100);
 		return await File.ReadAllTextAsync(path);
-	}
-
-	private static int FreePort()
-	{
-		var l = new TcpListener(IPAddress.Loopback, 0);
-		l.Start();
-		var port = ((IPEndPoint)l.LocalEndpoint).Port;
-		l.Stop();
-		return port;
 	}
 }

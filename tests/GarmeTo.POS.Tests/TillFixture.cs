@@ -93,10 +93,10 @@ public class TillFixture : IAsyncLifetime
 		try { Directory.Delete(DataHome, true); } catch (IOException) { }
 	}
 
-	private static string BuildConfig =>
+	internal static string BuildConfig =>
 		AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
 
-	private static int FreePort()
+	internal static int FreePort()
 	{
 		var l = new TcpListener(IPAddress.Loopback, 0);
 		l.Start();

@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.Playwright;
 using Xunit;
@@ -27,10 +25,7 @@ public sealed class ValorFixture : TillFixture, IAsyncLifetime
 
 	private async Task<string> StartAsync(string folder, string dll, string probe)
 	{
-		var l = new TcpListener(IPAddress.Loopback, 0);
-		l.Start();
-		var url = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
-		l.Stop();
+		var url = $"http://127.0.0.1:{TillFixture.FreePort()}";
 		var path = Path.Combine(Path.GetDirectoryName(typeof(ValorFixture).Assembly.Location)!.Replace(
 			Path.Combine("tests", "GarmeTo.POS.Tests"), Path.Combine("stubs", folder)), dll);
 		var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{path}\" --urls {url}") { RedirectStandardOutput = true })!;
