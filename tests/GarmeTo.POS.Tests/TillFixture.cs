@@ -4,6 +4,9 @@ using System.Net.Sockets;
 using Microsoft.Playwright;
 using Xunit;
 
+// One class at a time: two tills, their browsers and stand-ins at once on two cores made the pages lag behind clicks.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GarmeTo.POS.Tests;
 
 /// <summary>
