@@ -93,8 +93,10 @@ public sealed class BackofficeEnrolTests(BackofficeFixture till) : IClassFixture
 
 		await till.EnrolAsync(page);
 		await Expect(page.GetByText("Unlicensed", new() { Exact = true })).ToBeVisibleAsync();
-		await Expect(page.Locator(".alert-danger:has(.fa-id-badge)")).ToContainTextAsync("No licence yet.");
 		await Expect(page.GetByRole(AriaRole.Button, new() { Name = "Sync now" })).ToBeEnabledAsync();
+		// The banner says "No licence yet." until a sync asks for the licence; it settles on the back office's refusal.
+		await page.GetByRole(AriaRole.Button, new() { Name = "Sync now" }).ClickAsync();
+		await Expect(page.Locator(".alert-danger:has(.fa-id-badge)")).ToContainTextAsync(BackofficeFixture.LicenceError);
 		var register = (await till.StateAsync())["tenants"]![0]!["registers"]![0]!;
 		Assert.True(register["enrolled"]!.GetValue<bool>());
 		Till.AssertNoErrors(till, errors);
@@ -132,7 +134,7 @@ public sealed class BackofficeWelcomeSignUpTests(BackofficeFixture till) : IClas
 	{
 		var errors = new List<string>();
 		var page = await till.OpenAsync("/", errors);
-		await page.WaitForURLAsync("**/Welcome");
+		await Expect(page).ToHaveURLAsync("/Welcome");
 		await page.GetByPlaceholder("Back Office address").FillAsync(till.BackofficeUrl);
 		await page.GetByRole(AriaRole.Button, new() { Name = "New account" }).ClickAsync();
 		await page.GetByPlaceholder("Business name").FillAsync("Luigi's");
@@ -152,7 +154,7 @@ public sealed class BackofficeWelcomeSignUpTests(BackofficeFixture till) : IClas
 		Assert.True(tenant["registers"]![0]!["enrolled"]!.GetValue<bool>());
 
 		await page.GetByText("Load the sample menu").ClickAsync();
-		await page.WaitForURLAsync("**/Login");
+		await Expect(page).ToHaveURLAsync("/Login");
 		await Till.SignInAsync(page, Till.ManagerPin);
 		await Expect(page.Locator("#kt_app_header")).ToContainTextAsync("Luigi's");
 		Till.AssertNoErrors(till, errors);
@@ -174,7 +176,7 @@ public sealed class BackofficeWelcomeSignInTests(BackofficeFixture till) : IClas
 
 		var errors = new List<string>();
 		var page = await till.OpenAsync("/", errors);
-		await page.WaitForURLAsync("**/Welcome");
+		await Expect(page).ToHaveURLAsync("/Welcome");
 		await page.GetByPlaceholder("Back Office address").FillAsync(till.BackofficeUrl);
 		await page.GetByPlaceholder("Email").FillAsync("ann@example.com");
 		await page.GetByPlaceholder("Password").FillAsync("wrong-one");
@@ -190,12 +192,12 @@ public sealed class BackofficeWelcomeSignInTests(BackofficeFixture till) : IClas
 		await Expect(page.Locator(".card .alert-danger")).ToHaveTextAsync("Connected, but no licence was issued: " + BackofficeFixture.LicenceError);
 
 		await page.GetByText("Load the sample menu").ClickAsync();
-		await page.WaitForURLAsync("**/Login");
+		await Expect(page).ToHaveURLAsync("/Login");
 		await Till.SignInAsync(page, Till.ManagerPin);
 		var banner = page.Locator(".alert-danger:has(.fa-id-badge)");
 		await Expect(banner).ToContainTextAsync(BackofficeFixture.LicenceError, new() { Timeout = 30_000 }); // the first background sync's renewal
 		await banner.GetByText("Register Setup").ClickAsync();
-		await page.WaitForURLAsync("**/RegisterSetup");
+		await Expect(page).ToHaveURLAsync("/RegisterSetup");
 		await Expect(page.GetByText("Unlicensed", new() { Exact = true })).ToBeVisibleAsync();
 		await Expect(Till.Card(page, "This Register").Locator(".display-4")).ToHaveTextAsync("2");
 		Till.AssertNoErrors(till, errors);
