@@ -94,7 +94,6 @@ public sealed class ValorFixture : TillFixture, IAsyncLifetime
 	public static async Task<ILocator> CardActionAsync(IPage page, string number, string action)
 	{
 		await Till.GoViaMenuAsync(page, "Tickets");
-		await page.GetByRole(AriaRole.Button, new() { Name = "All", Exact = true }).ClickAsync();
 		await page.Locator("tbody tr").Filter(new() { Has = page.Locator("span.fw-bold").GetByText(number, new() { Exact = true }) })
 			.GetByRole(AriaRole.Button).ClickAsync();
 		await page.GetByRole(AriaRole.Button, new() { Name = action, Exact = true }).ClickAsync();
@@ -273,7 +272,7 @@ public sealed class ValorTests(ValorFixture till) : IClassFixture<ValorFixture>
 		await ValorFixture.RingAsync(page, "Garlic Bread");
 		var number = await till.PayByCardAsync(page, "7777");
 		await ValorFixture.CardActionAsync(page, number, "Tip");
-		await page.WaitForURLAsync("**/Tips?ticketId=*");
+		await Expect(page).ToHaveURLAsync(new System.Text.RegularExpressions.Regex(@"/Tips\?ticketId=\d+$"));
 		var slip = page.Locator("tbody tr:has(input)");
 		await Expect(slip).ToContainTextAsync("$4.86");
 		await slip.Locator("input").PressSequentiallyAsync("3");
