@@ -13,12 +13,12 @@ public sealed class TimeClockTests(TillFixture till) : IClassFixture<TillFixture
 		var errors = new List<string>();
 		var page = await till.OpenLoginAsync(errors);
 		await Till.LoginAsync(page, Till.CashierPin);
-		await page.WaitForURLAsync("**/TimeClock?mode=in");
+		await Expect(page).ToHaveURLAsync("/TimeClock?mode=in");
 		await page.GetByRole(AriaRole.Button, new() { Name = "Clock in" }).ClickAsync();
-		await page.WaitForURLAsync("**/PosMenu");
+		await Expect(page).ToHaveURLAsync("/PosMenu");
 
 		await page.GetByRole(AriaRole.Button, new() { Name = "Logout" }).ClickAsync();
-		await page.WaitForURLAsync("**/TimeClock?mode=out");
+		await Expect(page).ToHaveURLAsync("/TimeClock?mode=out");
 		var tips = page.GetByPlaceholder("0.00");
 		await tips.FillAsync("abc");
 		await page.GetByRole(AriaRole.Button, new() { Name = "Clock out" }).ClickAsync();
@@ -26,7 +26,7 @@ public sealed class TimeClockTests(TillFixture till) : IClassFixture<TillFixture
 		await tips.FillAsync("12.50");
 		await page.GetByRole(AriaRole.Button, new() { Name = "Clock out" }).ClickAsync();
 		await Expect(page.GetByText("Clocked out at")).ToBeVisibleAsync();
-		await page.WaitForURLAsync("**/Login");
+		await Expect(page).ToHaveURLAsync("/Login");
 
 		await Till.SignInAsync(page, Till.ManagerPin);
 		await Till.GoViaMenuAsync(page, "Time Clock");
@@ -47,15 +47,17 @@ public sealed class TimeClockTests(TillFixture till) : IClassFixture<TillFixture
 		await toggle.ClickAsync();
 		await Expect(toggle).ToHaveTextAsync("Enter your PIN to clock out");
 		await Till.LoginAsync(page, Till.ManagerPin);
-		await page.WaitForURLAsync("**/TimeClock?mode=out");
+		await Expect(page).ToHaveURLAsync("/TimeClock?mode=out");
+		// Login's own "Clock out" toggle stays on screen until the time clock is drawn.
+		await Expect(page.GetByRole(AriaRole.Heading, new() { Name = "Clock out" })).ToBeVisibleAsync();
 		await page.GetByRole(AriaRole.Button, new() { Name = "Clock out" }).ClickAsync();
-		await page.WaitForURLAsync("**/Login");
+		await Expect(page).ToHaveURLAsync("/Login");
 
 		// Off the clock already: the clock-out path says so and signs out.
 		await page.GetByRole(AriaRole.Button, new() { Name = "Clock out" }).ClickAsync();
 		await Till.LoginAsync(page, Till.ManagerPin);
 		await Expect(page.GetByText("You were not clocked in.")).ToBeVisibleAsync();
-		await page.WaitForURLAsync("**/Login");
+		await Expect(page).ToHaveURLAsync("/Login");
 		Till.AssertNoErrors(till, errors);
 	}
 
