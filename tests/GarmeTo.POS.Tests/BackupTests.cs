@@ -44,7 +44,7 @@ public sealed class BackupTests(TillFixture till) : IClassFixture<TillFixture>
 		await passphrase.FillAsync("blue tram at noon");
 		await restore.GetByRole(AriaRole.Button, new() { Name = "Restore", Exact = true }).ClickAsync();
 		await restore.GetByRole(AriaRole.Button, new() { Name = "Yes, restore it" }).ClickAsync();
-		await page.WaitForURLAsync("**/Login");
+		await Expect(page).ToHaveURLAsync("/Login");
 		await Till.SignInAsync(page, Till.ManagerPin);
 		Till.AssertNoErrors(till, errors);
 	}

@@ -25,12 +25,12 @@ public sealed class DataLockedTests(LockedTillFixture till) : IClassFixture<Lock
 	{
 		var errors = new List<string>();
 		var page = await till.OpenAsync("/", errors);
-		await page.WaitForURLAsync("**/DataLocked");
+		await Expect(page).ToHaveURLAsync("/DataLocked");
 		await Expect(page.GetByText("The till's data is locked")).ToBeVisibleAsync();
 
 		await page.GetByRole(AriaRole.Button, new() { Name = "Start with empty data", Exact = true }).ClickAsync();
 		await page.GetByRole(AriaRole.Button, new() { Name = "Set the data aside and start empty" }).ClickAsync();
-		await page.WaitForURLAsync("**/Welcome");
+		await Expect(page).ToHaveURLAsync("/Welcome");
 
 		// Set aside, not deleted: the junk is still in the data folder under another name.
 		Assert.Contains(Directory.GetFiles(till.DataFolder),

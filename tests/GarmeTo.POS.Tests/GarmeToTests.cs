@@ -20,7 +20,7 @@ public sealed class GarmeToTests(TillFixture till) : IClassFixture<TillFixture>
 		await Expect(rows.Filter(new() { HasText = "Counted Cash" })).ToContainTextAsync("$0.00");
 
 		await page.GetByRole(AriaRole.Button, new() { Name = "Cash Drawer" }).ClickAsync();
-		await page.WaitForURLAsync("**/CashDrawer");
+		await Expect(page).ToHaveURLAsync("/CashDrawer");
 		await CashTill.SaveCountAsync(page, "10", "0");
 		await page.GetByRole(AriaRole.Button, new() { Name = "GarmeTo", Exact = true }).ClickAsync();
 		await page.Locator("a.nav-link", new() { HasText = "Over/Short" }).ClickAsync();

@@ -28,7 +28,7 @@ public sealed class IdleTests(TillFixture till) : IClassFixture<TillFixture>
 		await Till.LogoutAsync(page);
 		await Till.SignInAsync(page, Till.ManagerPin);
 		await Expect(page.Locator(".app-idle-warning")).ToContainTextAsync("Signing out in", new() { Timeout = 15_000 });
-		await page.WaitForURLAsync("**/Login", new() { Timeout = 15_000 });
+		await Expect(page).ToHaveURLAsync("/Login", new() { Timeout = 15_000 });
 		Till.AssertNoErrors(till, errors);
 	}
 }

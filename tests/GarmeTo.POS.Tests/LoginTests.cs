@@ -33,7 +33,7 @@ public sealed class LoginTests(TillFixture till) : IClassFixture<TillFixture>
 		var errors = new List<string>();
 		var page = await till.OpenLoginAsync(errors);
 		await page.GetByRole(AriaRole.Button, new() { Name = "Self Checkout" }).ClickAsync();
-		await page.WaitForURLAsync("**/PosMenu");
+		await Expect(page).ToHaveURLAsync("/PosMenu");
 		await Expect(page.Locator(".badge", new() { HasText = "Self Checkout" })).ToBeVisibleAsync();
 		// A customer gets neither the drawer nor the staff menu.
 		await Expect(page.GetByRole(AriaRole.Button, new() { Name = "No Sale" })).ToHaveCountAsync(0);
@@ -48,7 +48,7 @@ public sealed class LoginTests(TillFixture till) : IClassFixture<TillFixture>
 		await tender.GetByRole(AriaRole.Button, new() { Name = "Cancel" }).ClickAsync();
 
 		await page.GetByRole(AriaRole.Button, new() { Name = "Employee Login" }).ClickAsync();
-		await page.WaitForURLAsync("**/Login");
+		await Expect(page).ToHaveURLAsync("/Login");
 		Till.AssertNoErrors(till, errors);
 	}
 }

@@ -13,7 +13,7 @@ public sealed class MenuItemsTests(TillFixture till) : IClassFixture<TillFixture
 		var errors = new List<string>();
 		var page = await till.OpenSignedInAsync(errors);
 		await Till.GoViaMenuAsync(page, "Menu Items");
-		await page.WaitForURLAsync("**/MenuItems");
+		await Expect(page).ToHaveURLAsync("/MenuItems");
 		var search = page.GetByPlaceholder("Search items");
 		await search.FillAsync("coff");
 		await search.PressAsync("e");
@@ -28,7 +28,7 @@ public sealed class MenuItemsTests(TillFixture till) : IClassFixture<TillFixture
 		await Expect(page.GetByText("1 barcode waiting for Back Office")).ToBeVisibleAsync();
 
 		await Till.GoViaMenuAsync(page, "POS Menu");
-		await page.WaitForURLAsync("**/PosMenu");
+		await Expect(page).ToHaveURLAsync("/PosMenu");
 		await Ring.ScanUntilAsync(page, "999999", page.GetByText("Barcode 999999 is not on the menu."));
 		await Ring.ScanAsync(page, "4006381333931");
 		await Expect(Ring.Lines(page)).ToHaveCountAsync(1);

@@ -52,12 +52,12 @@ public sealed class PaymentTests(TillFixture till) : IClassFixture<TillFixture>
 		await modal.GetByRole(AriaRole.Button, new() { Name = "Close", Exact = true }).ClickAsync();
 
 		await Till.GoViaMenuAsync(page, "Tabs");
-		await page.WaitForURLAsync("**/Tabs");
+		await Expect(page).ToHaveURLAsync("/Tabs");
 		var row = page.Locator("tr").Filter(new() { HasText = "Sam at the bar" });
 		await Expect(page.GetByText("1 open tab")).ToBeVisibleAsync();
 		await Expect(row).ToContainTextAsync("$5.40");
 		await row.GetByText("Open").ClickAsync();
-		await page.WaitForURLAsync("**/PosMenu?ticketId=*");
+		await Expect(page).ToHaveURLAsync(new System.Text.RegularExpressions.Regex(@"/PosMenu\?ticketId=\d+$"));
 		await Expect(Ring.Lines(page)).ToContainTextAsync(["Beer"]);
 		Till.AssertNoErrors(till, errors);
 	}

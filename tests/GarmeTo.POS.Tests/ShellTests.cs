@@ -15,12 +15,12 @@ public sealed class ShellTests(TillFixture till) : IClassFixture<TillFixture>
 		await page.GetByRole(AriaRole.Button, new() { Name = "Menu", Exact = true }).ClickAsync();
 		await Expect(page.Locator(".app-nav-item").Filter(new() { HasText = "End of Day" })).ToBeVisibleAsync();
 		await page.Locator(".app-nav-item").Filter(new() { HasText = "Help" }).ClickAsync();
-		await page.WaitForURLAsync("**/Help");
+		await Expect(page).ToHaveURLAsync("/Help");
 		await Expect(page.Locator(".app-nav-popup")).ToHaveCountAsync(0);
 
 		await Till.LogoutAsync(page);
 		await page.GotoAsync("/");
-		await page.WaitForURLAsync("**/Login");
+		await Expect(page).ToHaveURLAsync("/Login");
 		Till.AssertNoErrors(till, errors);
 	}
 

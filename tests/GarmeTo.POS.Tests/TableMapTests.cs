@@ -17,7 +17,7 @@ public sealed class TableMapTests(TillFixture till) : IClassFixture<TillFixture>
 
 		await Till.GoViaMenuAsync(page, "Tables");
 		await Table("1").ClickAsync();
-		await page.WaitForURLAsync(new System.Text.RegularExpressions.Regex(@"/PosMenu\?ticketId=\d+$"));
+		await Expect(page).ToHaveURLAsync(new System.Text.RegularExpressions.Regex(@"/PosMenu\?ticketId=\d+$"));
 		await page.GetByRole(AriaRole.Button, new() { Name = "Garlic Bread" }).ClickAsync();
 		await Expect(page.Locator(".pos-ticket-line", new() { HasText = "Garlic Bread" })).ToBeVisibleAsync();
 

@@ -16,7 +16,7 @@ public sealed class TicketsTests(TillFixture till) : IClassFixture<TillFixture>
 		await page.GetByRole(AriaRole.Button, new() { Name = "Save", Exact = true }).ClickAsync();
 		await Expect(Ring.Status(page)).ToContainTextAsync("Ticket saved.");
 		await Till.GoViaMenuAsync(page, "Tickets");
-		await page.WaitForURLAsync("**/Tickets");
+		await Expect(page).ToHaveURLAsync("/Tickets");
 		return number;
 	}
 
@@ -76,7 +76,7 @@ public sealed class TicketsTests(TillFixture till) : IClassFixture<TillFixture>
 		await tender.GetByRole(AriaRole.Button, new() { Name = "Done" }).ClickAsync();
 		await Expect(Ring.Status(page)).ToContainTextAsync("Ready for the next order.");
 		await Till.GoViaMenuAsync(page, "Tickets");
-		await page.WaitForURLAsync("**/Tickets");
+		await Expect(page).ToHaveURLAsync("/Tickets");
 
 		var row = await FindAndViewAsync(page, number);
 		var view = page.Locator(".modal-content").First;

@@ -4,7 +4,9 @@ using static Microsoft.Playwright.Assertions;
 
 namespace GarmeTo.POS.Tests;
 
-/// <summary>What a user does again and again on the till: shared by the job tests.</summary>
+/// <summary>What a user does again and again on the till: shared by the job tests.
+/// Addresses are checked with Expect(page).ToHaveURLAsync, which asks the browser: WaitForURLAsync
+/// reads the address and then listens for navigations, and misses one that lands in between.</summary>
 public static class Till
 {
 	public const string ManagerPin = "1234";
@@ -14,11 +16,11 @@ public static class Till
 	public static async Task<IPage> OpenLoginAsync(this TillFixture till, List<string> errors)
 	{
 		var page = await till.OpenAsync("/", errors);
-		await page.WaitForURLAsync(new System.Text.RegularExpressions.Regex("/(Welcome|Login|PosMenu)$"));
+		await Expect(page).ToHaveURLAsync(new System.Text.RegularExpressions.Regex("/(Welcome|Login|PosMenu)$"));
 		if (page.Url.EndsWith("/Welcome"))
 		{
 			await page.GetByText("Load the sample menu").ClickAsync();
-			await page.WaitForURLAsync("**/Login");
+			await Expect(page).ToHaveURLAsync("/Login");
 		}
 		else if (page.Url.EndsWith("/PosMenu"))
 			await LogoutAsync(page); // still signed in from an earlier test of the class
@@ -37,11 +39,11 @@ public static class Till
 	public static async Task SignInAsync(IPage page, string pin)
 	{
 		await LoginAsync(page, pin);
-		await page.WaitForURLAsync(new System.Text.RegularExpressions.Regex("/(TimeClock\\?mode=in|PosMenu)$"));
+		await Expect(page).ToHaveURLAsync(new System.Text.RegularExpressions.Regex("/(TimeClock\\?mode=in|PosMenu)$"));
 		if (page.Url.Contains("/TimeClock"))
 		{
 			await page.GetByRole(AriaRole.Button, new() { Name = "Clock in" }).ClickAsync();
-			await page.WaitForURLAsync("**/PosMenu");
+			await Expect(page).ToHaveURLAsync("/PosMenu");
 		}
 	}
 
@@ -49,11 +51,11 @@ public static class Till
 	public static async Task LogoutAsync(IPage page)
 	{
 		await page.GetByRole(AriaRole.Button, new() { Name = "Logout" }).ClickAsync();
-		await page.WaitForURLAsync(new System.Text.RegularExpressions.Regex("/(TimeClock\\?mode=out|Login)$"));
+		await Expect(page).ToHaveURLAsync(new System.Text.RegularExpressions.Regex("/(TimeClock\\?mode=out|Login)$"));
 		if (page.Url.Contains("/TimeClock"))
 		{
 			await page.GetByRole(AriaRole.Button, new() { Name = "Just sign out, stay on the clock" }).ClickAsync();
-			await page.WaitForURLAsync("**/Login");
+			await Expect(page).ToHaveURLAsync("/Login");
 		}
 	}
 

@@ -21,7 +21,7 @@ public sealed class TipsTests(TillFixture till) : IClassFixture<TillFixture>
 		await Till.GoViaMenuAsync(page, "End of Day");
 		await Expect(page.GetByText("1 card slip(s) waiting for a tip")).ToBeVisibleAsync();
 		await page.GetByRole(AriaRole.Button, new() { Name = "Key the tips", Exact = true }).ClickAsync();
-		await page.WaitForURLAsync("**/Tips");
+		await Expect(page).ToHaveURLAsync("/Tips");
 		var slips = page.Locator("tbody tr:has(input)");
 		await Expect(slips).ToHaveCountAsync(2);
 		await Expect(page.GetByText("1 waiting")).ToBeVisibleAsync();
