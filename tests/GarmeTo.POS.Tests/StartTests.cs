@@ -1,6 +1,5 @@
 using Microsoft.Playwright;
 using Xunit;
-using static Microsoft.Playwright.Assertions;
 
 namespace GarmeTo.POS.Tests;
 
@@ -12,11 +11,11 @@ public sealed class StartTests(TillFixture till) : IClassFixture<TillFixture>
 	{
 		var errors = new List<string>();
 		var page = await till.OpenAsync("/", errors);
-		await Expect(page).ToHaveURLAsync("/Welcome");
+		await Assertions.Expect(page).ToHaveURLAsync("/Welcome");
 		await page.GetByText("Load the sample menu").ClickAsync();
-		await Expect(page).ToHaveURLAsync("/Login");
+		await Assertions.Expect(page).ToHaveURLAsync("/Login");
 		await page.GotoAsync("/");
-		await Expect(page).ToHaveURLAsync("/Login");
+		await Assertions.Expect(page).ToHaveURLAsync("/Login");
 		await Assertions.Expect(page.GetByRole(AriaRole.Button, new() { Name = "5", Exact = true })).ToBeVisibleAsync();
 		Assert.Empty(errors);
 		Assert.DoesNotContain(till.HostLog.Lines, l => l.Contains("fail:") || l.Contains("Unhandled exception"));
@@ -34,7 +33,7 @@ public sealed class StartTests(TillFixture till) : IClassFixture<TillFixture>
 		await Assertions.Expect(page.Locator(".card-title").Filter(new() { HasText = "Take an order" })).ToHaveCountAsync(0);
 
 		await page.GetByText("Open-source notices").First.ClickAsync();
-		await Expect(page).ToHaveURLAsync("/Licenses");
+		await Assertions.Expect(page).ToHaveURLAsync("/Licenses");
 		await page.GetByText("Full text").First.ClickAsync();
 		await Assertions.Expect(page.Locator("details[open] pre").First).ToContainTextAsync("Permission is hereby granted");
 		Assert.Empty(errors);
