@@ -163,7 +163,7 @@ namespace GarmeTo.POS.Pages
                     // when either way a pizza exists.
                     if (_pizzaMode && RebuildPizzaForNewSize())
                         SetStatus(PizzaSummary(), "alert-info");
-                    else
+                    else if (!_pizzaMode || _sizeNo == 0 || _baseNo == 0)
                         SetStatus($"Size: {_sizeCaption}", "alert-info");
                     break;
 
@@ -179,7 +179,7 @@ namespace GarmeTo.POS.Pages
                     _baseCaption = btn.Caption?.Trim();
                     if (_pizzaMode && RebuildPizzaForNewSize())
                         SetStatus(PizzaSummary(), "alert-info");
-                    else
+                    else if (!_pizzaMode || _sizeNo == 0 || _baseNo == 0)
                         SetStatus($"Crust: {_baseCaption}", "alert-info");
                     break;
 
@@ -442,6 +442,13 @@ namespace GarmeTo.POS.Pages
             // is removed.
             var oldLine = _ticketItems.FirstOrDefault(i => i.ItemId == _pizzaLineId);
 
+            if (Engine.ResolvePizzaBase(_classNo, _baseNo, _sizeNo, out _) is null)
+            {
+                SetStatus($"No crust for {_sizeCaption} {_baseCaption}: {Engine.GetLastError()}",
+                    "alert-warning");
+                return false;
+            }
+
             // Taken off whole, not voided — the pizza is still being built.
             if (oldLine.ItemId != 0 && !Engine.RemoveItem(_ticket!.Value.TicketId, oldLine.Sequence))
             {
@@ -452,7 +459,7 @@ namespace GarmeTo.POS.Pages
             // removed.
             _pizzaLineId = 0;
             RefreshTicketState();
-            // If no crust matches the new size, the old pizza is already off the ticket and its
+            // If the new crust cannot be added, the old pizza is already off the ticket and its
             // toppings are not put back.
             if (!EnsurePizzaLine()) return false;
 
