@@ -109,7 +109,7 @@ public class Tickets
         builder.AddAttribute(9, "class", "form-control form-control-solid w-150px");
         builder.AddAttribute(10, "value", BindConverter.FormatValue(_dateFrom, "yyyy-MM-dd", CultureInfo.InvariantCulture));
         builder.AddAttribute(11, "onchange", EventCallback.Factory.CreateBinder(this,
-            (DateTime value) => { _dateFrom = value; LoadTickets(); }, _dateFrom, "yyyy-MM-dd", CultureInfo.InvariantCulture));
+            (DateTime value) => { _dateFrom = value; _useRange = true; LoadTickets(); }, _dateFrom, "yyyy-MM-dd", CultureInfo.InvariantCulture));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
 
@@ -119,7 +119,7 @@ public class Tickets
         builder.AddAttribute(16, "class", "form-control form-control-solid w-150px");
         builder.AddAttribute(17, "value", BindConverter.FormatValue(_dateTo, "yyyy-MM-dd", CultureInfo.InvariantCulture));
         builder.AddAttribute(18, "onchange", EventCallback.Factory.CreateBinder(this,
-            (DateTime value) => { _dateTo = value; LoadTickets(); }, _dateTo, "yyyy-MM-dd", CultureInfo.InvariantCulture));
+            (DateTime value) => { _dateTo = value; _useRange = true; LoadTickets(); }, _dateTo, "yyyy-MM-dd", CultureInfo.InvariantCulture));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
 
@@ -1704,9 +1704,9 @@ public class Tickets
 
     private void RecalcAmountDue()
     {
-        // The tender adjustment is taken off each payment, so only the part that counts toward the
-        // ticket reduces what is due; the result is never below zero.
-        _amountDue = _tenderTicket.Total - _tenderPayments.Sum(p => p.Amount - p.Adjustment);
+        // The tip and tender adjustment are taken off each payment, so only the part that counts
+        // toward the ticket reduces what is due; the result is never below zero.
+        _amountDue = _tenderTicket.Total - _tenderPayments.Sum(p => p.Amount - p.Tips - p.Adjustment);
         if (_amountDue < 0) _amountDue = 0;
 
         _tenderQuote = Engine.PriceForTender(_tenderTicket.TicketId, _selectedPayType);

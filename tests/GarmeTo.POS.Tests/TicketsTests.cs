@@ -39,6 +39,7 @@ public sealed class TicketsTests(TillFixture till) : IClassFixture<TillFixture>
 		var page = await till.OpenSignedInAsync(errors);
 		var number = await SavedPastaOnTicketsPageAsync(page);
 
+		await page.GetByRole(AriaRole.Button, new() { Name = "All", Exact = true }).ClickAsync();
 		var from = page.Locator("input[type=date]").First;
 		var to = page.Locator("input[type=date]").Last;
 		await to.FillAsync("2020-01-01");
