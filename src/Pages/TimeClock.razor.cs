@@ -135,6 +135,7 @@ public partial class TimeClock
             if (!Engine.ClockIn(_employeeId, 0))
             {
                 _error = Engine.GetLastError();
+                StateHasChanged();
                 return;
             }
 
