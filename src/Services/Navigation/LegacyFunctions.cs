@@ -233,7 +233,7 @@ public static class LegacyFunctions
                 .FirstOrDefault(b => string.Equals(PageOf(b), beside, StringComparison.OrdinalIgnoreCase));
             // With no Function button on the page, the partner itself is the position to start
             // from.
-            InteropMenuInfo last = buttons.Where(IsFunction)
+            InteropMenuInfo last = result.Where(IsFunction)
                 .DefaultIfEmpty(besideButton)
                 .OrderByDescending(b => b.Ytop).ThenByDescending(b => b.XLeft).First();
 
