@@ -127,9 +127,13 @@ public sealed class StripeTerminalClient : ICardTerminal, IDisposable
         onStatus?.Invoke("Present card on the reader…");
         while (true)
         {
-            // Cancellation is caught only around the delay. A cancel during a poll request
-            // propagates out of SendAsync without the cancel call below.
-            try { await Task.Delay(PollMs, ct); }
+            // A cancel during the delay or during the poll request sends the cancel call below.
+            JsonDocument? poll;
+            try
+            {
+                await Task.Delay(PollMs, ct);
+                poll = await SendAsync(HttpMethod.Get, $"/api/v1/pos/sync/card/{id}/", null, ct);
+            }
             catch (OperationCanceledException)
             {
                 // Best-effort cancel; its answer is not checked.
@@ -138,15 +142,13 @@ public sealed class StripeTerminalClient : ICardTerminal, IDisposable
                 cancelled?.Dispose();
                 return Fail("Card payment canceled.", id);
             }
-
-            var poll = await SendAsync(HttpMethod.Get, $"/api/v1/pos/sync/card/{id}/", null, ct);
             // An unreachable or unparseable poll is retried on the next tick; the loop ends only
             // on a verdict or cancellation.
             if (poll == null) continue;
             try
             {
                 var root = poll.RootElement;
-                var status = root.GetProperty("status").GetString() ?? "pending";
+                var status = Str(root, "status", "pending");
                 // "pending" and any unknown status keep polling without a status update.
                 switch (status)
                 {
