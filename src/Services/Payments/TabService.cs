@@ -277,7 +277,7 @@ public sealed class TabService
 
       // The terminal has let go of the money; the till still holds the tab, so
       // say that instead of reporting the whole thing as a failure.
-      if (!_engine.TabRelease(tab.TabId, true, reason))
+      if (!_engine.TabRelease(tab.TabId, true, reason.Length > 0 ? reason : "hold voided"))
       {
          var failure = _engine.GetLastError();
          TillLog.Write("tab", $"ticket {tab.TicketId} tab {tab.TabId}: hold voided on the terminal but the tab was not closed: {failure}");
