@@ -393,9 +393,9 @@ public partial class PosMenu
 
 private void RecalcAmountDue()
     {
-        // A payment counts at its amount less its adjustment, so a card surcharge recorded as an
-        // adjustment does not reduce what is still owed.
-        var paid = _tenderPayments.Sum(p => p.Amount - p.Adjustment);
+        // A payment counts at its amount less its tip and adjustment, so neither a tip nor a card
+        // surcharge recorded as an adjustment reduces what is still owed.
+        var paid = _tenderPayments.Sum(p => p.Amount - p.Tips - p.Adjustment);
         _amountDue = _ticket!.Value.Total - paid;
         // Overpaying, for example with cash that gives change, leaves nothing due rather than a
         // negative figure.
