@@ -446,7 +446,7 @@ private void RecalcAmountDue()
 
     private async Task ChargeCardAsync()
     {
-        var reader = _payTypes.FirstOrDefault(p => p.PayType == _selectedPayType);
+        var payType = _payTypes.FirstOrDefault(p => p.PayType == _selectedPayType);
         _cardInFlight = true;
         _cardCts = new CancellationTokenSource();
         _tenderMessage = "Contacting the card reader…";
@@ -454,8 +454,8 @@ private void RecalcAmountDue()
         try
         {
             // A debit tender is flagged for the terminal.
-            var isDebit = (reader.Description ?? "").Contains("debit", StringComparison.OrdinalIgnoreCase)
-                       || (reader.PayKey ?? "").Contains("debit", StringComparison.OrdinalIgnoreCase);
+            var isDebit = (payType.Description ?? "").Contains("debit", StringComparison.OrdinalIgnoreCase)
+                       || (payType.PayKey ?? "").Contains("debit", StringComparison.OrdinalIgnoreCase);
 
             var toCharge = AmountForTerminal();
             var result = await CardTerminal.ChargeAsync(toCharge, _ticket!.Value.TicketId,

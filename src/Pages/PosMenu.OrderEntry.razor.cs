@@ -282,19 +282,19 @@ namespace GarmeTo.POS.Pages
 
             foreach (var it in _ticketItems.Where(i => i.ItemParent == _pizzaLineId && i.Voided == 0))
             {
-                var built = Engine.GetMenuItem(it.ItemNumber);
+                var menuItem = Engine.GetMenuItem(it.ItemNumber);
                 // A topping whose item can no longer be read is left out, and so is lost in a
                 // rebuild.
-                if (built is null) continue;
+                if (menuItem is null) continue;
 
                 // The modifier's code tells which side the topping is on.
-                var code = 0;
+                var sideCode = 0;
                 // With no modifier the side code stays 0, so whole-pizza toppings sort ahead of
                 // sided ones.
                 if (it.Modifier != 0)
-                    Engine.GetModifier(it.Modifier, out _, out code);
+                    Engine.GetModifier(it.Modifier, out _, out sideCode);
 
-                toppings.Add(new TicketTopping(built.Value.ProductNo, it.Modifier, code));
+                toppings.Add(new TicketTopping(menuItem.Value.ProductNo, it.Modifier, sideCode));
             }
             return toppings;
         }

@@ -450,11 +450,11 @@ public class Settings : CosmicMainLayoutPageComponentBase
         { _pinMessage = "New PIN and confirmation do not match."; _pinMessageClass = "alert-danger"; return; }
         // int.TryParse drops leading zeros, so "0123" and "123" both become 123. It also accepts a
         // leading sign and surrounding whitespace.
-        if (!int.TryParse(_currentPin, out int cur) || !int.TryParse(_newPin, out int neu))
+        if (!int.TryParse(_currentPin, out int cur) || !int.TryParse(_newPin, out int newPin))
         { _pinMessage = "PIN must be numeric."; _pinMessageClass = "alert-danger"; return; }
 
         // When the engine rejects the change, its last error text is shown to the user.
-        if (Engine.ChangePin(_currentEmployee.Value.Id, cur, neu))
+        if (Engine.ChangePin(_currentEmployee.Value.Id, cur, newPin))
         {
             _pinMessage = "PIN changed successfully."; _pinMessageClass = "alert-success";
             // The fields are cleared only on success, so a failed attempt keeps what was typed.
@@ -470,9 +470,9 @@ public class Settings : CosmicMainLayoutPageComponentBase
         if (_resetEmployeeId == 0) { _resetMessage = "Please select an employee."; _resetMessageClass = "alert-warning"; return; }
         if (string.IsNullOrEmpty(_resetNewPin)) { _resetMessage = "Please enter a new PIN."; _resetMessageClass = "alert-warning"; return; }
         if (_resetNewPin != _resetConfirmPin) { _resetMessage = "New PIN and confirmation do not match."; _resetMessageClass = "alert-danger"; return; }
-        if (!int.TryParse(_resetNewPin, out int neu)) { _resetMessage = "PIN must be numeric."; _resetMessageClass = "alert-danger"; return; }
+        if (!int.TryParse(_resetNewPin, out int newPin)) { _resetMessage = "PIN must be numeric."; _resetMessageClass = "alert-danger"; return; }
 
-        if (Engine.ResetPin(_resetEmployeeId, neu))
+        if (Engine.ResetPin(_resetEmployeeId, newPin))
         {
             // The name is read while _resetEmployeeId still holds the chosen id. The id is cleared
             // just below.

@@ -102,10 +102,10 @@ public class Tips : CosmicMainLayoutPageComponentBase
             rows = rows.Where(s => s.ServerEmployee == _myId || s.TenderEmployee == _myId).ToList();
 
         _slips = rows;
-        var emp = Engine.GetTipsByEmployee(_date);
+        var tipsByEmployee = Engine.GetTipsByEmployee(_date);
         // Totals by tender are shown only to level 6. Others see just their own row of totals by
         // server.
-        _byEmployee = _canSeeAll ? emp : emp.Where(e => e.EmployeeId == _myId).ToList();
+        _byEmployee = _canSeeAll ? tipsByEmployee : tipsByEmployee.Where(e => e.EmployeeId == _myId).ToList();
         _byTender = _canSeeAll ? Engine.GetTipsByTender(_date) : new List<InteropTipsByTender>();
     }
 

@@ -255,8 +255,8 @@ public sealed class InboundOrderBuilder(PosEngine engine)
 
         foreach (var mod in modifiers)
         {
-            var moddish = Str(mod, "plu");
-            var modPlu = Plu.Parse(moddish);
+            var modPluText = Str(mod, "plu");
+            var modPlu = Plu.Parse(modPluText);
 
             // A free-text modifier is kept as a comment on the pizza and is never priced.
             if (modPlu.Kind == "mo")   // free text: a name with no price event
@@ -265,25 +265,25 @@ public sealed class InboundOrderBuilder(PosEngine engine)
                 continue;
             }
             if (modPlu.Kind != "tp")
-                throw new InvalidOperationException(moddish + ": cannot be a topping");
+                throw new InvalidOperationException(modPluText + ": cannot be a topping");
 
             // A topping must share its pizza's category and size; its third number is resolved
             // to the local row and its fourth is the side.
             if (modPlu.Parts[0] != cat || modPlu.Parts[1] != size)
-                throw new InvalidOperationException(moddish + ": not sized for " + pluText);
+                throw new InvalidOperationException(modPluText + ": not sized for " + pluText);
 
             var cloudMod = modPlu.Parts[2];
             var side = modPlu.Parts[3];
-            var metersQty = mod.TryGetProperty("quantity", out var mq)
+            var portions = mod.TryGetProperty("quantity", out var mq)
                 && mq.ValueKind == JsonValueKind.Number ? mq.GetDouble() : 1;
 
             var child = engine.ResolveItem(cat, crust, size, cloudMod, out _)
-                ?? throw new InvalidOperationException(moddish + ": " + engine.GetLastError());
+                ?? throw new InvalidOperationException(modPluText + ": " + engine.GetLastError());
 
             // The topping's quantity counts portions, not pizzas, and falls back to one when it is
             // missing or not positive.
-            if (engine.AddItemModified(ticketId, child, metersQty <= 0 ? 1 : metersQty, side, itemId) is null)
-                throw new InvalidOperationException(moddish + ": " + engine.GetLastError());
+            if (engine.AddItemModified(ticketId, child, portions <= 0 ? 1 : portions, side, itemId) is null)
+                throw new InvalidOperationException(modPluText + ": " + engine.GetLastError());
         }
 
         if (instructions.Length > 0) engine.AddComment(ticketId, itemId, instructions);
