@@ -245,8 +245,7 @@ public partial class PosMenu
     {
         if (!_canDiscount && _approverId == 0 && _ticket is not null)
         {
-            var label = "can_discount";
-            AskApproval(label, $"Discount ticket #{_ticket.Value.TicketNumber} ({_ticket.Value.Total:C})",
+            AskApproval("can_discount", $"Discount ticket #{_ticket.Value.TicketNumber} ({_ticket.Value.Total:C})",
                 _ticket.Value.TicketId, _ticket.Value.Total, OpenDiscounts);
             return;
         }

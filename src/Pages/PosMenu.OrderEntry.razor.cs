@@ -738,8 +738,7 @@ namespace GarmeTo.POS.Pages
             // else the ticket is refused.
             if (!_canVoid && _approverId == 0)
             {
-                var approver = "can_void";
-                AskApproval(approver,
+                AskApproval("can_void",
                     $"Void ticket #{_ticket.Value.TicketNumber} ({_ticket.Value.Total:C})",
                     _ticket.Value.TicketId, _ticket.Value.Total, VoidTicket);
                 return;
@@ -841,8 +840,7 @@ namespace GarmeTo.POS.Pages
                     if (err.StartsWith("Witness needed", System.StringComparison.OrdinalIgnoreCase))
                     {
                         _showVoidReason = false;
-                        var witness = "can_void";
-                        AskApproval(witness,
+                        AskApproval("can_void",
                             $"Witness: void ticket #{_ticket.Value.TicketNumber} ({_ticket.Value.Total:C}), opened by you",
                             _ticket.Value.TicketId, _ticket.Value.Total, ConfirmVoid);
                         return;

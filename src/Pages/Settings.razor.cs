@@ -127,9 +127,8 @@ public class Settings : CosmicMainLayoutPageComponentBase
             foreach (var emp in _employees)
             {
                 builder.OpenElement(34, "option");
-                // The id is boxed so it renders as the option's value attribute. The select's
-                // binder parses it back to int.
-                builder.AddAttribute(35, "value", (object)emp.Id);
+                // The select's binder parses the option's value back to int.
+                builder.AddAttribute(35, "value", emp.Id);
                 builder.AddContent(36, $"{emp.FullName} ({emp.RoleName})");
                 builder.CloseElement();
             }
