@@ -366,7 +366,7 @@ public partial class PosMenu : CosmicMainLayoutPageComponentBase, IAsyncDisposab
         _sendingToKitchen = true;
         try
         {
-            var result = await FutureOrders.SendToKitchenAsync(ticketId, _coursesEnabled ? -2 : -1);
+            var result = await FutureOrders.SendToKitchenAsync(ticketId, _coursesEnabled ? PosEngine.CourseDue : PosEngine.CourseAll);
             if (result.Ok)
             {
                 // Ticket, items and comments are reloaded only on success, so a failed send leaves

@@ -437,7 +437,7 @@ public partial class TableMap : ComponentBase
         var ticketId = moveTicketId;
         var from = moveFrom;
         var (result, _) = Engine.MoveTicketToTable(ticketId, table.TableName);
-        if (result != 0)
+        if (result != PosInteropNative.RcOk)
         {
             Say(Engine.GetLastError(), "alert-warning");
             // On failure the move stays armed, so another table can be tapped. The reload shows

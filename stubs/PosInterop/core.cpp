@@ -313,7 +313,7 @@ API int pos_set_db_key(const unsigned char* key, int len) {
 
 API int pos_db_is_encrypted() {
     LOCK;
-    if (g_dbPath.empty() || !file_exists(g_dbPath)) return 1;   // POS_NOT_FOUND: no local db
+    if (g_dbPath.empty() || !file_exists(g_dbPath)) return POS_NOT_FOUND;   // no local db
     return plain_sqlite_header(g_dbPath) == 1 ? 0 : 1;
 }
 

@@ -24,7 +24,7 @@ public class ExportBackupCard : ComponentBase
     /// and while one export is running. A 7-character passphrase, or two fields differing by a
     /// space, keeps the button off.
     /// </summary>
-    bool CanExport => !_busy && _pass.Length >= 8 && _pass == _confirm;
+    bool CanExport => !_busy && _pass.Length >= PosEngine.MinExportPassphrase && _pass == _confirm;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

@@ -84,7 +84,7 @@ public class PosEngine
 
     /// The database file is there and opened, but its key does not fit this PC
     /// or protected-storage entry is missing.
-    public bool IsLocked => _initialized && _initResult == -3;
+    public bool IsLocked => _initialized && _initResult == PosInteropNative.POS_INIT_DB_LOCKED;
     public string? InitError => _initError;
 
     /// 1 if the open database is encrypted, 0 if plain, -1 unknown.
@@ -145,7 +145,7 @@ public class PosEngine
             // file opened without it is not readable.
             ApplyDatabaseKey();
             _initResult = PosInteropNative.pos_initialize(_dbPath);
-            _nativeAvailable = _initResult == 0;
+            _nativeAvailable = _initResult == PosInteropNative.RcOk;
             // ApplyDatabaseKey may already have left a key-store error in _initError. The engine's
             // own detail is appended to it rather than replacing it, so both causes are reported.
             if (!_nativeAvailable) _initError = _initError is null ? GetLastError() : _initError + " " + GetLastError();
@@ -268,7 +268,7 @@ public class PosEngine
         {
             // On success the detail is the destination path. On failure it is the engine's last
             // error text.
-            return PosInteropNative.pos_export_database(destPath, pass) == 0
+            return PosInteropNative.pos_export_database(destPath, pass) == PosInteropNative.RcOk
                 ? (true, destPath)
                 : (false, GetLastError());
         }
@@ -299,7 +299,7 @@ public class PosEngine
         finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(pass); }
         // Up to here nothing has been moved. A failed import leaves the current database in place
         // and open.
-        if (rc != 0) return (false, rc, GetLastError());
+        if (rc != PosInteropNative.RcOk) return (false, rc, GetLastError());
 
         // Put the file in place only after it has been read back as a good database.
         var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
@@ -363,7 +363,7 @@ public class PosEngine
         _initialized = false;
         // Resetting the result to 0 keeps a stale -3 from reporting IsLocked while the reopen is
         // under way.
-        _initResult = 0;
+        _initResult = PosInteropNative.RcOk;
         _initError = null;
         return InitializeAsync();
     }
@@ -390,7 +390,7 @@ public class PosEngine
         if (WindowsDbKey.KeyUnavailable)
             WindowsDbKey.SetAside(PosHome.Directory, stamp); // the unusable entry, one dot from those above
         _initialized = false;
-        _initResult = 0;
+        _initResult = PosInteropNative.RcOk;
         _initError = null;
         // With no database file left, the engine creates a new one at _dbPath. ApplyDatabaseKey
         // then finds no file to convert.
@@ -2289,7 +2289,7 @@ public class PosEngine
         if (!_nativeAvailable) return new();
         var buf = new InteropMenuInfo[100];
         var rc = PosInteropNative.pos_get_item_modifiers(itemNumber, buf, buf.Length, out var count);
-        return rc == 0 ? buf.Take(count).ToList() : new();
+        return rc == PosInteropNative.RcOk ? buf.Take(count).ToList() : new();
     }
 
     // ---- KMS (Kitchen Monitor System — stations) --------------------------

@@ -19,7 +19,7 @@ namespace GarmeTo.POS.Services.Sync {
 
             string version = Str(root, "version");
             // A failed begin returns before the try block, so there is no batch to abort.
-            if (PosInteropNative.pos_catalog_begin(version) != 0)
+            if (PosInteropNative.pos_catalog_begin(version) != PosInteropNative.RcOk)
                 return (false, engine.GetLastError());
 
             int staged = 0;
@@ -71,7 +71,7 @@ namespace GarmeTo.POS.Services.Sync {
                         Int(e, "background_color"), Int(e, "foreground_color"));
                     // A failed room stops before any of its tables are staged, and Section turns
                     // the code into an exception.
-                    if (rc != 0) return rc;
+                    if (rc != PosInteropNative.RcOk) return rc;
                     // A room with no tables array still counts as one staged row.
                     if (!e.TryGetProperty("tables", out var tables) || tables.ValueKind != JsonValueKind.Array)
                         return 0;
@@ -83,7 +83,7 @@ namespace GarmeTo.POS.Services.Sync {
                             Int(t, "background_color"), Int(t, "foreground_color"),
                             x, y, x + Int(t, "width"), y + Int(t, "height"),
                             Int(t, "seats") > 0 ? 1 : 0);
-                        if (rc != 0) return rc;
+                        if (rc != PosInteropNative.RcOk) return rc;
                     }
                     return 0;
                 });
@@ -92,7 +92,7 @@ namespace GarmeTo.POS.Services.Sync {
                 if (root.TryGetProperty("settings", out var settings) && settings.ValueKind == JsonValueKind.Object) {
                     // Receipt, tips and tabs also write into the "settings" section. Each block
                     // selects it again because any of them may arrive without the others.
-                    if (PosInteropNative.pos_catalog_section("settings") != 0) throw new InvalidOperationException(engine.GetLastError());
+                    if (PosInteropNative.pos_catalog_section("settings") != PosInteropNative.RcOk) throw new InvalidOperationException(engine.GetLastError());
                     foreach (var p in settings.EnumerateObject()) {
                         // Numbers are passed as their raw JSON text, so 1.50 stays "1.50". Null,
                         // arrays and objects become "".
@@ -103,7 +103,7 @@ namespace GarmeTo.POS.Services.Sync {
                             JsonValueKind.False => "0",
                             _ => ""
                         };
-                        if (PosInteropNative.pos_catalog_config(p.Name, val) != 0)
+                        if (PosInteropNative.pos_catalog_config(p.Name, val) != PosInteropNative.RcOk)
                             throw new InvalidOperationException("settings: " + engine.GetLastError());
                         staged++;
                     }
@@ -111,19 +111,19 @@ namespace GarmeTo.POS.Services.Sync {
                 if (root.TryGetProperty("receipt", out var receipt) && receipt.ValueKind == JsonValueKind.Object) {
                     // The section is selected again because the settings block may be absent while
                     // receipt is present.
-                    if (PosInteropNative.pos_catalog_section("settings") != 0) throw new InvalidOperationException(engine.GetLastError());
+                    if (PosInteropNative.pos_catalog_section("settings") != PosInteropNative.RcOk) throw new InvalidOperationException(engine.GetLastError());
                     foreach (var p in receipt.EnumerateObject()) {
                         // Only string values are kept. A number, boolean or null in the receipt
                         // object is staged as an empty string.
                         string val = p.Value.ValueKind == JsonValueKind.String ? (p.Value.GetString() ?? "") : "";
-                        if (PosInteropNative.pos_catalog_config(p.Name, val) != 0)
+                        if (PosInteropNative.pos_catalog_config(p.Name, val) != PosInteropNative.RcOk)
                             throw new InvalidOperationException("receipt: " + engine.GetLastError());
                         staged++;
                     }
                 }
                 // tips (prompt mode / tip basis / tip percents)
                 if (root.TryGetProperty("tips", out var tips) && tips.ValueKind == JsonValueKind.Object) {
-                    if (PosInteropNative.pos_catalog_section("settings") != 0) throw new InvalidOperationException(engine.GetLastError());
+                    if (PosInteropNative.pos_catalog_section("settings") != PosInteropNative.RcOk) throw new InvalidOperationException(engine.GetLastError());
                     // Non-numeric entries are dropped and raw text keeps the decimals. For
                     // example, [15, "x", 18.5] becomes "15,18.5", and a missing or non-array value
                     // becomes "".
@@ -136,7 +136,7 @@ namespace GarmeTo.POS.Services.Sync {
                         ("receipt_tip_percents", pct)
                     };
                     foreach (var (key, val) in rows) {
-                        if (PosInteropNative.pos_catalog_config(key, val) != 0)
+                        if (PosInteropNative.pos_catalog_config(key, val) != PosInteropNative.RcOk)
                             throw new InvalidOperationException("tips: " + engine.GetLastError());
                         staged++;
                     }
@@ -145,16 +145,16 @@ namespace GarmeTo.POS.Services.Sync {
                 if (root.TryGetProperty("tabs", out var tabs) &&
                     tabs.ValueKind == JsonValueKind.Object && tabs.TryGetProperty("hold_amount", out var hold) &&
                     (hold.ValueKind == JsonValueKind.Number || hold.ValueKind == JsonValueKind.String)) {
-                    if (PosInteropNative.pos_catalog_section("settings") != 0) throw new InvalidOperationException(engine.GetLastError());
+                    if (PosInteropNative.pos_catalog_section("settings") != PosInteropNative.RcOk) throw new InvalidOperationException(engine.GetLastError());
                     // A numeric hold amount keeps its raw text, so 25.00 is staged as "25.00".
                     string val = hold.ValueKind == JsonValueKind.Number ? hold.GetRawText() : (hold.GetString() ?? "");
-                    if (PosInteropNative.pos_catalog_config("tab_hold_amount", val) != 0)
+                    if (PosInteropNative.pos_catalog_config("tab_hold_amount", val) != PosInteropNative.RcOk)
                         throw new InvalidOperationException("tabs: " + engine.GetLastError());
                     staged++;
                 }
 
                 // On a failed commit, the engine's last error is returned as the message.
-                if (PosInteropNative.pos_catalog_commit() != 0) return (false, engine.GetLastError());
+                if (PosInteropNative.pos_catalog_commit() != PosInteropNative.RcOk) return (false, engine.GetLastError());
                 // The count covers staged catalog rows plus config rows, not distinct sections.
                 // Rooms count once each, whatever their tables.
                 return (true, $"applied {version} ({staged} rows)");
@@ -172,12 +172,12 @@ namespace GarmeTo.POS.Services.Sync {
             // existing data for it is left alone. An empty array still selects the section and
             // stages 0 rows.
             if (!root.TryGetProperty(jsonKey, out var arr) || arr.ValueKind != JsonValueKind.Array) return 0;
-            if (PosInteropNative.pos_catalog_section(section) != 0) throw new InvalidOperationException(engine.GetLastError());
+            if (PosInteropNative.pos_catalog_section(section) != PosInteropNative.RcOk) throw new InvalidOperationException(engine.GetLastError());
             int n = 0;
             foreach (var row in arr.EnumerateArray()) {
                 // Any non-zero return from a row aborts the whole apply. The message is prefixed
                 // with the section name, for example "menus: ...".
-                if (stage(row) != 0) throw new InvalidOperationException($"{section}: " + engine.GetLastError());
+                if (stage(row) != PosInteropNative.RcOk) throw new InvalidOperationException($"{section}: " + engine.GetLastError());
                 n++;
             }
             return n;
