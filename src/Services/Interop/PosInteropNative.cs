@@ -2051,7 +2051,7 @@ internal static class PosInteropNative
     [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern int pos_count_pending_tip_slips(int date, out int outCount);
 
-    // quirk per PosTipDao.md §8: negative return = success
+    // Quirk: a negative return means success.
     [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern int pos_confirm_tip(int paymentId);
 
@@ -2093,7 +2093,7 @@ internal static class PosInteropNative
     public static extern int pos_open_tab(int ticketId,
         [MarshalAs(UnmanagedType.LPUTF8Str)] string? tabName, out int tabId);
 
-    // quirk per TabDao.md §8: negative return = success, unconditional
+    // Quirk: a negative return means success, unconditionally.
     [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern int pos_tab_rename(int tabId,
         [MarshalAs(UnmanagedType.LPUTF8Str)] string tabName);
