@@ -330,8 +330,8 @@ namespace GarmeTo.POS.Pages
 
             // The crust is resolved before any ticket is created, so a failed match leaves no
             // empty ticket behind.
-            var lineNo = Engine.ResolvePizzaBase(_classNo, _baseNo, _sizeNo, out var matches);
-            if (lineNo is null)
+            var crustItemNo = Engine.ResolvePizzaBase(_classNo, _baseNo, _sizeNo, out var matches);
+            if (crustItemNo is null)
             {
                 SetStatus($"No crust for {_sizeCaption} {_baseCaption}: {Engine.GetLastError()}",
                     "alert-warning");
@@ -347,7 +347,7 @@ namespace GarmeTo.POS.Pages
 
             // Modifier 0 and no parent: the crust is a top-level line and so takes the current
             // course and seat.
-            var line = AddLine(lineNo.Value, 0);
+            var line = AddLine(crustItemNo.Value, 0);
             if (line is null)
             {
                 SetStatus($"Failed to add the crust: {Engine.GetLastError()}", "alert-danger");
@@ -360,7 +360,7 @@ namespace GarmeTo.POS.Pages
 
             if (matches > 1)
                 SetStatus($"{matches} crusts matched {_sizeCaption} {_baseCaption}; " +
-                          $"took #{lineNo.Value}.", "alert-warning");
+                          $"took #{crustItemNo.Value}.", "alert-warning");
             return true;
         }
 
@@ -491,8 +491,8 @@ namespace GarmeTo.POS.Pages
             if (_pizzaLineId == 0) return name;
 
             // The crust line and all its toppings, voided ones included, make up the total shown.
-            var line = _ticketItems.Where(i => i.ItemId == _pizzaLineId || i.ItemParent == _pizzaLineId);
-            var total = line.Sum(i => i.SubTotal);
+            var pizzaLines = _ticketItems.Where(i => i.ItemId == _pizzaLineId || i.ItemParent == _pizzaLineId);
+            var total = pizzaLines.Sum(i => i.SubTotal);
             var n = PizzaToppingCount();
             return n == 0 ? $"{name} — {total.ToString("C")}"
                           : $"{name} + {n} topping{(n == 1 ? "" : "s")} — {total.ToString("C")}";
